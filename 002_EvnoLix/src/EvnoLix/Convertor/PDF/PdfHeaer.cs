@@ -1,0 +1,42 @@
+using System;
+
+namespace EvnoLix.Convertor.PDF
+{
+    /// <summary>
+    /// Summary description for PDFHeader.
+    /// </summary>
+
+    public class PdfHeaer {
+        private PDFVersion _version = PDFVersion.V13;
+
+        public PdfHeaer(PDFVersion version) {
+            _version = version;
+        }
+
+        public PdfHeaer() : this(PDFVersion.V14) {
+		
+        }
+
+        public PDFVersion Version {
+            get {
+                return _version;
+            } 
+
+            set {
+                _version = value;
+            }
+        }
+
+        public override string ToString()
+        {
+            // The header line is "%PDF-1." followed by the numeric value of the version enum, plus
+            // a newline.
+            return string.Format("%PDF-1.{0}\n",(int)_version); 
+        }
+
+        public byte[] ToPDF() {
+            return PDFEncoder.convertToBytes(this.ToString(), null);
+        }
+    }
+
+}

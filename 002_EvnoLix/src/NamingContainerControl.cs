@@ -1,0 +1,5 @@
+using System.Web.UI ;
+
+internal class NamingContainerControl : Control, INamingContainer
+{
+}
