@@ -1,0 +1,17 @@
+#!/usr/bin/env bash
+# Builds every project of the solution and lays out the web site in out/site:
+# the demo's pages and web.config, bin/ with its own and the library assemblies,
+# and the client files that the libraries serve.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+dotnet build EvnoLix.sln -nologo -v q -clp:ErrorsOnly
+site=out/site
+rm -rf "$site"; mkdir -p "$site/bin"
+cp -r 004_EvnoLixDemo/web/. "$site/"
+for d in 002_EvnoLix 003_EvnoLixImageEditor 004_EvnoLixDemo; do
+    [ -d "$d/bin/Debug" ] && cp "$d"/bin/Debug/*.dll "$site/bin/"
+done
+for d in 002_EvnoLix/client 003_EvnoLixImageEditor/client; do
+    if [ -d "$d" ]; then mkdir -p "$site/EvnoLixClient"; cp -r "$d/." "$site/EvnoLixClient/"; fi
+done
+echo "site laid out in $(pwd)/$site"
