@@ -14,4 +14,6 @@ done
 for d in 002_EvnoLix/client 003_EvnoLixImageEditor/client; do
     if [ -d "$d" ]; then mkdir -p "$site/EvnoLixClient"; cp -r "$d/." "$site/EvnoLixClient/"; fi
 done
+# working copies of the image editor (EvnoLixClient/ImageEditor/ImageEditor.aspx)
+mkdir -p "$site/App_Data/ImageEditorTemp"
 echo "site laid out in $(pwd)/$site"

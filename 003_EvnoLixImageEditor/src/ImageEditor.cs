@@ -415,7 +415,7 @@ namespace EvnoLix.ImageEditor
             if (path.StartsWith("~/"))//asp.net "virutal path"
                 result = ImageEditor.ApplicationPath + path.TrimStart('~');
             else if (!path.StartsWith("/"))//  relative path
-                result = ImageEditor.ApplicationPath + System.IO.Path.AltDirectorySeparatorChar + path;
+                result = ImageEditor.ApplicationPath + "/" + path;
             else
                 result = path;
             if (path.StartsWith("//"))
