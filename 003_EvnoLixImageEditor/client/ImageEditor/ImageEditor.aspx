@@ -15,7 +15,7 @@
 <!DOCTYPE html>
 <html>
 <head>
-	<title>[[ImageEditor]]</title>
+	<title>Image editor</title>
 	<style>
 		body { font: 12px sans-serif; }
 		.EvnoLixButton { border: 1px solid #a0a0a0; cursor: pointer; }
