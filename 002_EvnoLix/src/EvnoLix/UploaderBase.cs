@@ -1860,8 +1860,8 @@ namespace EvnoLix
 
 			UploaderEventArgs args=this.DoCustomUpload(filesize,filename,null,null,stream);
 
-			// FireDelete is called before FileUploaded, the same order DoClientDone uses.
-			args.FireDelete();
+			// EnsurePersisted is called before FileUploaded, the same order DoClientDone uses.
+			args.EnsurePersisted();
 			this.OnFileUploaded(args);
 
 		}
@@ -1883,7 +1883,7 @@ namespace EvnoLix
 			
 			UploaderEventArgs args=this.DoCustomUpload(filesize,filename,null,temppath,null);
 
-			args.FireDelete();
+			args.EnsurePersisted();
             this.OnFileUploaded(args);
 			
 		}
@@ -1987,7 +1987,7 @@ namespace EvnoLix
                     UploaderEventArgs customArgs = new UploaderEventArgs(this, guid, origFilename);
 
                     OnFileValidating(customArgs);
-                    customArgs.MarkValidated();
+                    customArgs.PersistFile();
                 }
                 catch (Exception exp)
                 {
@@ -2050,7 +2050,7 @@ namespace EvnoLix
                     UploaderEventArgs args=new UploaderEventArgs(this,fileGuid,filename);
                     
                     OnFileValidating(args);
-                    args.MarkValidated();
+                    args.PersistFile();
 
                     return args;
                 }
@@ -2275,7 +2275,7 @@ namespace EvnoLix
 			
 			UploadHelpers.EnsureLicensed(Context);
 
-			args.FireDelete();				
+			args.EnsurePersisted();				
 			OnFileUploaded(args);
 		}
 
