@@ -14,4 +14,6 @@ done
 for d in 002_EvnoLix/client 003_EvnoLixImageEditor/client; do
     if [ -d "$d" ]; then mkdir -p "$site/EvnoLixClient"; cp -r "$d/." "$site/EvnoLixClient/"; fi
 done
+# Content folders the editor dialogs browse (the templates folder comes with the demo).
+mkdir -p "$site/Uploads/Files" "$site/Uploads/Images" "$site/Uploads/Templates"
 echo "site laid out in $(pwd)/$site"
