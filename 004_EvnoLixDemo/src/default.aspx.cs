@@ -14,6 +14,7 @@ namespace EvnoLixDemo
         protected HtmlForm form1;
         protected Button Button1;
         protected Label Label1;
+        protected Editor Editor1;
 
         protected void Page_Load(object sender, EventArgs e)
         {

@@ -29,11 +29,11 @@ namespace EvnoLix
     /// </returns>    
     public override License GetLicense(LicenseContext context, Type type, object instance, bool allowExceptions)
     {
-      // A new DefaultLicenseProvider is created on every call, so this class keeps no state
-      // between requests. All four arguments pass through unchanged, so DefaultLicenseProvider
+      // A new EvnoLixLicenseProvider is created on every call, so this class keeps no state
+      // between requests. All four arguments pass through unchanged, so EvnoLixLicenseProvider
       // decides both the null instance case and what allowExceptions does. Whatever it returns,
       // including null, goes straight back to the caller.
-      return new DefaultLicenseProvider().GetLicense(context, type, instance, allowExceptions);
+      return new EvnoLixLicenseProvider().GetLicense(context, type, instance, allowExceptions);
     }
   }
 }
