@@ -3,14 +3,17 @@
 
 function $id(id) { return document.getElementById(id); }
 
-// Hands the chosen value (a URL or HTML) to the editor that opened the dialog: the editor
-// window defines EvnoLix_DialogReturn(value); a dialog in a frame hands it to its parent.
-function ReturnToEditor(value) {
+// Hands the chosen HTML to the editor window that opened the dialog (editor.js inserts it
+// with EvnoLixEditor_InsertHtml) and closes the dialog.
+function ReturnToEditor(html) {
 	var w = window.opener || (window.parent != window ? window.parent : null);
-	if (w && w.EvnoLix_DialogReturn)
-		w.EvnoLix_DialogReturn(value);
-	window.returnValue = value;
+	if (w && w.EvnoLixEditor_InsertHtml)
+		w.EvnoLixEditor_InsertHtml(html);
 	window.close();
+}
+
+function HtmlEncode(text) {
+	return String(text).replace(/&/g, "&amp;").replace(/</g, "&lt;").replace(/>/g, "&gt;").replace(/"/g, "&quot;");
 }
 
 // Posts an action that hiddenAction_ServerChange carries out.

@@ -9,6 +9,16 @@
 	<script type="text/javascript">
 		// The pencil of a row renames it.
 		function EditImg_click(img) { RenImg_click(img); }
+		// The chosen file goes into the editor as a link (an image as an image).
+		function InsertFile() {
+			var url = $id("TargetUrl").value;
+			if (!url) return;
+			var name = url.substr(url.lastIndexOf("/") + 1);
+			if (/\.(jpe?g|gif|png|bmp)$/i.test(url))
+				ReturnToEditor('<img src="' + HtmlEncode(url) + '" alt="' + HtmlEncode(name) + '" />');
+			else
+				ReturnToEditor('<a href="' + HtmlEncode(url) + '">' + HtmlEncode(name) + '</a>');
+		}
 		function RowSelected(row) {
 			var url = row.getAttribute("url");
 			$id("TargetUrl").value = url;
@@ -57,7 +67,7 @@
 	<div class="toolbar"><EL:Uploader ID="InputFile" runat="server" /></div>
 	<div class="buttons">
 		URL: <input type="text" id="TargetUrl" runat="server" style="width:300px" />
-		<input type="button" value="[[OK]]" onclick="ReturnToEditor($id('TargetUrl').value)" />
+		<input type="button" value="[[OK]]" onclick="InsertFile()" />
 		<input type="button" value="[[Cancel]]" onclick="window.close()" />
 	</div>
 </form>

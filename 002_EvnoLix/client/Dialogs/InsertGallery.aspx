@@ -10,10 +10,8 @@
 		// A click on a thumbnail hands the image to the editor that opened the gallery.
 		function SelectImage(url) {
 			var w = window.opener || (window.parent != window ? window.parent : null);
-			var html = '<img src="' + url + '" alt="" />';
-			if (w && w.EvnoLix_DialogReturn)
-				w.EvnoLix_DialogReturn(html);
-			window.returnValue = html;
+			if (w && w.EvnoLixEditor_InsertHtml)
+				w.EvnoLixEditor_InsertHtml('<img src="' + url.replace(/"/g, "&quot;") + '" alt="" />');
 			window.close();
 		}
 		window.onload = function () {

@@ -14,10 +14,9 @@
 			$id("hiddenHTML").value = code;
 			$id("preview").innerHTML = code;
 		}
-		// A new template starts as an empty document in the editor.
+		// New template: the server checks the permission and refreshes the list.
 		function NewTemplate_Click() {
-			ReturnToEditor("");
-			return false;
+			return true;
 		}
 		// The second pencil hands the template to the editor to be edited.
 		function EditImg_click(img) {
