@@ -14,4 +14,6 @@ done
 for d in 002_EvnoLix/client 003_EvnoLixImageEditor/client; do
     if [ -d "$d" ]; then mkdir -p "$site/EvnoLixClient"; cp -r "$d/." "$site/EvnoLixClient/"; fi
 done
+# The upload temp folder of web.config (EvnoLixTempPath), writable by the site.
+mkdir -p "$site/UploaderTemp"
 echo "site laid out in $(pwd)/$site"

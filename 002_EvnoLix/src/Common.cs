@@ -44,7 +44,9 @@ internal class UploadHelpers
 		if (path.Length==0)
 			throw new Exception("invalid empty path");
 		char firstChar=path[0];
-		if (firstChar=='/') return false;
+		// On Windows a leading '/' marks a virtual path; where '/' is the directory separator it
+		// starts a rooted physical path.
+		if (firstChar=='/') return Path.DirectorySeparatorChar=='/';
 		if (firstChar=='~') return false;
 		return Path.IsPathRooted(path);
 	}
@@ -100,9 +102,9 @@ internal class UploadHelpers
 	{
 		if (newpath == null)
 			throw new ArgumentNullException("newpath");
-		// Rooted physical paths are returned as given; virtual ("/" or "~") paths need a current
-		// HttpContext to map, otherwise this throws.
-		if (IsPhysicalPath (newpath) && !newpath.StartsWith ("/"))
+		// Rooted physical paths are returned as given; virtual paths need a current HttpContext
+		// to map, otherwise this throws.
+		if (IsPhysicalPath (newpath))
 			return newpath;
 		HttpContext current = HttpContext.Current;
 		if (current != null)
@@ -118,14 +120,14 @@ internal class UploadHelpers
 	{
 		if (folderpath==null)
 			throw new ArgumentNullException("folderpath");
-		// Paths are lower-cased so differently-cased spellings of one folder share one cache
-		// entry.
-		folderpath=folderpath.ToLower();
+		// The cache key is lower-cased so differently-cased spellings of one folder share one
+		// cache entry; the test file itself goes into the folder as named.
+		string key=folderpath.ToLower();
 		lock(checkedfolders)
 		{
 			// Only successful checks are cached; a folder that failed is tested again on every
 			// call, and a folder made read-only later still reports true.
-			if (checkedfolders.ContainsKey(folderpath))
+			if (checkedfolders.ContainsKey(key))
 				return true;
 
 			string testFile=Path.Combine(folderpath,"writetest_"+System.Guid.NewGuid().ToString()+".txt");
@@ -137,7 +139,7 @@ internal class UploadHelpers
 					writer.Write("This is a test");
 				}
 				ret=true;
-				checkedfolders[folderpath]=folderpath; //将验证通过的路径加入哈稀表。
+				checkedfolders[key]=folderpath; //将验证通过的路径加入哈稀表。
 			}
 			catch
 			{
