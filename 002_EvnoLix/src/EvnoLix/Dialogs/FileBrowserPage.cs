@@ -906,7 +906,9 @@ namespace EvnoLix.Dialogs
                 {
                     try
                     {
-                        uploadImage = new System.Drawing.Bitmap(filestream);
+                        // Image.FromStream throws on data that is no image; under Mono the Bitmap
+                        // constructor does not (only the image's members do).
+                        uploadImage = System.Drawing.Image.FromStream(filestream);
                     }
                     catch { }
                     if (uploadImage == null && AllowImageFileName(e.FileName))
