@@ -68,7 +68,7 @@ function RenImg_click(img) {
 }
 
 function row_click(row) {
-	if (row.getAttribute("disabled")) return;
+	if (row.getAttribute("disabled") || /aspNetDisabled/.test(row.className)) return;
 	if (row.getAttribute("isdir") == "true") {
 		PostAction("changedir", row.getAttribute("path"));
 		return;

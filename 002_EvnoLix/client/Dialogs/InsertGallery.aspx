@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="EvnoLix.Dialogs.InsertGalleryFrame" %>
+<%@ Page Language="C#" Inherits="EvnoLix.Dialogs.InsertGalleryFrame" AutoEventWireup="false" %>
 <%@ Register TagPrefix="EL" Namespace="EvnoLix" Assembly="EvnoLix" %>
 <%@ Register TagPrefix="ELD" Namespace="EvnoLix.Dialogs" Assembly="EvnoLix" %>
 <!DOCTYPE html>
