@@ -12,7 +12,7 @@ site=$root/out/site
 stop() {
     for p in "$run"/*.pid; do
         [ -f "$p" ] || continue
-        kill "$(cat "$p")" 2>/dev/null
+        kill "$(cat "$p" 2>/dev/null)" 2>/dev/null
         rm -f "$p"
     done
     rm -f "$run/fastcgi.sock"
