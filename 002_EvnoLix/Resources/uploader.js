@@ -8,7 +8,6 @@
 	if (window.EvnoLix_AjaxUploader_Initialize) return;
 
 	var counter = 0;
-	var instances = {};
 
 	function attr(img, name) {
 		var v = img.getAttribute(name);
@@ -94,7 +93,6 @@
 		var form = document.createElement("form");
 		form.method = "post";
 		form.enctype = "multipart/form-data";
-		form.encoding = "multipart/form-data";
 		form.style.display = "none";
 		var file = document.createElement("input");
 		file.type = "file";
@@ -237,6 +235,6 @@
 		var img = document.getElementById(imgId);
 		if (!img || img.EvnoLixUploader) return;
 		var id = imgId.substring(0, imgId.length - "Image".length);
-		img.EvnoLixUploader = instances[id] = new Uploader(id, img);
+		img.EvnoLixUploader = new Uploader(id, img);
 	};
 })();
