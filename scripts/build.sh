@@ -16,4 +16,6 @@ for d in 002_EvnoLix/client 003_EvnoLixImageEditor/client; do
 done
 # The upload temp folder of web.config (EvnoLixTempPath), writable by the site.
 mkdir -p "$site/UploaderTemp"
+# Content folders the editor dialogs browse (the templates folder comes with the demo).
+mkdir -p "$site/Uploads/Files" "$site/Uploads/Images" "$site/Uploads/Templates"
 echo "site laid out in $(pwd)/$site"
