@@ -81,7 +81,7 @@ internal class CompressionStream : Stream
 		{
 			// In pass-through mode, reads, writes, seeking and length all go directly to the inner
 			// stream.
-			if ((compressionMethod == CompressionMethod.Store) ||
+			if ((compressionMethod == CompressionMethod.Stored) ||
 				(level == CompressionLevel.None))
 				noCompression = true;
 		}

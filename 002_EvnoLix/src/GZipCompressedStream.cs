@@ -411,9 +411,9 @@ internal class GZipCompressedStream : CompressionStreamBase
 			
 			if (m_header.HasHeaderChecksum)
 			{
-				// Folds the 32-bit CRC into 16 bits by XORing its halves, the same fold
-				// WriteHeader uses. Example: 0x12345678 folds to 0x1234 ^ 0x5678 = 0x444C.
-				ushort calculatedValue = (ushort)((checksum >> 0x10) ^ (checksum & 0xffff));
+				// CRC16 is the two low bytes of the 32-bit CRC (rfc1952), as WriteHeader writes it.
+				// Example: 0x12345678 gives 0x5678.
+				ushort calculatedValue = (ushort)(checksum & 0xffff);
 
 				if (headerReader.ReadUInt16() != calculatedValue)
 				{
@@ -544,7 +544,7 @@ internal class GZipCompressedStream : CompressionStreamBase
 			}
 			if (m_header.HasHeaderChecksum)
 			{
-				ushort crc16 = (ushort)((checksum >> 0x10) ^ (checksum & 0xffff));
+				ushort crc16 = (ushort)(checksum & 0xffff);
 
 				headerWriter.Write(crc16);
 			}
