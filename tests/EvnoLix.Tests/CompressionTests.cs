@@ -113,7 +113,7 @@ namespace EvnoLix.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, reader.Header.ExtraHeader);
             Assert.Equal(data, ReadAll(reader));
 
-            bytes[30] ^= 1; // inside the file name
+            bytes[30] ^= 1; // inside the comment
             Assert.Throws<IOException>(() => new GZipCompressedStream(new MemoryStream(bytes), CompressionLevel.Highest, true));
         }
 
