@@ -1,11 +1,13 @@
 #!/usr/bin/env bash
 # scripts/servers.sh start|stop
 # Serves out/site at http://127.0.0.1:$SITE_PORT/ (default 8080) with fastcgi-mono-server4
-# behind nginx, and starts the stand-ins from stubs/. Run files and logs go to out/run.
+# behind nginx, and starts the stand-ins from stubs/: the SQL Server stand-in on 127.0.0.1:$SQL_PORT
+# (default 14330) with the member-management schema. Run files and logs go to out/run.
 set -uo pipefail
 cd "$(dirname "$0")/.."
 root=$(pwd)
 port=${SITE_PORT:-8080}
+sql_port=${SQL_PORT:-14330}
 run=$root/out/run
 site=$root/out/site
 
@@ -33,6 +35,15 @@ start() {
         curl -s -o /dev/null "http://127.0.0.1:$port/" && break; sleep 0.2
     done
     echo "serving $site at http://127.0.0.1:$port/"
+    mono stubs/SqlServer/bin/Debug/SqlServerStandIn.exe "$sql_port" 007_MemberManageSQLserverDAL/schema.sql \
+        > "$run/sqlserver.log" 2>&1 &
+    echo $! > "$run/sqlserver.pid"
+    for _ in $(seq 1 100); do
+        grep -q listening "$run/sqlserver.log" && break
+        kill -0 "$(cat "$run/sqlserver.pid")" 2>/dev/null || { cat "$run/sqlserver.log" >&2; break; }
+        sleep 0.2
+    done
+    echo "SQL Server stand-in at 127.0.0.1,$sql_port"
 }
 
 case "${1:-}" in

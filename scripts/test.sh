@@ -4,6 +4,8 @@
 set -uo pipefail
 cd "$(dirname "$0")/.."
 scripts/build.sh || exit 1
+# The tests' connection string (App.config) names the stand-in's default port; SQL_PORT moves it.
+sed -i "s/127\.0\.0\.1,[0-9]*/127.0.0.1,${SQL_PORT:-14330}/" tests/EvnoLix.Tests/bin/Debug/EvnoLix.Tests.dll.config
 if [ -d tests/site ]; then mkdir -p out/site/tests; cp -r tests/site/. out/site/tests/; fi
 trap 'scripts/servers.sh stop' EXIT
 scripts/servers.sh start

@@ -11,7 +11,7 @@ namespace MemberManage.DALFactory
         private static readonly string path = ConfigurationManager.AppSettings["ProgramValue"];
         /// <summary>
         /// The assembly name in AppSettings["ProgramValue"] must also be the middle namespace
-        /// segment, e.g. "SQLServerDAL" gives "MemberManage.SQLServerDAL.MemberInfoService".
+        /// segment, e.g. "SQLserverDAL" gives "MemberManage.SQLserverDAL.MemberInfoService".
         /// </summary>
         public static IDAL.IMemberInfo CreateMemberInfoService()
         {
