@@ -218,25 +218,24 @@ namespace SqlServerStandIn
             string d = (declared ?? "").ToLowerInvariant();
             if (d.Contains("char") || d.Contains("text"))
                 return ColumnType.NVarChar;
-            ColumnType type = d.Contains("bigint") ? ColumnType.BigInt : d.Contains("int") ? ColumnType.Int
-                : d.Contains("real") || d.Contains("float") || d.Contains("double") ? ColumnType.Float : ColumnType.NVarChar;
-            bool any = false;
+            bool any = false, integers = true, reals = true, big = d.Contains("bigint");
             foreach (object[] row in rows)
             {
                 object v = row[i];
                 if (v == DBNull.Value)
                     continue;
-                if (!any)
-                    type = v is double || v is float || v is decimal ? ColumnType.Float
-                        : v is long || v is int || v is short || v is byte || v is bool ? type == ColumnType.BigInt ? type : ColumnType.Int
-                        : ColumnType.NVarChar;
+                bool integer = v is long || v is int || v is short || v is byte || v is bool;
                 any = true;
-                if (type == ColumnType.Int && !(v is long || v is int || v is short || v is byte || v is bool))
-                    type = ColumnType.NVarChar;
-                if (type == ColumnType.Int && Math.Abs(Convert.ToInt64(v)) > int.MaxValue)
-                    type = ColumnType.BigInt;
+                integers &= integer;
+                reals &= integer || v is double || v is float || v is decimal;
+                big |= integer && Convert.ToInt64(v) != (int)Convert.ToInt64(v);
             }
-            return type;
+            if (!any)
+            {
+                integers = d.Contains("int");
+                reals = d.Contains("real") || d.Contains("float") || d.Contains("double");
+            }
+            return integers ? (big ? ColumnType.BigInt : ColumnType.Int) : reals ? ColumnType.Float : ColumnType.NVarChar;
         }
 
         /// <summary>
