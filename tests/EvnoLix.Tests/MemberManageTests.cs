@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Linq;
 using MemberManage.BLL;
@@ -15,7 +16,20 @@ namespace EvnoLix.Tests
     /// </summary>
     public class MemberManageTests
     {
-        private readonly MemberInfoManager members = new MemberInfoManager();
+        private readonly MemberInfoManager members;
+
+        public MemberManageTests()
+        {
+            // Under Mono, once a test has started System.Web's HttpRuntime (HttpUtility does), ConfigurationManager
+            // reads the web configuration instead of this assembly's .config file; put the client one back.
+            if (ConfigurationManager.AppSettings["ProgramValue"] == null)
+            {
+                Type client = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
+                typeof(ConfigurationManager).GetField("configSystem", System.Reflection.BindingFlags.Static
+                    | System.Reflection.BindingFlags.NonPublic).SetValue(null, Activator.CreateInstance(client, true));
+            }
+            members = new MemberInfoManager();
+        }
 
         private static string UniqueName(string prefix)
         {
