@@ -44,7 +44,7 @@ namespace EvnoLix.Tests
             static string Attr(string tag, string name)
             {
                 Match m = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
-                return m.Success ? HttpUtility.HtmlDecode(m.Groups[1].Value) : null;
+                return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
             }
 
             /// <summary>Posts the page's hidden fields (hiddenAction cleared, as its onload does) with these fields.</summary>
