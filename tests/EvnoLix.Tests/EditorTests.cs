@@ -1,0 +1,64 @@
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http;
+using Xunit;
+
+namespace EvnoLix.Tests
+{
+    public class EditorTests
+    {
+        // E1: the demo page creates the licence-gated editor; with no licence file the page
+        // answers with the refusal.
+        [Fact]
+        public void DemoPageReportsMissingLicence()
+        {
+            using (var client = Site.Client())
+            {
+                var response = client.GetAsync("default.aspx").Result;
+                string body = response.Content.ReadAsStringAsync().Result;
+                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+                Assert.Contains("Unable to find license file.", body);
+                Assert.Contains("EvnoLixLicenseProvider", body);
+            }
+        }
+
+        // E2: a page deriving from EditorUtilityPage shows the language file's string, leaves an
+        // unknown key as it is, and answers 404 to a query value holding '<'.
+        [Fact]
+        public void DialogPageShowsLanguageStringsAndRejectsBadQuery()
+        {
+            using (var client = Site.Client())
+            {
+                var response = client.GetAsync("tests/editor/utility.aspx?setting=en-US").Result;
+                string body = response.Content.ReadAsStringAsync().Result;
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Contains("<p id=\"upload\">Upload</p>", body);
+                Assert.Contains("<p id=\"missing\">[[NoSuchKey]]</p>", body);
+
+                response = client.GetAsync("tests/editor/utility.aspx?setting=%3Cscript%3E").Result;
+                Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+                Assert.DoesNotContain("Upload", response.Content.ReadAsStringAsync().Result);
+            }
+        }
+
+        // E2: gzip only when the browser says it takes it.
+        [Fact]
+        public void DialogPageIsGzippedOnlyWhenAccepted()
+        {
+            using (var client = Site.Client())
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, "tests/editor/utility.aspx");
+                request.Headers.Add("Accept-Encoding", "gzip");
+                var response = client.SendAsync(request).Result;
+                Assert.Contains("gzip", response.Content.Headers.ContentEncoding);
+                using (var gz = new GZipStream(response.Content.ReadAsStreamAsync().Result, CompressionMode.Decompress))
+                    Assert.Contains("<p id=\"upload\">Upload</p>", new StreamReader(gz).ReadToEnd());
+
+                response = client.GetAsync("tests/editor/utility.aspx").Result;
+                Assert.Empty(response.Content.Headers.ContentEncoding);
+                Assert.Contains("<p id=\"upload\">Upload</p>", response.Content.ReadAsStringAsync().Result);
+            }
+        }
+    }
+}
