@@ -2,7 +2,6 @@ using System;
 using System.Collections.Specialized;
 using System.Configuration;
 using System.Web;
-using System.Web.SessionState;
 
 /// <summary>
 /// Editor helpers for the dialog pages: the editor setting a dialog is opened with,
@@ -10,14 +9,11 @@ using System.Web.SessionState;
 /// </summary>
 internal static class CEU
 {
-	/// <summary>Session key prefix under which an editor keeps the settings its dialogs read.</summary>
-	public const string SessionKeyPrefix = "EvnoLix.Editor.Setting:";
-
 	/// <summary>
-	/// Splits the dialog's <c>setting</c> query value, written by the editor as
-	/// <c>language;key</c>: <paramref name="language"/> is the culture name before the ';',
-	/// <paramref name="setting"/> the whole value ("" when absent) and <paramref name="editor"/> the
-	/// settings the editor stored in the session under the key (empty when there are none).
+	/// Splits the dialog's <c>setting</c> query value, <c>language[;name=value&amp;...]</c>:
+	/// <paramref name="language"/> is the culture name before the ';', <paramref name="setting"/>
+	/// the whole value ("" when absent) and <paramref name="editor"/> the name=value pairs after
+	/// the ';' (empty when there are none). The editor writes its culture name.
 	/// </summary>
 	public static void SplitEditorSetting(HttpContext context, out string language, out string setting, out NameValueCollection editor)
 	{
@@ -25,12 +21,7 @@ internal static class CEU
 		if (setting == null) setting = "";
 		string[] parts = setting.Split(new char[] { ';' }, 2);
 		language = parts[0];
-		editor = null;
-		HttpSessionState session = context.Session;
-		if (parts.Length > 1 && session != null)
-			editor = session[SessionKeyPrefix + parts[1]] as NameValueCollection;
-		if (editor == null)
-			editor = new NameValueCollection();
+		editor = HttpUtility.ParseQueryString(parts.Length > 1 ? parts[1] : "");
 	}
 
 	/// <summary>

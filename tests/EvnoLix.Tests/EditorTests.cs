@@ -60,5 +60,23 @@ namespace EvnoLix.Tests
                 Assert.Contains("<p id=\"upload\">Upload</p>", response.Content.ReadAsStringAsync().Result);
             }
         }
+
+        // E1: the posted HTML goes through HtmlFilter as the editor sets it up: script, event
+        // handlers and script URLs go, the document wrapper goes, URLs stay as they were.
+        [Fact]
+        public void PostedHtmlLosesScriptButKeepsUrls()
+        {
+            string posted = "<html><body><p onclick=\"steal()\">Hi <a href=\"page.aspx?a=1\">link</a>"
+                + "<img src=\"images/a.gif\"></p><script>alert(1)</script>"
+                + "<a href=\"java\tscript:alert(2)\">j</a><div style=\"width:expression(alert(3))\">d</div></body></html>";
+            string html = Editor.FilterPostedHtml(posted);
+            Assert.DoesNotContain("script", html);
+            Assert.DoesNotContain("onclick", html);
+            Assert.DoesNotContain("expression", html);
+            Assert.DoesNotContain("<body", html);
+            Assert.Contains("href=\"page.aspx?a=1\"", html);
+            Assert.Contains("src=\"images/a.gif\"", html);
+            Assert.Contains(">link</a>", html);
+        }
     }
 }

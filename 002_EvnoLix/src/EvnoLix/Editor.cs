@@ -82,46 +82,10 @@ namespace EvnoLix
             set { ViewState["ToolbarItems"] = value; ChildControlsCreated = false; }
         }
 
-        /// <summary>Folder the image gallery dialog shows.</summary>
-        [DefaultValue("~/uploads")]
-        public string ImageGalleryPath
-        {
-            get { object o = ViewState["ImageGalleryPath"]; return o == null ? "~/uploads" : (string)o; }
-            set { ViewState["ImageGalleryPath"] = value; }
-        }
-
-        /// <summary>Folder the file browser dialog shows.</summary>
-        [DefaultValue("~/uploads")]
-        public string FilesGalleryPath
-        {
-            get { object o = ViewState["FilesGalleryPath"]; return o == null ? "~/uploads" : (string)o; }
-            set { ViewState["FilesGalleryPath"] = value; }
-        }
-
-        /// <summary>Folder the template browser dialog shows.</summary>
-        [DefaultValue("~/templates")]
-        public string TemplateGalleryPath
-        {
-            get { object o = ViewState["TemplateGalleryPath"]; return o == null ? "~/templates" : (string)o; }
-            set { ViewState["TemplateGalleryPath"] = value; }
-        }
-
         [Browsable(false)]
         public ToolControlCollecton ToolControls
         {
             get { EnsureChildControls(); return _ToolControls; }
-        }
-
-        public override Unit Width
-        {
-            get { Unit u = base.Width; return u.IsEmpty ? Unit.Pixel(680) : u; }
-            set { base.Width = value; }
-        }
-
-        public override Unit Height
-        {
-            get { Unit u = base.Height; return u.IsEmpty ? Unit.Pixel(320) : u; }
-            set { base.Height = value; }
         }
 
         #endregion
@@ -286,7 +250,7 @@ namespace EvnoLix
         {
             string posted = postCollection[postDataKey];
             if (posted == null) return false;
-            string text = FilterHtml(posted);
+            string text = FilterPostedHtml(posted);
             if (text == Text) return false;
             Text = text;
             return true;
@@ -296,36 +260,27 @@ namespace EvnoLix
         {
         }
 
-        /// <summary>The posted HTML as the editor keeps it.</summary>
-        protected virtual string FilterHtml(string html)
+        /// <summary>
+        /// The posted HTML as the editor keeps it: script, event attributes and script URLs
+        /// removed, the document parts (html, head, body) dropped, URLs left as they are.
+        /// </summary>
+        internal static string FilterPostedHtml(string html)
         {
-            return html;
+            HtmlFilter filter = new HtmlFilter();
+            filter.AllowScriptCode = false;
+            filter.EditCompleteDocument = false;
+            filter.URLType = RTEURLType.NoChange;
+            return filter.Apply(html);
         }
 
         #endregion
 
         #region Rendering
 
-        /// <summary>The dialog query: setting (culture;session key of the dialog settings) and Theme.</summary>
+        /// <summary>The dialog query: setting (the editor's culture) and Theme.</summary>
         protected string GetDialogQuery()
         {
-            string key = (string)ViewState["SettingKey"];
-            if (key == null)
-            {
-                key = Guid.NewGuid().ToString("N");
-                ViewState["SettingKey"] = key;
-            }
-            if (Context != null && Context.Session != null)
-            {
-                NameValueCollection setting = new NameValueCollection();
-                setting["Language"] = GetCulture().Name;
-                setting["Theme"] = ThemeType.ToString();
-                setting["ImageGalleryPath"] = ImageGalleryPath;
-                setting["FilesGalleryPath"] = FilesGalleryPath;
-                setting["TemplateGalleryPath"] = TemplateGalleryPath;
-                Context.Session[CEU.SessionKeyPrefix + key] = setting;
-            }
-            return "setting=" + HttpUtility.UrlEncode(GetCulture().Name + ";" + key) + "&Theme=" + HttpUtility.UrlEncode(ThemeType.ToString());
+            return "setting=" + HttpUtility.UrlEncode(GetCulture().Name) + "&Theme=" + HttpUtility.UrlEncode(ThemeType.ToString());
         }
 
         protected override void OnPreRender(EventArgs e)
@@ -351,7 +306,8 @@ namespace EvnoLix
         protected override void AddAttributesToRender(HtmlTextWriter writer)
         {
             base.AddAttributesToRender(writer);
-            writer.AddAttribute(HtmlTextWriterAttribute.Class, CssClass.Length == 0 ? "EvnoLixEditor" : CssClass);
+            if (CssClass.Length == 0) writer.AddAttribute(HtmlTextWriterAttribute.Class, "EvnoLixEditor");
+            if (Width.IsEmpty) writer.AddStyleAttribute(HtmlTextWriterStyle.Width, "680px");
         }
 
         protected override void RenderContents(HtmlTextWriter writer)
@@ -360,7 +316,7 @@ namespace EvnoLix
 
             writer.AddAttribute(HtmlTextWriterAttribute.Id, ClientID + "_Area");
             writer.AddAttribute(HtmlTextWriterAttribute.Class, "EvnoLixEditArea");
-            writer.AddStyleAttribute(HtmlTextWriterStyle.Height, Height.ToString());
+            writer.AddStyleAttribute(HtmlTextWriterStyle.Height, Height.IsEmpty ? "320px" : Height.ToString());
             writer.AddStyleAttribute(HtmlTextWriterStyle.OverflowY, "auto");
             writer.AddStyleAttribute("border", "1px solid #ccc");
             writer.RenderBeginTag(HtmlTextWriterTag.Div);
