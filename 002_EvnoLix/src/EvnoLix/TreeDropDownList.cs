@@ -48,18 +48,17 @@ namespace EvnoLix
         }
 
         /// <summary>
-        /// The pair is built, but null is returned, so this control's state is not stored in view
-        /// state.
+        /// The control's own state and the tree items' state travel together as one pair.
         /// </summary>
         protected override object SaveViewState()
         {
             Pair pair = new Pair(base.SaveViewState(), _RootItem.SaveViewState());
-            return null;
+            return pair;
         }
 
         protected override void LoadViewState(object savedState)
         {
-            // Null state, which is what SaveViewState returns, leaves the items unchanged.
+            // Null state leaves the items unchanged.
             if (savedState == null) return;
             Pair pair = (Pair)savedState;
             base.LoadViewState(pair.First);
