@@ -1,4 +1,4 @@
-<%@ Page Language="C#" EnableViewState="false" %>
+<%@ Page Language="C#" EnableViewState="false" Inherits="EvnoLix.EditorUtilityPage" %>
 <%@ Register TagPrefix="EvnoLix" Namespace="EvnoLix.ImageEditor" Assembly="EvnoLix.ImageEditor" %>
 <script runat="server">
 	// The image editor as a dialog: ?url=<image url> opens that image; OK (do_insert) saves it
