@@ -370,11 +370,11 @@ function ie_openfile(id)
 	ie_send(id, 'reload', '');
 }
 
-// the dialog's result: OK saves the image and hands its URL to the opener, Cancel hands nothing
-function ie_result(message)
+// the dialog's result: OK saves the image and hands it to the editor that opened the dialog, Cancel hands nothing
+function ie_result(url)
 {
-	if (window.opener)
-		window.opener.postMessage(message, location.protocol + '//' + location.host);
+	if (url && window.opener && window.opener.EvnoLixEditor_InsertHtml)
+		window.opener.EvnoLixEditor_InsertHtml('<img src="' + url + '" />');
 	window.close();
 }
 
@@ -386,7 +386,7 @@ function do_insert()
 		ie_save(id, function (status)
 		{
 			if (status == 200)
-				ie_result({ imageEditor: 'insert', url: ie_editors[id].filepath });
+				ie_result(ie_editors[id].filepath);
 		});
 		return;
 	}
@@ -394,5 +394,5 @@ function do_insert()
 
 function do_cancel()
 {
-	ie_result({ imageEditor: 'cancel' });
+	ie_result(null);
 }
