@@ -134,12 +134,12 @@ namespace EvnoLix.Convertor.PDF
 			// Any charset not listed here adds no /Encoding entry.
 			switch(otm.otmTextMetrics.tmCharSet)			
 			{
-				case (byte)NativeFontAPI.FontCharSet.ANSI_CHARSET:	
-				case (byte)NativeFontAPI.FontCharSet.SYMBOL_CHARSET:	
+				case GDI32API.ANSI_CHARSET:	
+				case GDI32API.SYMBOL_CHARSET:	
 					pdfFont.AddAttribute("Encoding");
 					pdfFont.AddAttribute("WinAnsiEncoding");
 					break;
-				case (byte)NativeFontAPI.FontCharSet.RUSSIAN_CHARSET://Cyrillic
+				case GDI32API.RUSSIAN_CHARSET://Cyrillic
 				{				
 					PDFSubObject pdfSubObject=new PDFSubObject();
 					pdfSubObject.AddAttribute("Type");
@@ -167,7 +167,7 @@ namespace EvnoLix.Convertor.PDF
 					pdfFont.AddAttribute("Encoding",pdfSubObject);						
 					break;
 				}
-				case (byte)NativeFontAPI.FontCharSet.EASTEUROPE_CHARSET://Cp1250
+				case GDI32API.EASTEUROPE_CHARSET://Cp1250
 				{					
 					PDFSubObject pdfSubObject=new PDFSubObject();
 					pdfSubObject.AddAttribute("Type");
@@ -189,11 +189,11 @@ namespace EvnoLix.Convertor.PDF
 					pdfFont.AddAttribute("Encoding",pdfSubObject);		
 				}
 					break;
-				case (byte)NativeFontAPI.FontCharSet.GREEK_CHARSET:
-				case (byte)NativeFontAPI.FontCharSet.TURKISH_CHARSET:
-				case (byte)NativeFontAPI.FontCharSet.VIETNAMESE_CHARSET:
-				case (byte)NativeFontAPI.FontCharSet.HEBREW_CHARSET:
-				case (byte)NativeFontAPI.FontCharSet.ARABIC_CHARSET:
+				case GDI32API.GREEK_CHARSET:
+				case GDI32API.TURKISH_CHARSET:
+				case GDI32API.VIETNAMESE_CHARSET:
+				case GDI32API.HEBREW_CHARSET:
+				case GDI32API.ARABIC_CHARSET:
 				{					
 					PDFSubObject pdfSubObject=new PDFSubObject();					
 					pdfSubObject.AddAttribute("Type");
@@ -205,7 +205,7 @@ namespace EvnoLix.Convertor.PDF
 					pdfFont.AddAttribute("Encoding",pdfSubObject);						
 					break;
 				}
-				case (byte)NativeFontAPI.FontCharSet.CHINESEBIG5_CHARSET:					
+				case GDI32API.CHINESEBIG5_CHARSET:					
 				{					
 					pdfFont.AddAttribute("Encoding");
 					pdfFont.AddAttribute("ETenms-B5-H");
@@ -214,21 +214,21 @@ namespace EvnoLix.Convertor.PDF
 					pdfFont.AddAttribute("DescendantFonts",string.Format("[{0} 0 R]",AddTTF_CJK_V(otm,baseFont).ObjectIndex));
 					break;
 				}
-				case (byte)NativeFontAPI.FontCharSet.GB2312_CHARSET:
+				case GDI32API.GB2312_CHARSET:
 				{					
 					pdfFont.AddAttribute("Encoding");
 					pdfFont.AddAttribute("GB-EUC-H");
 					pdfFont.AddAttribute("DescendantFonts",string.Format("[{0} 0 R]",AddTTF_CJK_GB(otm,baseFont).ObjectIndex));
 					break;
 				}
-				case (byte)NativeFontAPI.FontCharSet.SHIFTJIS_CHARSET:					
+				case GDI32API.SHIFTJIS_CHARSET:					
 				{					
 					pdfFont.AddAttribute("Encoding");
 					pdfFont.AddAttribute("90msp-RKSJ-H");
 					pdfFont.AddAttribute("DescendantFonts",string.Format("[{0} 0 R]",AddTTF_CJK_SHIFTJIS(otm,baseFont).ObjectIndex));
 					break;
 				}
-				case (byte)NativeFontAPI.FontCharSet.HANGEUL_CHARSET:
+				case GDI32API.HANGEUL_CHARSET:
 				{					
 					pdfFont.AddAttribute("Encoding");
 					pdfFont.AddAttribute("KSCms-UHC-H");
@@ -239,8 +239,8 @@ namespace EvnoLix.Convertor.PDF
 			// The four Type0 charsets are left out here, because their descriptors belong to the
 			// descendant CID fonts.
 			if(otm.otmTextMetrics.tmCharSet!=136 && otm.otmTextMetrics.tmCharSet!=134
-				&& otm.otmTextMetrics.tmCharSet!=(byte)NativeFontAPI.FontCharSet.SHIFTJIS_CHARSET
-				&& otm.otmTextMetrics.tmCharSet!=(byte)NativeFontAPI.FontCharSet.HANGEUL_CHARSET)
+				&& otm.otmTextMetrics.tmCharSet!=GDI32API.SHIFTJIS_CHARSET
+				&& otm.otmTextMetrics.tmCharSet!=GDI32API.HANGEUL_CHARSET)
 			{
 				// Flags 32 is the value that makes CreateDescriptor embed the TrueType file.
 				PDFObject descriptor=CreateDescriptor(baseFont,otm,32,"TrueType");			

@@ -1,0 +1,260 @@
+using System;
+using System.Collections;
+using System.Text;
+
+namespace EvnoLix.Convertor.PDF
+{
+	/// <summary>
+	/// Text measuring, table column set-up and dates for the PDF layout.
+	/// </summary>
+	public class PDFUtils
+	{
+		// Advance widths (1/1000 em) of Times-Roman, the standard font text is drawn in, for the
+		// WinAnsi codes 32 to 255 (Adobe's font metrics).
+		private static readonly short[] widths = {
+			250,333,408,500,500,833,778,180,333,333,500,564,250,333,250,278,500,500,500,500,500,500,500,500,500,500,278,278,564,564,564,444,
+			921,722,667,667,722,611,556,722,722,333,389,722,611,889,722,722,556,722,667,556,611,722,722,944,722,722,611,333,278,333,469,500,
+			333,444,500,444,500,444,333,500,500,278,278,500,278,778,500,500,500,500,333,389,278,500,500,722,500,500,444,480,200,480,541,350,
+			500,350,333,500,444,1000,500,500,333,1000,556,333,889,350,611,350,350,333,333,444,444,350,500,1000,333,980,389,333,722,350,444,722,
+			250,333,500,500,500,500,200,500,333,760,276,500,564,333,760,333,400,564,300,300,333,510,453,250,333,300,310,500,750,750,750,444,
+			722,722,722,722,722,722,889,667,611,611,611,611,333,333,333,333,722,722,722,722,722,722,722,564,722,722,722,722,722,722,556,500,
+			444,444,444,444,444,444,667,444,444,444,444,444,278,278,278,278,500,500,500,500,500,500,500,564,500,500,500,500,500,500,500,500 };
+
+		// Text that GetLenText last could not fit at all; asked again for the same text (now on a
+		// fresh line), it breaks inside the word instead.
+		[ThreadStatic]
+		private static string lastUnfit;
+
+		private static int CharWidth(char c)
+		{
+			int code = PDFEncoder.WinAnsiCode(c);
+			if (code < 32)
+				return 0;
+			return widths[code - 32];
+		}
+
+		/// <summary>
+		/// Width in points of text at the given font size.
+		/// </summary>
+		public static float StrLen(string text, uint fontSize)
+		{
+			int w = 0;
+			for (int i = 0; i < text.Length; i++)
+				w += CharWidth(text[i]);
+			return w * (float)fontSize / 1000f;
+		}
+
+		/// <summary>
+		/// Takes from the start of text the words that fit into freeWidth and returns them; text keeps
+		/// the rest. Returns "" when not even the first word fits, unless the same text did not fit
+		/// the time before either: then the word is broken.
+		/// </summary>
+		public static string GetLenText(ref string text, uint fontSize, int freeWidth)
+		{
+			if (StrLen(text, fontSize) <= freeWidth)
+			{
+				string all = text;
+				text = string.Empty;
+				lastUnfit = null;
+				return all;
+			}
+			float w = 0;
+			int fit = 0;		// characters that fit
+			int lastBreak = -1;	// end of the last whole word that fits
+			for (int i = 0; i < text.Length; i++)
+			{
+				w += CharWidth(text[i]) * (float)fontSize / 1000f;
+				if (w > freeWidth)
+					break;
+				fit = i + 1;
+				if (text[i] == ' ')
+					lastBreak = i + 1;
+			}
+			if (fit < text.Length && text[fit] == ' ')
+				lastBreak = fit;
+			int take;
+			if (lastBreak > 0)
+				take = lastBreak;
+			else if (lastUnfit == text)
+				take = Math.Max(fit, 1);
+			else
+			{
+				lastUnfit = text;
+				return string.Empty;
+			}
+			lastUnfit = null;
+			string sub = text.Substring(0, take);
+			text = text.Substring(take).TrimStart(' ');
+			return sub;
+		}
+
+		/// <summary>
+		/// Sets up the columns of a table row: the columns still held by cells spanning rows from
+		/// above stay, every other cell of the row gets the next free column(s) with its style,
+		/// spans and width; the width left over is shared by the columns without one.
+		/// </summary>
+		public static void GetColsInfoFromNode(HTMLNode node, TableCols cols, int width)
+		{
+			// Reset the columns no spanning cell holds.
+			for (int i = 0; i < cols.Count; i++)
+			{
+				if (!(cols[i].RowSpan > 1 && cols[i].IsUsed))
+					cols[i] = new TableCol();
+			}
+
+			int tableWidth = cols.TableRect.Width >= 0 && cols.TableRect.Width <= width ? cols.TableRect.Width : width;
+			int padding = 2;
+			HTMLNode table = node.Parent;
+			while (table != null && table.TagName != "table")
+				table = table.Parent;
+			if (table != null)
+			{
+				Param cp = table.Param.ByName("cellpadding");
+				if (cp != null)
+					padding = HTMLTree.FontSizeFromHTML(cp.Value.Trim());
+			}
+			Param rowBg = node.Param.ByName("bgcolor");
+
+			int col = 0;
+			for (int n = 0; n < node.Nodes.Count; n++)
+			{
+				HTMLNode cell = node.Nodes[n];
+				if (cell.TagName != "td" && cell.TagName != "th")
+					continue;
+				// Skip the columns held from rows above.
+				while (col < cols.Count && cols[col].RowSpan > 1 && cols[col].IsUsed)
+					col++;
+				int colspan = Math.Max(1, SpanFromHTML(cell, "colspan"));
+				int rowspan = Math.Max(1, SpanFromHTML(cell, "rowspan"));
+				while (cols.Count < col + colspan)
+					cols.Add(new TableCol());
+
+				TableCol tc = cols[col];
+				// Cells take the table's border, the cell's own style comes on top.
+				cols.TableRect.AssignTo(tc.Rect);
+				tc.Rect.Width = -1;
+				tc.Rect.OrginWidth = -1;
+				tc.Rect.Height = -1;
+				tc.Rect.Align = Alignment.Default;
+				if (rowBg != null)
+					tc.Rect.BGColor = HTMLTree.ColorFromHTML(rowBg.Value.Trim());
+				// The table's border width is its outer frame; cells are ruled one point wide.
+				if (tc.Rect.LeftBorder.Type != RectBorderType.None)
+				{
+					tc.Rect.LeftBorder.Width = 1;
+					tc.Rect.RightBorder.Width = 1;
+					tc.Rect.TopBorder.Width = 1;
+					tc.Rect.BottomBorder.Width = 1;
+				}
+				tc.Rect.LeftBorder.Margin = padding;
+				tc.Rect.RightBorder.Margin = padding;
+				tc.Rect.TopBorder.Margin = padding;
+				tc.Rect.BottomBorder.Margin = padding;
+				if (cell.TagName == "th")
+					tc.Rect.Align = Alignment.Center;
+				HTMLTree.ParseRectStyleFromHTML(cell, tc.Rect);
+				Param wp = cell.Param.ByName("width");
+				if (wp != null && wp.Value.Trim().EndsWith("%"))
+					tc.Rect.OrginWidth = tableWidth * HTMLTree.FontSizeFromHTML(wp.Value.Trim().TrimEnd('%')) / 100;
+				tc.Rect.Width = tc.Rect.OrginWidth;
+				tc.ColSpan = colspan;
+				tc.RowSpan = rowspan > 1 ? rowspan + 1 : 1;
+				tc.IsUsed = false;
+				col += colspan;
+			}
+
+			// Share the width not taken by fixed columns among the others.
+			int fixedWidth = 0, free = 0;
+			for (int i = 0; i < cols.Count; i++)
+			{
+				if (cols[i].Rect.Width >= 0)
+					fixedWidth += cols[i].Rect.Width;
+				else
+					free++;
+			}
+			if (free > 0)
+			{
+				int each = Math.Max(tableWidth - fixedWidth, 0) / free;
+				for (int i = 0; i < cols.Count; i++)
+				{
+					if (cols[i].Rect.Width < 0)
+						cols[i].Rect.Width = each;
+				}
+			}
+			cols.First(false);
+		}
+
+		private static int SpanFromHTML(HTMLNode node, string name)
+		{
+			Param p = node.Param.ByName(name);
+			int v;
+			if (p != null && int.TryParse(p.Value.Trim(), out v))
+				return v;
+			return 1;
+		}
+
+		/// <summary>
+		/// The current time as a PDF date (D:YYYYMMDDHHmmSS).
+		/// </summary>
+		public static string GetDateTime()
+		{
+			return "D:" + DateTime.Now.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
+		}
+	}
+
+	/// <summary>
+	/// Turns text into PDF string and byte form (WinAnsi, the encoding the fonts use).
+	/// </summary>
+	public class PDFEncoder
+	{
+		// Unicode characters of the WinAnsi codes 128 to 159.
+		private const string winAnsi80 = "\u20ac\u0081\u201a\u0192\u201e\u2026\u2020\u2021\u02c6\u2030\u0160\u2039\u0152\u008d\u017d\u008f\u0090\u2018\u2019\u201c\u201d\u2022\u2013\u2014\u02dc\u2122\u0161\u203a\u0153\u009d\u017e\u0178";
+
+		/// <summary>
+		/// The WinAnsi code of a character; '?' for characters it does not hold.
+		/// </summary>
+		public static int WinAnsiCode(char c)
+		{
+			if (c < 128 || (c >= 160 && c <= 255))
+				return c;
+			int i = winAnsi80.IndexOf(c);
+			if (i >= 0)
+				return 128 + i;
+			return '?';
+		}
+
+		/// <summary>
+		/// Text as the inside of a PDF literal string: WinAnsi codes, with \, ( and ) escaped and
+		/// codes outside printable ASCII written as octal escapes.
+		/// </summary>
+		public static string PDFStringEncoder(string text)
+		{
+			StringBuilder sb = new StringBuilder(text.Length);
+			for (int i = 0; i < text.Length; i++)
+			{
+				int code = WinAnsiCode(text[i]);
+				if (code == '\\' || code == '(' || code == ')')
+					sb.Append('\\').Append((char)code);
+				else if (code < 32 || code > 126)
+					sb.Append('\\').Append(Convert.ToString(code, 8).PadLeft(3, '0'));
+				else
+					sb.Append((char)code);
+			}
+			return sb.ToString();
+		}
+
+		/// <summary>
+		/// The bytes of text in the named encoding; with none, one byte per character (Latin-1, the
+		/// PDF document encoding for these codes).
+		/// </summary>
+		public static byte[] convertToBytes(string text, string encoding)
+		{
+			if (encoding != null)
+				return Encoding.GetEncoding(encoding).GetBytes(text);
+			byte[] b = new byte[text.Length];
+			for (int i = 0; i < text.Length; i++)
+				b[i] = text[i] < 256 ? (byte)text[i] : (byte)'?';
+			return b;
+		}
+	}
+}
