@@ -2036,6 +2036,8 @@ namespace EvnoLix.Convertor.PDF
 
 			m_Style.Width = width;
 
+			AdjstWidth();
+
 
 
 			ArrayList lastcontent = new ArrayList();

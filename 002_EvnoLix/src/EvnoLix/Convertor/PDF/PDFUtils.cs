@@ -9,21 +9,34 @@ namespace EvnoLix.Convertor.PDF
 	/// </summary>
 	public class PDFUtils
 	{
-		// Advance widths (1/1000 em) of Times-Roman, the standard font text is drawn in, for the
-		// WinAnsi codes 32 to 255 (Adobe's font metrics).
+		// Advance widths (1/1000 em) for the WinAnsi codes 32 to 255: the mean of Times-Roman and
+		// Times-Bold, the standard fonts text is drawn in (Adobe's font metrics). PDFFont gives them
+		// to those fonts, so one measure holds for plain, bold and italic runs.
 		private static readonly short[] widths = {
-			250,333,408,500,500,833,778,180,333,333,500,564,250,333,250,278,500,500,500,500,500,500,500,500,500,500,278,278,564,564,564,444,
-			921,722,667,667,722,611,556,722,722,333,389,722,611,889,722,722,556,722,667,556,611,722,722,944,722,722,611,333,278,333,469,500,
-			333,444,500,444,500,444,333,500,500,278,278,500,278,778,500,500,500,500,333,389,278,500,500,722,500,500,444,480,200,480,541,350,
-			500,350,333,500,444,1000,500,500,333,1000,556,333,889,350,611,350,350,333,333,444,444,350,500,1000,333,980,389,333,722,350,444,722,
-			250,333,500,500,500,500,200,500,333,760,276,500,564,333,760,333,400,564,300,300,333,510,453,250,333,300,310,500,750,750,750,444,
-			722,722,722,722,722,722,889,667,611,611,611,611,333,333,333,333,722,722,722,722,722,722,722,564,722,722,722,722,722,722,556,500,
-			444,444,444,444,444,444,667,444,444,444,444,444,278,278,278,278,500,500,500,500,500,500,500,564,500,500,500,500,500,500,500,500 };
+			250,333,482,500,500,917,806,229,333,333,500,567,250,333,250,278,500,500,500,500,500,500,500,500,500,500,306,306,567,567,567,472,
+			926,722,667,695,722,639,584,750,750,361,445,750,639,917,722,750,584,750,695,556,639,722,722,972,722,722,639,333,278,333,525,500,
+			333,472,528,444,528,444,333,500,528,278,306,528,278,806,528,500,528,528,389,389,306,528,500,722,500,500,444,437,210,437,531,350,
+			500,350,333,500,472,1000,500,500,333,1000,556,333,945,350,639,350,350,333,333,472,472,350,500,1000,333,990,389,333,722,350,444,722,
+			250,333,500,500,500,500,210,500,333,754,288,500,567,333,754,333,400,567,300,300,333,556,497,250,333,300,320,500,750,750,750,472,
+			722,722,722,722,722,722,945,695,639,639,639,639,361,361,361,361,722,722,750,750,750,750,750,567,750,722,722,722,722,722,584,528,
+			472,472,472,472,472,472,695,444,444,444,444,444,278,278,278,278,500,528,500,500,500,500,500,567,500,528,528,528,528,500,528,500 };
 
 		// Text that GetLenText last could not fit at all; asked again for the same text (now on a
 		// fresh line), it breaks inside the word instead.
 		[ThreadStatic]
 		private static string lastUnfit;
+
+		// The widths as a PDF number list.
+		internal static string WidthList
+		{
+			get
+			{
+				StringBuilder sb = new StringBuilder();
+				foreach (short w in widths)
+					sb.Append(w).Append(' ');
+				return sb.ToString().TrimEnd();
+			}
+		}
 
 		private static int CharWidth(char c)
 		{
@@ -146,10 +159,12 @@ namespace EvnoLix.Convertor.PDF
 					tc.Rect.TopBorder.Width = 1;
 					tc.Rect.BottomBorder.Width = 1;
 				}
+				// PDFRect.RenderPDF draws the lines of a nested rect higher, relative to its border,
+				// than those of the page, so the top takes a little more and the bottom none.
 				tc.Rect.LeftBorder.Margin = padding;
 				tc.Rect.RightBorder.Margin = padding;
-				tc.Rect.TopBorder.Margin = padding;
-				tc.Rect.BottomBorder.Margin = padding;
+				tc.Rect.TopBorder.Margin = padding + 3;
+				tc.Rect.BottomBorder.Margin = 0;
 				if (cell.TagName == "th")
 					tc.Rect.Align = Alignment.Center;
 				HTMLTree.ParseRectStyleFromHTML(cell, tc.Rect);
