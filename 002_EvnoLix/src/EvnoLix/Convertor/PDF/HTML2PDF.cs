@@ -720,7 +720,7 @@ namespace EvnoLix.Convertor.PDF
 
             // add line break html at the end
             switch(root.TagName) {
-                case "p": case "hr": case "li": case "h1": case "h2": case "h3": case "h4": case "h5": case "h6": case "br": case "center":
+                case "p": case "div": case "hr": case "li": case "h1": case "h2": case "h3": case "h4": case "h5": case "h6": case "br": case "center":
                     _currRect.NewLine();
                     break;
                 case "tr": case "td": case "th":

@@ -366,7 +366,8 @@ namespace EvnoLix.Convertor.PDF
 				HTMLNode t = (HTMLNode)kids[i];
 				if (!t.IsText)
 					continue;
-				if (Array.IndexOf(containerTags, node.TagName) >= 0)
+				// (A fragment's text lies in the document node, which has no parent.)
+				if (Array.IndexOf(containerTags, node.TagName) >= 0 && node.Parent != null)
 				{
 					kids.RemoveAt(i--);
 					continue;

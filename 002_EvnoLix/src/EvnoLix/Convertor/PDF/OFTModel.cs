@@ -2429,7 +2429,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-								if (this[j].SubRect(subindex).ContentWidth != all)
+								if (this[j].SubRect(subindex).Width != all)
 
 								{
 

@@ -633,7 +633,7 @@ namespace EvnoLix.Convertor.PDF
 					_form=new PDFForm(this);
 					this.PDFObjectList.Add(_form);
 					_form.ObjectIndex=this.PDFObjectList.Count;
-					_catalog.AddAttribute("ArcoForm",this._form);
+					_catalog.AddAttribute("AcroForm",this._form);
 				}
 				return _form;
 			}
