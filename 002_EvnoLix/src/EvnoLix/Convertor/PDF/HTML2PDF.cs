@@ -179,7 +179,7 @@ namespace EvnoLix.Convertor.PDF
 
             _doc.PageWidth = _pageWidth;
             _baseRect = new PDFRect(_doc,_pageWidth,0);
-            _baseRect.Rect.TopBorder.Margin = 15;
+            _baseRect.Rect.TopBorder.Margin = 0;
             _baseRect.Rect.LeftBorder.Margin = 20;
             _baseRect.Rect.RightBorder.Margin = 35;
             _baseRect.Rect.BottomBorder.Margin = 20;
