@@ -476,7 +476,7 @@ namespace EvnoLix.Convertor.PDF
                 _currRect.NewLine();
                 // The table fills the width inside the parent's left and right margins.
                 int tableWidth = _currRect.Width-_currRect.Rect.LeftBorder.Margin-_currRect.Rect.RightBorder.Margin;
-                PDFTable newtable = new PDFTable(_doc,tableWidth,_currRect.Left);
+                PDFTable newtable = new PDFTable(_doc,tableWidth,_currRect.CurrLine.CurrWidth);
 
                 _currRect.CurrLine.Align = align;
                 _currRect.CurrLine.AddRect(newtable);

@@ -49,7 +49,7 @@ namespace EvnoLix.Convertor.PDF
 			if(title.Equals(string.Empty))
 				pdfDocInfo.AddAttribute("Title","(Convert From Html)");
 			else
-				pdfDocInfo.AddAttribute("Title",string.Format("({0})",title));
+				pdfDocInfo.AddAttribute("Title",string.Format("({0})",PDFEncoder.PDFStringEncoder(title)));
 			string sCreator=string.Format("({0})",Creator);
 			pdfDocInfo.AddAttribute("Creator",sCreator);
 			pdfDocInfo.AddAttribute("Author",sCreator);
