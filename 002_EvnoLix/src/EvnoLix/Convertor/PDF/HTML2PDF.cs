@@ -179,7 +179,7 @@ namespace EvnoLix.Convertor.PDF
 
             _doc.PageWidth = _pageWidth;
             _baseRect = new PDFRect(_doc,_pageWidth,0);
-            _baseRect.Rect.TopBorder.Margin = 15;
+            _baseRect.Rect.TopBorder.Margin = 0;
             _baseRect.Rect.LeftBorder.Margin = 20;
             _baseRect.Rect.RightBorder.Margin = 35;
             _baseRect.Rect.BottomBorder.Margin = 20;
@@ -476,7 +476,7 @@ namespace EvnoLix.Convertor.PDF
                 _currRect.NewLine();
                 // The table fills the width inside the parent's left and right margins.
                 int tableWidth = _currRect.Width-_currRect.Rect.LeftBorder.Margin-_currRect.Rect.RightBorder.Margin;
-                PDFTable newtable = new PDFTable(_doc,tableWidth,_currRect.Left);
+                PDFTable newtable = new PDFTable(_doc,tableWidth,_currRect.CurrLine.CurrWidth);
 
                 _currRect.CurrLine.Align = align;
                 _currRect.CurrLine.AddRect(newtable);
@@ -720,7 +720,7 @@ namespace EvnoLix.Convertor.PDF
 
             // add line break html at the end
             switch(root.TagName) {
-                case "p": case "hr": case "li": case "h1": case "h2": case "h3": case "h4": case "h5": case "h6": case "br": case "center":
+                case "p": case "div": case "hr": case "li": case "h1": case "h2": case "h3": case "h4": case "h5": case "h6": case "br": case "center":
                     _currRect.NewLine();
                     break;
                 case "tr": case "td": case "th":

@@ -2036,6 +2036,8 @@ namespace EvnoLix.Convertor.PDF
 
 			m_Style.Width = width;
 
+			AdjstWidth();
+
 
 
 			ArrayList lastcontent = new ArrayList();
@@ -2427,7 +2429,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-								if (this[j].SubRect(subindex).ContentWidth != all)
+								if (this[j].SubRect(subindex).Width != all)
 
 								{
 
