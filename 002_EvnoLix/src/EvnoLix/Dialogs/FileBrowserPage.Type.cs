@@ -23,13 +23,7 @@ namespace EvnoLix.Dialogs
 		// Documents and images of the settings' filters.
 		protected bool AllowFileName(string filename)
 		{
-			filename = filename.ToLower();
-			foreach (string type in secset.DocumentFilters)
-			{
-				if (type != null && type.Length > 0 && filename.EndsWith(type.ToLower()))
-					return true;
-			}
-			return AllowImageFileName(filename);
+			return secset.IsDocument(filename) || AllowImageFileName(filename);
 		}
 
 		protected string CheckUploadData(ref byte[] data)

@@ -24,13 +24,7 @@ namespace EvnoLix.Dialogs
 		// Documents of the settings' filters.
 		protected bool AllowFileName(string filename)
 		{
-			filename = filename.ToLower();
-			foreach (string type in secset.DocumentFilters)
-			{
-				if (type != null && type.Length > 0 && filename.EndsWith(type.ToLower()))
-					return true;
-			}
-			return false;
+			return secset.IsDocument(filename);
 		}
 
 		protected string CheckUploadData(ref byte[] data)

@@ -44,5 +44,17 @@ namespace EvnoLix.Impl
 		public string HideFileList = "";
 		public string FileNamePrefix = "";
 		public string filenamePattern = ".*";
+
+		// Whether the file name ends with one of the document filters.
+		public bool IsDocument(string filename)
+		{
+			filename = filename.ToLower();
+			foreach (string type in DocumentFilters)
+			{
+				if (type != null && type.Length > 0 && filename.EndsWith(type.ToLower()))
+					return true;
+			}
+			return false;
+		}
 	}
 }
