@@ -97,6 +97,21 @@ namespace EvnoLix.Tests
             Assert.Matches(@"/A << /Type /Action /S /GoTo /D \[\d+ 0 R /XYZ", Encoding.GetEncoding("iso-8859-1").GetString(File.ReadAllBytes(pdf)));
         }
 
+        // A cell spanning two columns leaves the next cell the third column; a cell spanning two
+        // rows holds its column in the row below, whose cells take the columns after it.
+        [Fact]
+        public void SpanningCellsHoldTheirColumns()
+        {
+            string pdf = SavePdf(new HTML2PDF(new Uri(Site.Root, "tests/pdf/spans.html")));
+
+            string bbox = Tool("pdftotext", "-bbox " + pdf + " -");
+            Func<string, string> left = w => Regex.Match(bbox, "xMin=\"([0-9.]+)\"[^>]*>" + w + "<").Groups[1].Value;
+            Assert.NotEmpty(left("C1"));
+            Assert.Equal(left("C1"), left("C3"));
+            Assert.NotEmpty(left("B2"));
+            Assert.Equal(left("B2"), left("B3"));
+        }
+
         private static string SavePdf(HTML2PDF converter)
         {
             MemoryStream ms = new MemoryStream();

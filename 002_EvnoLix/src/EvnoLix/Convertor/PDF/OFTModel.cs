@@ -2225,7 +2225,7 @@ namespace EvnoLix.Convertor.PDF
 
 				else
 
-					m_ShowCol = value - 1;
+					m_ShowCol = value;
 
 			}
 
@@ -2364,11 +2364,11 @@ namespace EvnoLix.Convertor.PDF
 
 										}
 
-										if (width - all > cols[i])
+										if (width + padding - all > cols[i])
 
 										{
 
-											cols[i] = width - all;
+											cols[i] = width + padding - all;
 
 										}
 
@@ -2418,7 +2418,7 @@ namespace EvnoLix.Convertor.PDF
 
 								// This sums the widths of every column the cell covers, including
 								// the current one, to test whether the cell already fits exactly.
-								// Otherwise the cell is re-flowed to cols[i].
+								// Otherwise the cell is re-flowed to that width.
 								for (int k = i - this[j].SubRect(subindex).ShowCol + 1;  k <= i; k++)
 
 								{
@@ -2433,7 +2433,7 @@ namespace EvnoLix.Convertor.PDF
 
 								{
 
-									this[j].SubRect(subindex).AdjustContentWidth(cols[i]);
+									this[j].SubRect(subindex).AdjustContentWidth(all);
 
 
 
@@ -2449,7 +2449,8 @@ namespace EvnoLix.Convertor.PDF
 
 							}
 
-							this[j].SubRect(subindex).Left = startleft;
+							if (IsStartRect(this[j], i, subindex))
+								this[j].SubRect(subindex).Left = startleft;
 
 						}
 
@@ -2639,7 +2640,7 @@ namespace EvnoLix.Convertor.PDF
 
 		/// <summary>
 		/// Maps a logical column index to the position of the cell covering it in a row line. Each
-		/// rect advances the column counter by its ShowCol. Returns -1 when no cell covers the
+		/// rect covers ShowCol columns from its StartCol. Returns -1 when no cell covers the
 		/// column.
 		/// </summary>
 		private int GetSubIndex(PDFTextLine line, int colindex)
@@ -2658,6 +2659,7 @@ namespace EvnoLix.Convertor.PDF
 
 				{
 
+					j = StartCol(line, i);
 					if (line.SubRect(i).ShowCol + j - 1 >= colindex && colindex >= j)
 
 					{
@@ -2690,19 +2692,10 @@ namespace EvnoLix.Convertor.PDF
 
 		{
 
-			int j = 0;
-
-			for (int i = 0; i < subindex; i++)
-
-			{
-
-				j += line.SubRect(i).ShowCol;
-
-			}
+			int j = StartCol(line, subindex);
 
 			// This is true when colindex is the last column the cell at subindex spans. For
-			// example, with the preceding cells covering 2 columns and this one ShowCol 3, it ends
-			// at column 4.
+			// example, with this cell starting at column 2 and ShowCol 3, it ends at column 4.
 			return j + line.SubRect(subindex).ShowCol - colindex == 1;
 
 		}
@@ -2713,18 +2706,40 @@ namespace EvnoLix.Convertor.PDF
 
 		{
 
-			int j = 0;
-
-			for (int i = 0; i < subindex; i++)
-
-			{
-
-				j += line.SubRect(i).ShowCol;
-
-			}
+			int j = StartCol(line, subindex);
 
 			return colindex == j;
 
+		}
+
+		// The first column of the cell at subindex: each cell of a row takes the next columns
+		// not still held by a cell spanning rows (ShowRow) from a row above.
+		private int StartCol(PDFTextLine line, int subindex)
+		{
+			int[] held = new int[m_ColCount];
+			for (int r = 0; r < Count; r++)
+			{
+				int j = 0;
+				for (int i = 0; i < this[r].SubCount; i++)
+				{
+					PDFRect rect = this[r].SubRect(i);
+					if (rect == null)
+						continue;
+					while (j < m_ColCount && held[j] > 0)
+						j++;
+					if (this[r] == line && i == subindex)
+						return j;
+					for (int k = j; k < j + rect.ShowCol && k < m_ColCount; k++)
+						held[k] = rect.ShowRow;
+					j += rect.ShowCol;
+				}
+				for (int k = 0; k < m_ColCount; k++)
+				{
+					if (held[k] > 0)
+						held[k]--;
+				}
+			}
+			return -1;
 		}
 
 	}
