@@ -66,17 +66,7 @@ namespace EvnoLix.Impl
 				string dir = CEF.GetEditorTempPath();
 				if (dir.Length == 0)
 					dir = Path.GetTempPath();
-				try
-				{
-					string file = Path.Combine(dir, "EvnoLix_" + Guid.NewGuid().ToString("N") + ".tmp");
-					File.WriteAllText(file, "");
-					File.Delete(file);
-					return true;
-				}
-				catch (Exception)
-				{
-					return false;
-				}
+				return UploadHelpers.CheckWritePermission(dir);
 			}
 		}
 	}
