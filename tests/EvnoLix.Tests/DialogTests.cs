@@ -217,6 +217,16 @@ namespace EvnoLix.Tests
             page.Upload("InputFile", "x.htm", Encoding.UTF8.GetBytes("<p>mine</p>"));
             Assert.Equal("<p>mine</p>", page.RowAttr("x.htm", "htmlcode"));
             Assert.Equal("<p>mine</p>", Read(dir + "x.htm"));
+
+            // Security.config: AllowDeleteFolder is false, AllowDelete true.
+            page.Click("CreateDir", "sub");
+            page.Click("Delete", "", "sub");
+            Assert.NotEmpty(page.Alert);
+            Assert.NotNull(page.Row("sub"));
+            page.Click("Delete", "", "x.htm");
+            Assert.Empty(page.Alert);
+            Assert.Null(page.Row("x.htm"));
+            Assert.Equal(HttpStatusCode.NotFound, Status(dir + "x.htm"));
         }
 
         [Fact]

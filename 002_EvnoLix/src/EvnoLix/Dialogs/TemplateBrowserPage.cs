@@ -572,7 +572,7 @@ namespace EvnoLix.Dialogs
 				foreach(Control c in FoldersAndFiles.Rows) {
 					TemplateItemRow temp = c as TemplateItemRow;
 					if(temp != null) {
-						if(temp.SelectCheckBox.Checked) {
+						if(temp.SelectCheckBox.Checked && temp.isdir) {
 							hiddenAlert.Value = "[[NoPermission]]";
 							return;
 						}
