@@ -829,6 +829,11 @@ namespace EvnoLix {
 
 		# region PreInitializeHttpRequest
 		static void PreInitializeHttpRequest(HttpRequest request,HttpWorkerRequest hwr){
+			foreach(FieldInfo field in typeof(HttpRequest).GetFields(BindingFlags.Instance|BindingFlags.NonPublic)){
+				if(field.FieldType==typeof(HttpWorkerRequest)){
+					field.SetValue(request,hwr);
+				}
+			}
 		}
 		# endregion
 		# endregion
