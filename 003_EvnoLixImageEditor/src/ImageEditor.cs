@@ -40,6 +40,7 @@ namespace EvnoLix.ImageEditor
         private System.Web.UI.HtmlControls.HtmlInputHidden _currentbutton = null;
 
         private string _imageurl = "";
+        private static readonly object RecordsLock = new object();
 
         [
         Category("Appearance"),
@@ -58,7 +59,7 @@ namespace EvnoLix.ImageEditor
         ] 
         public string ImageUrl 
         {
-                get {return ProcessWebPath(_imageurl); }
+                get {return _imageurl == "" ? _imageurl : ProcessWebPath(_imageurl); }
                 set {_imageurl = value;}
         }
         private string _querystring;
@@ -257,14 +258,17 @@ namespace EvnoLix.ImageEditor
             item.GraphicPath = this.Context.Server.MapPath(ApplicationPath);
             item.TempFilePath = TempImagePath;
             
-            ApplicationRecords v = (ApplicationRecords)this.Context.Cache[WebPSConsts.AppFlags];
+            lock (RecordsLock)
+            {
+                ApplicationRecords v = (ApplicationRecords)this.Context.Cache[WebPSConsts.AppFlags];
 
-            if (v == null)
-            v = new ApplicationRecords(item.TempFilePath);
+                if (v == null)
+                v = new ApplicationRecords(item.TempFilePath);
             
-            v.Add(item);
+                v.Add(item);
 
-            this.Context.Cache.Insert(WebPSConsts.AppFlags, v);
+                this.Context.Cache.Insert(WebPSConsts.AppFlags, v);
+            }
 		}
 
         string editorStartup()

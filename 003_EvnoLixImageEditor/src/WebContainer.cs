@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Collections;
 using System.IO;
+using System.Web;
 using System.Web.UI.WebControls;
 using System.Web.UI;
 
@@ -93,7 +94,8 @@ namespace EvnoLix.ImageEditor
 
         public void Add(ApplicationRecord record)
         {
-            _items.Add(record);
+            lock (_items)
+                _items.Add(record);
         }
 
         public int Count
@@ -106,16 +108,19 @@ namespace EvnoLix.ImageEditor
 
         public ApplicationRecord SearchRecord(string guid)
         {
-            for (int i = Count - 1; i >= 0; i--)
+            lock (_items)
             {
-                if (((ApplicationRecord)_items[i]).GUID.Equals(guid))
+                for (int i = Count - 1; i >= 0; i--)
                 {
-                    return (ApplicationRecord)_items[i];
-                }
+                    if (((ApplicationRecord)_items[i]).GUID.Equals(guid))
+                    {
+                        return (ApplicationRecord)_items[i];
+                    }
 
-                if (((ApplicationRecord)_items[i]).IsExpire)
-                {
-                    this.Remove(((ApplicationRecord)_items[i]));
+                    if (((ApplicationRecord)_items[i]).IsExpire)
+                    {
+                        this.Remove(((ApplicationRecord)_items[i]));
+                    }
                 }
             }
 
@@ -124,7 +129,8 @@ namespace EvnoLix.ImageEditor
         public void Remove(ApplicationRecord record)
         {
             record.ClearFiles();
-            _items.Remove(record);
+            lock (_items)
+                _items.Remove(record);
         }
     }
 
@@ -136,7 +142,13 @@ namespace EvnoLix.ImageEditor
             StringBuilder response = new StringBuilder();
 
             ApplicationRecords urc = (ApplicationRecords)this.Context.Cache[WebPSConsts.AppFlags];
-            ApplicationRecord ur = urc.SearchRecord(gid);
+            ApplicationRecord ur = urc == null ? null : urc.SearchRecord(gid);
+            if (ur == null)
+            {
+                this.Context.Response.StatusCode = 404;
+                this.Context.Response.End();
+                return;
+            }
 
             string gfolder = ur.GraphicPath;
             path =gfolder + "\\" + path;
@@ -144,21 +156,22 @@ namespace EvnoLix.ImageEditor
             if (!IsWithinFolder(gfolder, path))
                 throw new UnauthorizedAccessException("The requested folder is outside the graphics folder.");
 
+            idname = HttpUtility.JavaScriptStringEncode(idname);
             response.Append(string.Format("ClearFiles('{0}');", idname));
             string[] jpgfiles = Directory.GetFiles(path, "*.jpg");
             for (int i = 0; i < jpgfiles.Length; i++)
             {
-                response.Append(string.Format("AddFilesFiles('{0}', '{1}');", idname, jpgfiles[i].Replace(path, "")));
+                response.Append(string.Format("AddFilesFiles('{0}', '{1}');", idname, HttpUtility.JavaScriptStringEncode(jpgfiles[i].Replace(path, ""))));
             }
             string[] gitfiles = Directory.GetFiles(path, "*.gif");
             for (int i = 0; i < gitfiles.Length; i++)
             {
-                response.Append(string.Format("AddFilesFiles('{0}', '{1}');", idname, gitfiles[i].Replace(path, "")));
+                response.Append(string.Format("AddFilesFiles('{0}', '{1}');", idname, HttpUtility.JavaScriptStringEncode(gitfiles[i].Replace(path, ""))));
             }
             string[] bmpfiles = Directory.GetFiles(path, "*.bmp");
             for (int i = 0; i < bmpfiles.Length; i++)
             {
-                response.Append(string.Format("AddFilesFiles('{0}', '{1}');", idname, bmpfiles[i].Replace(path, "")));
+                response.Append(string.Format("AddFilesFiles('{0}', '{1}');", idname, HttpUtility.JavaScriptStringEncode(bmpfiles[i].Replace(path, ""))));
             }
 
             this.Context.Response.Write(response.ToString());

@@ -129,6 +129,7 @@ namespace MemberManage.SQLserverDAL
         /// <returns></returns>
         public int DelMembers(int[] ids)
         {
+            if (ids.Length == 0) return 0;
             // delete from TBL_MemberInfo where Id in (@id0,@id1,@id2)
             StringBuilder sb = new StringBuilder("delete from TBL_MemberInfo where Id in (");
             SqlParameter[] sps = new SqlParameter[ids.Length];

@@ -72,6 +72,8 @@ namespace EvnoLix.Tests
         [Fact]
         public void TransformsGiveTheExpectedSizeAndPixels()
         {
+            // opened without an image, the editor starts on a blank one, not on the site root
+            Assert.Contains("initializeEditor('Editor1','')", client.GetStringAsync(Page + "ImageEditor.aspx").Result);
             Open();
             Bitmap bmp = Do("");
             Assert.Equal(new Size(40, 20), bmp.Size);
@@ -133,7 +135,7 @@ namespace EvnoLix.Tests
         public void ListFilesListsTheFolderImagesOnly()
         {
             Open();
-            foreach (string f in new[] { "b.gif", "c.jpg", "d.txt" })
+            foreach (string f in new[] { "b.gif", "c.jpg", "d.txt", "it's.jpg" })
                 File.WriteAllText(Path.Combine(Dir, f), "x");
             string list = Page + "ImageEditor_ListFiles.aspx?idname=files&GID=" + gid + "&path=";
             HttpResponseMessage r = client.GetAsync(list + Page + folder).Result;
@@ -143,6 +145,10 @@ namespace EvnoLix.Tests
             foreach (string f in new[] { "source.bmp", "b.gif", "c.jpg" })
                 Assert.Matches("AddFilesFiles\\('files', '[/\\\\]?" + Regex.Escape(f) + "'\\);", js);
             Assert.DoesNotContain("d.txt", js);
+            Assert.Matches("AddFilesFiles\\('files', '[/\\\\]?it\\\\u0027s\\.jpg'\\);", js);
+
+            // an unknown editing session: not found
+            Assert.Equal(HttpStatusCode.NotFound, client.GetAsync(Page + "ImageEditor_ListFiles.aspx?idname=files&GID=x&path=").Result.StatusCode);
 
             r = client.GetAsync(list + "..").Result;
             Assert.NotEqual(HttpStatusCode.OK, r.StatusCode);
