@@ -16,6 +16,8 @@ namespace EvnoLix.Tests
     public class DialogTests
     {
         const string Dialogs = "EvnoLixClient/Dialogs/";
+        // The same dialog pages with the settings of tests/site/dialogs (its web.config points EvnoLixFilesPath there).
+        const string Settings = "tests/dialogs/";
 
         /// <summary>One dialog page in a browser: its last HTML and the postbacks its script makes.</summary>
         class Dialog
@@ -200,6 +202,15 @@ namespace EvnoLix.Tests
             Assert.NotEmpty(page.Alert);
             Assert.Equal("x", Read(dir + "a.txt"));
             Assert.Equal(HttpStatusCode.NotFound, Status("a.txt"));
+
+            // tests/dialogs/Security.config: AllowRename is false, AllowMove true.
+            page = new Dialog(Settings + "FileBrowser.aspx");
+            dir = page.NewFolder();
+            page.Upload("InputFile", "a.txt", Encoding.UTF8.GetBytes("x"));
+            page.Action("rename", "false:" + dir + "a.txt:b.txt");
+            Assert.NotEmpty(page.Alert);
+            Assert.Equal("x", Read(dir + "a.txt"));
+            Assert.Equal(HttpStatusCode.NotFound, Status(dir + "b.txt"));
         }
 
         [Fact]
@@ -227,6 +238,15 @@ namespace EvnoLix.Tests
             Assert.Empty(page.Alert);
             Assert.Null(page.Row("x.htm"));
             Assert.Equal(HttpStatusCode.NotFound, Status(dir + "x.htm"));
+
+            // tests/dialogs/Security.config: AllowRename is false, AllowMove true.
+            page = new Dialog(Settings + "TemplateBrowser.aspx");
+            dir = page.NewFolder();
+            page.Upload("InputFile", "x.htm", Encoding.UTF8.GetBytes("<p>mine</p>"));
+            page.Action("rename", "false:" + dir + "x.htm:y.htm");
+            Assert.NotEmpty(page.Alert);
+            Assert.Equal("<p>mine</p>", Read(dir + "x.htm"));
+            Assert.Equal(HttpStatusCode.NotFound, Status(dir + "y.htm"));
         }
 
         [Fact]

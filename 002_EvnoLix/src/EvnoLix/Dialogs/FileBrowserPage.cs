@@ -621,7 +621,7 @@ namespace EvnoLix.Dialogs
                     }
                 case "rename":
                     {
-                        if (!secset.AllowMove)
+                        if (!secset.AllowRename)
                         {
                             hiddenAlert.Value = "[[NoPermission]]";
                             return;

@@ -416,7 +416,7 @@ namespace EvnoLix.Dialogs
 				break;
 			case "rename":
 			{
-				if(!secset.AllowMove) { hiddenAlert.Value = "[[NoPermission]]";break; }
+				if(!secset.AllowRename) { hiddenAlert.Value = "[[NoPermission]]";break; }
 
 				string[] args = hiddenActionData.Value.Split(":".ToCharArray());
 				bool isdir = bool.Parse(args[0]);
