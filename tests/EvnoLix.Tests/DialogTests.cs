@@ -250,6 +250,12 @@ namespace EvnoLix.Tests
         }
 
         [Fact]
+        public void DialogPage_RunsItsInitHandlers()
+        {
+            Assert.Contains("<p id=\"result\">[init]</p>", Read(Settings + "init.aspx?setting=en-US"));
+        }
+
+        [Fact]
         public void Gallery_StoresLargeImagesResizedAndShowsThumbnails()
         {
             string name = "g" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".png";

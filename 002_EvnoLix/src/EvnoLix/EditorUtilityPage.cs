@@ -81,6 +81,7 @@ namespace EvnoLix
 					resources = Resource.LoadResources(Context, null, uiCulture);
 				}
 			}
+			base.OnInit(e);
 		}
 
 		protected override void OnPreRender(EventArgs e)
