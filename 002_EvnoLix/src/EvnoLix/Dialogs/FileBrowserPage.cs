@@ -429,7 +429,7 @@ namespace EvnoLix.Dialogs
             {
                 row.SelectBox.Style["visibility"] = "hidden";
 
-                if (this.CurrentDirectory == null)
+                if (CurrentDirectory == "" || String.Compare(this.CurrentDirectory, Storage.VirtualRoot, true) == 0)
                 {
                     row.img.ImageUrl = "Load.ashx?type=image&file=closedfolder.gif" ;
                 }
@@ -961,6 +961,7 @@ namespace EvnoLix.Dialogs
                                     }
 
                                 g.DrawImage(uploadImage, 0, 0, newWidth, newHeight);
+                                g.Dispose();
                                 newImage.Save(outstream, uploadImage.RawFormat);
                                 newImage.Dispose();
                                 data = outstream.ToArray();

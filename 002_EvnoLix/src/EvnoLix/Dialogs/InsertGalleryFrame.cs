@@ -330,6 +330,7 @@ namespace EvnoLix.Dialogs
                     if (RestrictImageSize)
                     {
                         this.hiddenAlert.Value = string.Format("Image dimension ({0} x {1} pixels) exceeding limits.", webImage.Width, webImage.Height);
+                        webImage.Dispose();
                         return;
                     }
                 }
@@ -363,10 +364,12 @@ namespace EvnoLix.Dialogs
                         catch { }
                     }
                     gs.DrawImage(webImage, 0, 0, width, height);
+                    gs.Dispose();
                     destImage.Save(stream, webImage.RawFormat);
                     destImage.Dispose();
                     ddata = stream.ToArray();
                 }
+                webImage.Dispose();
                 if (ddata.Length > secset.MaxImageSize * 1024)
                 {
                     this.hiddenAlert.Value = "[[ImageFileIsTooLarge]]" + EvnoLix.Impl.FileStorage.FormatSize(secset.MaxImageSize * 1024) + "\n" + e.FileName + ": " + EvnoLix.Impl.FileStorage.FormatSize(ddata.Length);
@@ -386,6 +389,7 @@ namespace EvnoLix.Dialogs
             }
             else
             {
+                webImage.Dispose();
                 try
                 {
                     fs.CreateFile(fs.GetDirectoryText(queryStr), strfilename, ddata);
