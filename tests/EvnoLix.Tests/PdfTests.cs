@@ -92,13 +92,15 @@ namespace EvnoLix.Tests
 
             string text = Tool("pdftotext", "-layout " + pdf + " -");
             Assert.Contains("Caf\u00e9 & cr\u00e8me \u20ac5 <tag> (paren) back\\slash", text);
+            Assert.Contains("Cr\u00e8me br\u00fbl\u00e9e written in UTF-8", text);
             Assert.Contains("Text & links", Tool("pdfinfo", pdf));
             Assert.Matches(@"Inside a div\s*\n\s*After the div\s*\n", text);
             Assert.Matches(@"/A << /Type /Action /S /GoTo /D \[\d+ 0 R /XYZ", Encoding.GetEncoding("iso-8859-1").GetString(File.ReadAllBytes(pdf)));
         }
 
         // A cell spanning two columns leaves the next cell the third column; a cell spanning two
-        // rows holds its column in the row below, whose cells take the columns after it.
+        // rows holds its column in the row below, whose cells take the columns after it. A tall
+        // cell whose row span reaches past the table's last row still lays out.
         [Fact]
         public void SpanningCellsHoldTheirColumns()
         {
@@ -110,6 +112,32 @@ namespace EvnoLix.Tests
             Assert.Equal(left("C1"), left("C3"));
             Assert.NotEmpty(left("B2"));
             Assert.Equal(left("B2"), left("B3"));
+            Assert.Matches(@"Deep\s+cell\s+of\s+five\s+lines", Tool("pdftotext", pdf + " -"));
+        }
+
+        // Text fields that do not fit in the rest of the line go on to the next line.
+        [Fact]
+        public void FormFieldsWrapOntoNewLines()
+        {
+            string pdf = SavePdf(new HTML2PDF(new Uri(Site.Root, "tests/pdf/fields.html")));
+
+            string text = Tool("pdftotext", "-layout " + pdf + " -");
+            foreach (string s in new[] { "one", "two", "three", "four", "End" })
+                Assert.Contains(s, text);
+            foreach (Match m in Regex.Matches(Encoding.GetEncoding("iso-8859-1").GetString(File.ReadAllBytes(pdf)), @"/Widget /T \(\w+\) /Rect \[-?\d+ -?\d+ (\d+) -?\d+\] /P "))
+                Assert.True(int.Parse(m.Groups[1].Value) <= 596, m.Value);
+        }
+
+        // ASCII85: groups with a high first byte, a final partial group of zero bytes, and a
+        // final partial group decoded as the filter pads it.
+        [Fact]
+        public void Ascii85EncodesAndDecodesEveryGroup()
+        {
+            ASCII85Compress a85 = new ASCII85Compress();
+            Assert.Equal("J,fQL~>", Encoding.ASCII.GetString(a85.Encode(new byte[] { 0x80, 0, 0, 0 })));
+            Assert.Equal("!<N?+!!~>", Encoding.ASCII.GetString(a85.Encode(new byte[] { 1, 2, 3, 4, 0 })));
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, a85.Decode(Encoding.ASCII.GetBytes("!<N?+\"T~>")));
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 0 }, a85.Decode(Encoding.ASCII.GetBytes("!<N?+!!~>")));
         }
 
         private static string SavePdf(HTML2PDF converter)

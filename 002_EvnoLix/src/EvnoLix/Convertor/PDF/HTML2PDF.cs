@@ -77,9 +77,8 @@ namespace EvnoLix.Convertor.PDF
             {
                 using (Stream stream = response.GetResponseStream())
                 {
-                    // The body is read as ASCII, so any byte above 127 becomes a question mark no
-                    // matter what encoding the page declares.
-                    using (StreamReader sr = new StreamReader(stream, System.Text.Encoding.ASCII))
+                    // The body is read as UTF-8 (or as the encoding its byte order mark names).
+                    using (StreamReader sr = new StreamReader(stream, System.Text.Encoding.UTF8))
                     {
                         html = sr.ReadToEnd().Trim();
                     }

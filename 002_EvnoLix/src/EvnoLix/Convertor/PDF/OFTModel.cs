@@ -1784,9 +1784,13 @@ namespace EvnoLix.Convertor.PDF
 
 					this.m_CurrLine = new PDFTextLine(m_Doc);
 
+					m_Lines.Add(m_CurrLine);
+
 				}
 
 				m_CurrLine.AddField(pdffield,field.Width);
+
+				m_CurrLine.CurrWidth += field.Width;
 
 			}
 
@@ -2621,10 +2625,11 @@ namespace EvnoLix.Convertor.PDF
 
 							// When the spanned rows are shorter than the cell, the shortfall (less
 							// 3) is added to the last spanned row, and that row's cells are
-							// re-stretched to match.
-							this[cur + rect.ShowRow - 1].LineHeight += lastheight - currheignt - 3;
+							// re-stretched to match. A span reaching past the table's end stops at its
+							// last row.
+							this[Math.Min(cur + rect.ShowRow, Count) - 1].LineHeight += lastheight - currheignt - 3;
 
-							this[cur + rect.ShowRow - 1].AdjustRectHeight();
+							this[Math.Min(cur + rect.ShowRow, Count) - 1].AdjustRectHeight();
 
 						}
 

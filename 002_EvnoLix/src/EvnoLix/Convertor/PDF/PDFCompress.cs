@@ -62,9 +62,9 @@ namespace EvnoLix.Convertor.PDF
                     buff = 0;
                 } // if
             } // for
-            if(buff > 0)
+            if(bytes.Length%4 != 0)
             {
-                // A partial final group of n bytes writes n+1 characters.
+                // A partial final group of n bytes writes n+1 characters, even when its bytes are zero.
                 encodeData = encodeData + comConvert(buff,(int)(bytes.Length%4));
             }
             encodeData = encodeData + "~>";
@@ -107,8 +107,14 @@ namespace EvnoLix.Convertor.PDF
                     }
                 }
             }
-            if(buff>0)
+            if(count>0)
             {
+                // A partial final group of n characters is padded with 'u' (84) digits before its
+                // n-1 bytes are taken.
+                for(int k=count;k<5;k++)
+                {
+                    buff += (long)(84 * Math.Pow(85,(4-k)));
+                }
                 charConvert(buff,count,arrValue);
             }
             // Bytes
@@ -152,9 +158,7 @@ namespace EvnoLix.Convertor.PDF
             int i=0;
             for(;j>=0;j--)
             {
-                // The cast binds before the modulo, so the remainder is taken of the value
-                // truncated to int.
-                i = (int)entered%85;
+                i = (int)(entered%85);
                 entered = entered - i;
                 mung[j] = (char)(i+33);
                 entered = entered/85;
