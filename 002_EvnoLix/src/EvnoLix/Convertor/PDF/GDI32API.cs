@@ -28,6 +28,10 @@ namespace EvnoLix.Convertor.PDF
 			IntPtr hgdiobj	// オブジェクトのハンドル
 			);
 		[System.Runtime.InteropServices.DllImport("gdi32.dll")]
+		static extern bool DeleteObject(
+			IntPtr hObject	// オブジェクトのハンドル
+			);
+		[System.Runtime.InteropServices.DllImport("gdi32.dll")]
 		public static extern uint GetFontData(
 			IntPtr hdc,						// デバイスコンテキストのハンドル
 			uint dwTable,					// テーブルの情報
@@ -80,6 +84,7 @@ namespace EvnoLix.Convertor.PDF
 
 		private System.Drawing.Graphics g;
 		private IntPtr dc;
+		private IntPtr hfont;
 
 		
 		#endregion
@@ -190,8 +195,15 @@ namespace EvnoLix.Convertor.PDF
 
 		public void SelectFont(System.Drawing.Font font)
 		{
-			// Later metric and font-data calls refer to this font.
-			SelectObject(dc,font.ToHfont ());
+			// Later metric and font-data calls refer to this font. The handle of the font it
+			// replaces is deleted, so only the selected font's handle stays.
+			IntPtr h=font.ToHfont ();
+			if(SelectObject(dc,h)!=IntPtr.Zero)
+			{
+				if(hfont!=IntPtr.Zero)
+					DeleteObject(hfont);
+				hfont=h;
+			}
 		}
 	}
 }

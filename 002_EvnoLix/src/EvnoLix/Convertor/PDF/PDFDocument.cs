@@ -100,8 +100,8 @@ namespace EvnoLix.Convertor.PDF
 		
 		/// <summary>
 		/// This expects the font to be selected into the GDI singleton already, because the widths
-		/// and the embedded file are read from that selected font. Charsets 136 and 134 get a Type0
-		/// font whose widths come from the descendant font, not from the /Widths array.
+		/// and the embedded file are read from that selected font. Charsets 136, 134, 128 and 129 get
+		/// a Type0 font whose widths come from the descendant font, not from the /Widths array.
 		/// </summary>
 		int AddFont(string baseFont,OUTLINETEXTMETRIC otm)
 		{					
@@ -109,7 +109,9 @@ namespace EvnoLix.Convertor.PDF
 			PDFFont pdfFont=null;			
 			byte b=otm.otmTextMetrics.tmFirstChar;
 			byte e=otm.otmTextMetrics.tmLastChar;
-			if(otm.otmTextMetrics.tmCharSet!=136 && otm.otmTextMetrics.tmCharSet!=134)
+			if(otm.otmTextMetrics.tmCharSet!=136 && otm.otmTextMetrics.tmCharSet!=134
+				&& otm.otmTextMetrics.tmCharSet!=GDI32API.SHIFTJIS_CHARSET
+				&& otm.otmTextMetrics.tmCharSet!=GDI32API.HANGEUL_CHARSET)
 			{
 				pdfFont=new PDFFont(fontNames.Count,"TrueType",baseFont);					
 				pdfFont.AddAttribute("FirstChar",b.ToString());
@@ -266,10 +268,6 @@ namespace EvnoLix.Convertor.PDF
 			pdfObject.AddAttribute("BaseFont");
 			pdfObject.AddAttribute(PDFFont.EncodeFontName(baseFont));
 			pdfObject.AddAttribute("WinCharSet","136");
-			pdfObject.AddAttribute("Font");	
-			pdfObject.AddAttribute("Font");	
-			pdfObject.AddAttribute("Font");	
-			pdfObject.AddAttribute("Font");	
 			PDFSubObject pdfSub=new PDFSubObject();
 			pdfSub.AddAttribute("Registry(Adobe)");
 			pdfSub.AddAttribute("Ordering(CNS1)");
