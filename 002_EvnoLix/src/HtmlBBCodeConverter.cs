@@ -290,12 +290,13 @@ internal class HtmlBBCodeConverter
                         sw.Write("<li>");
                         break;
                     case "list":
-                        // Both [list] and [list=1] open an ordered list because the tag value is
-                        // not read.
-                        sw.Write("<ol>");
+                        // [list] opens a bulleted list and [list=1] a numbered one; the value is
+                        // copied to the paired [/list] so it closes the same kind.
+                        if (n.EndTag != null) n.EndTag.Value = n.Value;
+                        sw.Write(n.Value == null ? "<ul>" : "<ol>");
                         break;
                     case "/list":
-                        sw.Write("</ol>");
+                        sw.Write(n.Value == null ? "</ul>" : "</ol>");
                         break;
                     case "sub":
                         sw.Write("<sub>");
@@ -334,9 +335,10 @@ internal class HtmlBBCodeConverter
                         sw.Write("</b>");
                         break;
                     case "h":
-                        // A heading opens only when a closing [/h] was paired with it; its level
-                        // is copied to that end tag, which otherwise has no value.
-                        if (n.EndTag == null) break;
+                        // A heading opens only when a closing [/h] was paired with it and its level
+                        // is a number; the level is copied to that end tag, which otherwise has no
+                        // value.
+                        if (n.EndTag == null || !IsNumberValue(n.Value)) break;
                         n.EndTag.Value = n.Value;
                         sw.Write("<h" + n.Value + ">");
                         break;
@@ -347,7 +349,14 @@ internal class HtmlBBCodeConverter
                         break;
                     case "img":
                         // The image address is the tag value, as in "[img=...]"; "[img]src[/img]"
-                        // yields an empty src followed by the address as encoded text.
+                        // takes the encoded text up to the [/img] into the src, so it opens only
+                        // when its own [/img] is the next tag and no other tag's quote ends the src.
+                        if (n.Value == null)
+                        {
+                            BBCodeNode next = n.NextNode;
+                            while (next.Name == null && next.NextNode != null) next = next.NextNode;
+                            if (next != n.EndTag) break;
+                        }
                         sw.Write("<img src='");
                         if (n.Value == null) break;
                         sw.Write(HttpUtility.HtmlEncode(FilterUrl(n.Value)));
@@ -675,9 +684,13 @@ internal class HtmlBBCodeConverter
                 }
                 if (!Char.IsLetter(c)) break;
             }
-            // A non-letter in the name means this is not a tag. Moving one place on lets the next
-            // loop keep the "[" as text, since it is no longer before preBlock.
-            if (!tagAdded) preBlock++;
+            // A non-letter in the name means this is not a tag. The "[" is kept as text and the
+            // next loop goes on after it.
+            if (!tagAdded)
+            {
+                AddNode(BBCodeNode.CreateText("["), ref currentNode);
+                preBlock++;
+            }
         }
 
         currentNode.NextNode = new BBCodeNode();
