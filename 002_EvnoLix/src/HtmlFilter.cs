@@ -133,7 +133,7 @@ internal class HtmlFilter
                     else
                     {
 
-                        if (CheckStyle != null && an.NameLower == "style")
+                        if (CheckStyle != null && an.NameLower == "style" && an.Value != null)
                         {
                             string[] prs = an.Value.Split(';');
                             bool modified = false;
@@ -246,7 +246,7 @@ internal class HtmlFilter
             for (HtmlNode attr = ele.HeadAttribute; attr != null; attr = attr == null ? ele.HeadAttribute : attr.NextNode)
             {
                 AttributeNode an = (AttributeNode)attr;
-                if (an.NameLower[0] == 'o' && an.NameLower[1] == 'n')
+                if (an.NameLower.Length > 1 && an.NameLower[0] == 'o' && an.NameLower[1] == 'n')
                 {
                     attr = an.PrevNode;
                     ele.RemoveAttribute(an);

@@ -303,7 +303,10 @@ internal class TagNode : HtmlNode
             if (all)
                 next = EndTag.NextNode;
             else
+            {
                 EndTag.Remove(false);
+                next = this.NextNode;
+            }
         }
         if (prev != null)
             prev.NextNode = next;
