@@ -77,6 +77,28 @@ namespace EvnoLix.Tests
             Assert.Contains("href=\"page.aspx?a=1\"", html);
             Assert.Contains("src=\"images/a.gif\"", html);
             Assert.Contains(">link</a>", html);
+            // A one-letter attribute name.
+            Assert.Equal("<p o=\"1\">x</p>", Editor.FilterPostedHtml("<p o=\"1\">x</p>"));
+        }
+
+        // Word HTML loses its Office tags and classes; a style without a value stays.
+        [Fact]
+        public void WordHtmlLosesOfficeTagsAndClasses()
+        {
+            Assert.Equal("<p>Text</p>", WordCleaner.CleanWord("<p class=MsoNormal>Text<o:p></o:p></p>"));
+            Assert.Equal("<p style>Text</p>", WordCleaner.CleanWord("<p style>Text</p>"));
+        }
+
+        // Bracket markup to HTML: a heading level that is not a number, an image tag never
+        // closed and brackets around plain text.
+        [Fact]
+        public void BBCodeBecomesHtml()
+        {
+            Assert.Equal("<h2>Title</h2>", HtmlBBCodeConverter.BBCode2HTML("[h=2]Title[/h]"));
+            Assert.Equal("Title", HtmlBBCodeConverter.BBCode2HTML("[h=big]Title[/h]"));
+            Assert.Equal("<img src='a.gif'/>", HtmlBBCodeConverter.BBCode2HTML("[img]a.gif[/img]"));
+            Assert.Equal("a.gif, <a href='b.htm'>b</a>", HtmlBBCodeConverter.BBCode2HTML("[img]a.gif, [url=b.htm]b[/url]"));
+            Assert.Equal("Note [see page 2] here", HtmlBBCodeConverter.BBCode2HTML("Note [see page 2] here"));
         }
     }
 }
