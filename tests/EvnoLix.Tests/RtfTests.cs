@@ -49,6 +49,7 @@ namespace EvnoLix.Tests
         public void LoadRtfText_UnbalancedBraces_ReturnsMinusOne()
         {
             Assert.Equal(-1, new RTFTree().LoadRtfText("{\\rtf1{\\b x}"));
+            Assert.Equal(-1, new RTFTree().LoadRtfText("{\\rtf1 x}}y"));
         }
 
         [Fact]

@@ -46,7 +46,9 @@ namespace EvnoLix.Convertor.RTF
 		{
 			int ret =0;
 			// Returns 0, or -1 when a token of another type appears or groups are unbalanced; the
-			// tree is built in either case.
+			// tree is built in either case. Each load starts a new tree.
+			this.rootNode =new RTFTreeNode (RTFObjectType.Root);
+			this.groupLevel=0;
 			RTFTreeNode node =rootNode;
 			RTFTreeNode newNode=null;
 			rtfObject=rtfContainer.nextObject ();
@@ -62,6 +64,12 @@ namespace EvnoLix.Convertor.RTF
 						this.groupLevel ++;
 						break;
 					case RTFObjectType.GroupEnd:
+						// A "}" with no open group leaves the root as it is and gives -1.
+						if(node.Parent ==null)
+						{
+							ret=-1;
+							break;
+						}
 						node=node.Parent ;
 						this.groupLevel--;
 						break;
