@@ -54,7 +54,7 @@ internal class GZipHelper
                     if (read == 0) break;
                     ms.Write(bb, 0, read);
 
-                } while (read >= bb.Length);
+                } while (read > 0);
                 // Return unzipped Data as Byte-Array
                 return ms.ToArray();
 

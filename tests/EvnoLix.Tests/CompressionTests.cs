@@ -93,6 +93,15 @@ namespace EvnoLix.Tests
             using (var gz = new GZipStream(theirs, CompressionMode.Compress))
                 gz.Write(data, 0, data.Length);
             Assert.Equal(data, GZipCompressedStream.Decompress(theirs.ToArray()));
+            // Two gzip members one after the other: GZipHelper reads on after the first, whose
+            // read fills less than its buffer.
+            var members = new MemoryStream();
+            members.Write(ours, 0, ours.Length);
+            members.Write(ours, 0, ours.Length);
+            var twice = new MemoryStream();
+            twice.Write(data, 0, data.Length);
+            twice.Write(data, 0, data.Length);
+            Assert.Equal(twice.ToArray(), GZipHelper.Unzip(members.ToArray()));
         }
 
         [Fact]
