@@ -789,6 +789,8 @@ internal class CompressionStream : Stream
   {
 	  if(!disposed)
 	  {
+		  Exception flushError = null;
+
 		  try
 		  {
 			  // Setting finished before Flush turns the zero-byte write into the final compress
@@ -804,14 +806,10 @@ internal class CompressionStream : Stream
 		  }
 		  catch(Exception exception)
 		  {
-			  // From the finalizer, flush errors are ignored. From Close they propagate before
-			  // disposed is set, so the inner stream stays open.
+			  // From the finalizer, flush errors are ignored. From Close they propagate once the
+			  // inner stream is closed and the engines released.
 			  if(disposing)
-			  {
-				  if(ExceptionFilter.IsPublicException(exception))
-					  throw;
-				  throw new CompressionWrapperException(exception);
-			  }
+				  flushError = exception;
 		  }
 
 		  if(disposing)
@@ -843,6 +841,13 @@ internal class CompressionStream : Stream
 		  // closes it.
 		  innerStream = null;
 		  disposed = true;
+
+		  if(flushError != null)
+		  {
+			  if(ExceptionFilter.IsPublicException(flushError))
+				  System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(flushError).Throw();
+			  throw new CompressionWrapperException(flushError);
+		  }
 	  }
   }
 

@@ -247,7 +247,8 @@ internal class ReservedFooterStream : System.IO.Stream
 		}
 
 		// End of stream is sticky: every later call returns 0 without touching the inner stream.
-		if (read == 0)
+		// A zero count returns 0 without marking the end.
+		if (read == 0 && count > 0)
 		{
 			m_endOfStream = true;
 		}

@@ -219,17 +219,8 @@ internal class XceedCompressedStream : CompressionStreamBase
 	/// </summary>
 	protected override System.IO.Stream ReadHeader(System.IO.Stream stream)
 	{
-		int token = -1;
-
-		try
-		{
-			// A failed read is treated like end of data, so an empty or unreadable source yields
-			// an empty stream.
-			token = stream.ReadByte();
-		}
-		catch
-		{
-		}
+		// An empty source yields an empty stream; a failed read throws to the caller.
+		int token = stream.ReadByte();
 
 		if (-1 == token)
 		{
