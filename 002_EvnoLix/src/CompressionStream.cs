@@ -789,8 +789,6 @@ internal class CompressionStream : Stream
   {
 	  if(!disposed)
 	  {
-		  Exception flushError = null;
-
 		  try
 		  {
 			  // Setting finished before Flush turns the zero-byte write into the final compress
@@ -806,10 +804,14 @@ internal class CompressionStream : Stream
 		  }
 		  catch(Exception exception)
 		  {
-			  // From the finalizer, flush errors are ignored. From Close they propagate once the
-			  // inner stream is closed and the engines released.
+			  // From the finalizer, flush errors are ignored. From Close they propagate before
+			  // disposed is set, so the inner stream stays open.
 			  if(disposing)
-				  flushError = exception;
+			  {
+				  if(ExceptionFilter.IsPublicException(exception))
+					  throw;
+				  throw new CompressionWrapperException(exception);
+			  }
 		  }
 
 		  if(disposing)
@@ -841,13 +843,6 @@ internal class CompressionStream : Stream
 		  // closes it.
 		  innerStream = null;
 		  disposed = true;
-
-		  if(flushError != null)
-		  {
-			  if(ExceptionFilter.IsPublicException(flushError))
-				  System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(flushError).Throw();
-			  throw new CompressionWrapperException(flushError);
-		  }
 	  }
   }
 

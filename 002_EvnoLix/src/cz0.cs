@@ -219,8 +219,17 @@ internal class XceedCompressedStream : CompressionStreamBase
 	/// </summary>
 	protected override System.IO.Stream ReadHeader(System.IO.Stream stream)
 	{
-		// An empty source yields an empty stream; a failed read throws to the caller.
-		int token = stream.ReadByte();
+		int token = -1;
+
+		try
+		{
+			// A failed read is treated like end of data, so an empty or unreadable source yields
+			// an empty stream.
+			token = stream.ReadByte();
+		}
+		catch
+		{
+		}
 
 		if (-1 == token)
 		{
