@@ -1628,12 +1628,12 @@ namespace EvnoLix
 		protected override void OnInit(EventArgs e)
 		{
 			string name;
-			// Every UploaderAdvancedOption name is copied from appSettings. An unset key stores
-			// null, which the render loop skips.
+			// Every UploaderAdvancedOption name is copied from appSettings. An unset key leaves
+			// the option as set in markup or code.
 			foreach(string enumName in System.Enum.GetNames(typeof(UploaderAdvancedOption)))
 			{					
 				string value=UploadHelpers.AppSettings["EvnoLix.AjaxUploader." + enumName];
-				if(UploadHelpers.IsNullOrEmpty(enumName))continue;
+				if(UploadHelpers.IsNullOrEmpty(value))continue;
 
 				SetAdvancedOption(enumName,value);
 				
