@@ -107,11 +107,6 @@ namespace EvnoLix
 			else
 				provider = new DefaultUploaderProvider();
 
-			// Impersonation starts before Init, so Init and every later call run under it until
-			// Dispose.
-			if (impersonate)
-				provider.impersonator = ImpersonationScope.Impersonate();
-
 			if (uploader == null)
 			{
 				SecureAjaxUploader info = new SecureAjaxUploader();
@@ -123,6 +118,11 @@ namespace EvnoLix
 				}
 				uploader = info;
 			}
+
+			// Impersonation starts before Init, so Init and every later call run under it until
+			// Dispose.
+			if (impersonate)
+				provider.impersonator = ImpersonationScope.Impersonate();
 
 			if (provider.impersonator == null)
 				// no impersonator
@@ -794,11 +794,13 @@ namespace EvnoLix
 
 				if (Directory.Exists(path))
 				{
-					// Every ".resx" file in the folder is considered, whatever its prefix. Age is
+					// Every ".resx" file in the folder is considered, except persisted ones. Age is
 					// measured by the last write time.
 					string[] files = Directory.GetFiles(path,"*.resx");
 					foreach(string file in files)
 					{
+						if (Path.GetFileName(file).StartsWith(PERSIST_PREFIX))
+							continue;
 						// older than 6 hours, delete it
 						if (  (DateTime.Now - File.GetLastWriteTime(file)).TotalMinutes > delminutes )
 						{
