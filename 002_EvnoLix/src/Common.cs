@@ -258,6 +258,11 @@ internal class UploadHelpers
 		char[] invalidChars = Path.GetInvalidPathChars();
 		if (filename.IndexOfAny(new char[]{'\\','/'})!=-1 || filename.IndexOfAny(invalidChars)!=-1)
 			throw new Exception("INVALID FILENAME:"+filename);
+		// The other types ASP.NET runs on request, and the config files it reads, are refused by
+		// the last extension (the one the server maps), so "a.ashx" is refused and "a.rem.txt" is not.
+		string ext=Path.GetExtension(check.TrimEnd('.',' '));
+		if (Array.IndexOf(new string[]{".ashx",".asmx",".svc",".soap",".rem",".xoml",".xamlx",".cshtml",".vbhtml",".config"},ext)!=-1)
+			throw new Exception("Uploading *"+ext+" is denied");
 	}
 
 	public static bool GetGlobalMaxSizeKB(out int size)
