@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace EvnoLix.Tests
@@ -100,6 +102,15 @@ namespace EvnoLix.Tests
 
         const string UploaderPage = "tests/uploader/uploader.aspx";
 
+        /// <summary>The served site's folder (out/site).</summary>
+        static string SiteDir()
+        {
+            string d = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(d, "out", "site")))
+                d = Path.GetDirectoryName(d.TrimEnd('/'));
+            return Path.Combine(d, "out", "site");
+        }
+
         [Fact]
         public void PostedFileReachesFileUploadedWithNameSizeAndBytes()
         {
@@ -122,6 +133,10 @@ namespace EvnoLix.Tests
             Assert.Contains("UploadError('up1','Error:TOOLARGE:" + 1025 * 1024 + "'", page.Upload("Uploader1", "big.txt", Bytes(1025 * 1024)));
             Assert.Contains("UploadError('up1','Error:INVALIDEXT'", page.Upload("Uploader1", "tool.exe", Bytes(10)));
             Assert.Contains("UploadError('up1','Refused by FileValidating'", page.Upload("Uploader1", "reject.txt", Bytes(10)));
+
+            // Without an extension list, a type the server runs is still refused.
+            var attachments = new PageSession("tests/uploader/attachments.aspx");
+            Assert.Contains("UploadError('up1','Uploading *.ashx is denied'", attachments.Upload("Attachments1", "handler.ashx", Bytes(10)));
         }
 
         [Fact]
@@ -151,6 +166,8 @@ namespace EvnoLix.Tests
             var page = new PageSession(UploaderPage);
             string handler = page.Attr("ResourceHandler");
             Assert.Equal("/EvnoLix_Uploader_Resource.axd", handler);
+            // An advanced option set by the page before OnInit stays when appSettings has no key for it.
+            Assert.Equal("true", page.Attr("AdvancedOptionNoFlash"));
             Assert.Contains("<script src=\"" + handler + "?type=script&_ver=", page.Html);
 
             using (HttpClient client = Site.Client())
@@ -195,10 +212,23 @@ namespace EvnoLix.Tests
             Assert.Equal("", page.Result());
             Assert.Contains("one.txt", page.Html);
 
-            page.PostBack("__EVENTTARGET", "Persisted1", "Persisted1", page.UploadOK("Persisted1", "two.txt", Bytes(20)));
+            string two = page.UploadOK("Persisted1", "two.txt", Bytes(20));
+            page.PostBack("__EVENTTARGET", "Persisted1", "Persisted1", two);
             page.PostBack("Refresh", "Refresh");
             Assert.Contains("two.txt", page.Html);
             Assert.DoesNotContain("one.txt", page.Html);
+
+            // The cleanup of temp files older than six hours, run by the first page of a restarted
+            // site (a new ContextValue key), leaves the persisted file.
+            string file = Path.Combine(SiteDir(), "UploaderTemp", "persisted." + two + ".two.txt.resx");
+            File.SetLastWriteTime(file, DateTime.Now.AddHours(-7));
+            string key = page.Attr("ContextValue");
+            File.SetLastWriteTime(Path.Combine(SiteDir(), "web.config"), DateTime.Now);
+            string restarted = key;
+            for (int i = 0; i < 100 && restarted == key; i++, Thread.Sleep(300))
+                restarted = new PageSession("tests/uploader/persisted.aspx").Attr("ContextValue");
+            Assert.NotEqual(key, restarted);
+            Assert.True(File.Exists(file));
         }
 
         [Fact]

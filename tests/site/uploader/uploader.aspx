@@ -8,6 +8,11 @@
 			return name + "|" + size + "|" + BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "");
 	}
 
+	void Page_PreInit(object sender, EventArgs e)
+	{
+		Uploader1.SetAdvancedOption(EvnoLix.UploaderAdvancedOption.NoFlash, "true");
+	}
+
 	void Page_Load(object sender, EventArgs e)
 	{
 		if (Request.Form["push"] != null)
