@@ -461,9 +461,8 @@ internal class UploadHelpers
 		}
 		else
 		{
-			// Values are rounded to whole units before the "##0.0" format, so 1536 bytes shows as
-			// "2.0KB", not "1.5KB".
-			size = Math.Round(((size) / 1024));
+			// Values keep their fraction for the "##0.0" format, so 1536 bytes shows as "1.5KB".
+			size = ((size) / 1024);
 			if(size < 100)
 			{
 				return size.ToString("##0.0")+"KB";
@@ -474,7 +473,7 @@ internal class UploadHelpers
 			}
 			else
 			{
-				size = Math.Round(((size)/1024));
+				size = ((size)/1024);
 				if(size < 100)
 				{
 					return size.ToString("##0.0")+"MB";
