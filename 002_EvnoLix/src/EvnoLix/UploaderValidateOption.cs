@@ -271,7 +271,7 @@ namespace EvnoLix
                     return null;
                 }
                 result = MatchBytes(provider, guid, 0, ASCIIToBytes("PK"));
-                return null;
+                return result;
             case "application/pdf":
                 return MatchBytes(provider, guid, 0, ASCIIToBytes("%PDF-"));
             case "application/postscript":
