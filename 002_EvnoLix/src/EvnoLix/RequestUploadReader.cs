@@ -291,6 +291,12 @@ namespace EvnoLix
             while(true)
             {
                 cur=Array.IndexOf(buffer,(byte)'\n',manyheader_curindex,currentIndex-manyheader_curindex);
+                if(cur==-1)
+                {
+                    // The file part's headers do not end within the buffer.
+                    filename=null;
+                    break;
+                }
  
                 curstr=reqenc.GetString(buffer,manyheader_curindex,cur-manyheader_curindex+1).Trim();
                 int old_curindex=manyheader_curindex;
@@ -376,9 +382,11 @@ namespace EvnoLix
             //find last boundary
             int searchsize=32768;
             string fccsize=context.Request.QueryString["_FCCSIZE"];
-            if(!UploadHelpers.IsNullOrEmpty(fccsize))
+            int fcc;
+            if(!UploadHelpers.IsNullOrEmpty(fccsize) && int.TryParse(fccsize,out fcc) && fcc>0)
             {
-                searchsize+=int.Parse(fccsize);
+                // No more than the received data is searched.
+                searchsize+=(int)Math.Min(fcc,filestream.Length);
             }
             long searchpos=Math.Max(0,filestream.Length-searchsize);
             filestream.Seek(searchpos,SeekOrigin.Begin);
