@@ -429,7 +429,9 @@ namespace EvnoLix
 						if (!_isCustom)
 								Owner.GetUploaderProvider().Delete(FileGuid);
 
-						SetFileInfo(newguid, true);
+						// A guid the custom provider does not have leaves nothing to list.
+						if (!SetFileInfo(newguid, true))
+								RemoveItem();
 				}
 
 				// DataItem support
