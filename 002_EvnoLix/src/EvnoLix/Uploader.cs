@@ -154,7 +154,7 @@ namespace EvnoLix
 				}
 
 				[DefaultValue((string)null)]
-				[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+				[DesignerSerializationVisibility(DesignerSerializationVisibility.Content)]
 				[NotifyParentProperty(true)]
 				[Category("Styles")]
 				[PersistenceMode(PersistenceMode.InnerProperty)]
