@@ -258,6 +258,11 @@ internal class UploadHelpers
 		char[] invalidChars = Path.GetInvalidPathChars();
 		if (filename.IndexOfAny(new char[]{'\\','/'})!=-1 || filename.IndexOfAny(invalidChars)!=-1)
 			throw new Exception("INVALID FILENAME:"+filename);
+		// The other types ASP.NET runs on request, and the config files it reads, are refused by
+		// the last extension (the one the server maps), so "a.ashx" is refused and "a.rem.txt" is not.
+		string ext=Path.GetExtension(check.TrimEnd('.',' '));
+		if (Array.IndexOf(new string[]{".ashx",".asmx",".svc",".soap",".rem",".xoml",".xamlx",".cshtml",".vbhtml",".config"},ext)!=-1)
+			throw new Exception("Uploading *"+ext+" is denied");
 	}
 
 	public static bool GetGlobalMaxSizeKB(out int size)
@@ -456,9 +461,8 @@ internal class UploadHelpers
 		}
 		else
 		{
-			// Values are rounded to whole units before the "##0.0" format, so 1536 bytes shows as
-			// "2.0KB", not "1.5KB".
-			size = Math.Round(((size) / 1024));
+			// Values keep their fraction for the "##0.0" format, so 1536 bytes shows as "1.5KB".
+			size = ((size) / 1024);
 			if(size < 100)
 			{
 				return size.ToString("##0.0")+"KB";
@@ -469,7 +473,7 @@ internal class UploadHelpers
 			}
 			else
 			{
-				size = Math.Round(((size)/1024));
+				size = ((size)/1024);
 				if(size < 100)
 				{
 					return size.ToString("##0.0")+"MB";
