@@ -22,13 +22,7 @@ namespace EvnoLix.Tests
         // the test's folder in the site (out/site), whose root is the editor's graphics folder
         string Dir
         {
-            get
-            {
-                string d = AppDomain.CurrentDomain.BaseDirectory;
-                while (!Directory.Exists(Path.Combine(d, "out", "site")))
-                    d = Path.GetDirectoryName(d.TrimEnd('/'));
-                return Path.Combine(d, "out", "site", "EvnoLixClient", "ImageEditor", folder);
-            }
+            get { return Path.Combine(Site.Dir(), "EvnoLixClient", "ImageEditor", folder); }
         }
 
         // a 40x20 image: red, blue / green, yellow quadrants; opens it in the editor page

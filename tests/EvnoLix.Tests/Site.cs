@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Http;
 
 namespace EvnoLix.Tests
@@ -13,6 +14,15 @@ namespace EvnoLix.Tests
         {
             var handler = new HttpClientHandler { UseCookies = cookies, AllowAutoRedirect = false };
             return new HttpClient(handler) { BaseAddress = Root, Timeout = TimeSpan.FromMinutes(3) };
+        }
+
+        /// <summary>The served site's folder (out/site).</summary>
+        public static string Dir()
+        {
+            string d = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(d, "out", "site")))
+                d = Path.GetDirectoryName(d.TrimEnd('/'));
+            return Path.Combine(d, "out", "site");
         }
     }
 }

@@ -102,15 +102,6 @@ namespace EvnoLix.Tests
 
         const string UploaderPage = "tests/uploader/uploader.aspx";
 
-        /// <summary>The served site's folder (out/site).</summary>
-        static string SiteDir()
-        {
-            string d = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(d, "out", "site")))
-                d = Path.GetDirectoryName(d.TrimEnd('/'));
-            return Path.Combine(d, "out", "site");
-        }
-
         [Fact]
         public void PostedFileReachesFileUploadedWithNameSizeAndBytes()
         {
@@ -220,10 +211,10 @@ namespace EvnoLix.Tests
 
             // The cleanup of temp files older than six hours, run by the first page of a restarted
             // site (a new ContextValue key), leaves the persisted file.
-            string file = Path.Combine(SiteDir(), "UploaderTemp", "persisted." + two + ".two.txt.resx");
+            string file = Path.Combine(Site.Dir(), "UploaderTemp", "persisted." + two + ".two.txt.resx");
             File.SetLastWriteTime(file, DateTime.Now.AddHours(-7));
             string key = page.Attr("ContextValue");
-            File.SetLastWriteTime(Path.Combine(SiteDir(), "web.config"), DateTime.Now);
+            File.SetLastWriteTime(Path.Combine(Site.Dir(), "web.config"), DateTime.Now);
             string restarted = key;
             for (int i = 0; i < 100 && restarted == key; i++, Thread.Sleep(300))
                 restarted = new PageSession("tests/uploader/persisted.aspx").Attr("ContextValue");
