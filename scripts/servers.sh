@@ -35,7 +35,7 @@ start() {
         curl -s -o /dev/null "http://127.0.0.1:$port/" && break; sleep 0.2
     done
     echo "serving $site at http://127.0.0.1:$port/"
-    mono stubs/SqlServer/bin/Debug/SqlServerStandIn.exe "$sql_port" 007_MemberManageSQLserverDAL/schema.sql \
+    mono stubs/SqlServer/bin/Debug/SqlServerStandIn.exe "$sql_port" MemberManage.SQLserverDAL/schema.sql \
         > "$run/sqlserver.log" 2>&1 &
     echo $! > "$run/sqlserver.pid"
     for _ in $(seq 1 100); do
