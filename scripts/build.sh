@@ -7,8 +7,8 @@ cd "$(dirname "$0")/.."
 dotnet build EvnoLix.sln -nologo -v q -clp:ErrorsOnly
 site=out/site
 rm -rf "$site"; mkdir -p "$site/bin"
-cp -r 004_EvnoLixDemo/web/. "$site/"
-for d in 002_EvnoLix EvnoLix.ImageEditor 004_EvnoLixDemo; do
+cp -r EvnoLixDemo/web/. "$site/"
+for d in 002_EvnoLix EvnoLix.ImageEditor EvnoLixDemo; do
     [ -d "$d/bin/Debug" ] && cp "$d"/bin/Debug/*.dll "$site/bin/"
 done
 # The gdi32 stand-in for the PDF converter (stubs/gdi32), mapped by EvnoLix.dll.config.
