@@ -8,13 +8,13 @@ dotnet build EvnoLix.sln -nologo -v q -clp:ErrorsOnly
 site=out/site
 rm -rf "$site"; mkdir -p "$site/bin"
 cp -r EvnoLixDemo/web/. "$site/"
-for d in 002_EvnoLix EvnoLix.ImageEditor EvnoLixDemo; do
+for d in EvnoLix EvnoLix.ImageEditor EvnoLixDemo; do
     [ -d "$d/bin/Debug" ] && cp "$d"/bin/Debug/*.dll "$site/bin/"
 done
 # The gdi32 stand-in for the PDF converter (stubs/gdi32), mapped by EvnoLix.dll.config.
 gcc -shared -fPIC -O2 -o "$site/bin/libgdi32stub.so" stubs/gdi32/gdi32.c
 sed "s#@BIN@#$(pwd)/$site/bin#g" stubs/gdi32/EvnoLix.dll.config > "$site/bin/EvnoLix.dll.config"
-for d in 002_EvnoLix/client EvnoLix.ImageEditor/client; do
+for d in EvnoLix/client EvnoLix.ImageEditor/client; do
     if [ -d "$d" ]; then mkdir -p "$site/EvnoLixClient"; cp -r "$d/." "$site/EvnoLixClient/"; fi
 done
 # The upload temp folder of web.config (EvnoLixTempPath), writable by the site.

@@ -1,6 +1,6 @@
 /*
  * Stand-in for Windows gdi32.dll (and kernel32's GetLastError) for the HTML to PDF converter's
- * GDI32API (002_EvnoLix/src/EvnoLix/Convertor/PDF/GDI32API.cs) under Mono, which has no GDI:
+ * GDI32API (EvnoLix/src/EvnoLix/Convertor/PDF/GDI32API.cs) under Mono, which has no GDI:
  * Mono maps gdi32 to libgdiplus, which lacks these functions. Here no font can be selected into
  * a device context, so there are no outline metrics, widths or font data; the calls fail as
  * gdi32 fails for a font it cannot measure, and PDFDocument falls back to its standard font.
