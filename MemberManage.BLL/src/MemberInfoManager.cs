@@ -5,11 +5,11 @@ using MemberManage.Model;
 
 namespace MemberManage.BLL {
     public class MemberInfoManager {
-        private readonly IMemberInfo mm = AbstractFactory.CreateMemberInfoService();
+        private readonly IMemberInfo memberInfoService = AbstractFactory.CreateMemberInfoService();
         /// <summary>
         /// 获取会员总数
         /// </summary>
-        public int dataCount { get { return mm.SelectCount(); } }
+        public int dataCount { get { return memberInfoService.SelectCount(); } }
      
         /// <summary>
         /// 添加数据
@@ -17,14 +17,14 @@ namespace MemberManage.BLL {
         public bool AddMember(MemberInfo member, out string msg) {
             // The duplicate check runs before the insert, so an existing member returns false with
             // a message and no insert is attempted.
-            if (mm.ExistsMember(member) > 0) {
+            if (memberInfoService.ExistsMember(member) > 0) {
                 //判断是否存在
                 msg = "该会员已经存在！";
                 return false;
             }
             // Only a negative result counts as failure; zero from the data layer still reports
             // success.
-            if (mm.AddMember(member) < 0) {
+            if (memberInfoService.AddMember(member) < 0) {
                 msg = "添加失败！";
                 return false;
             } else {
@@ -36,14 +36,14 @@ namespace MemberManage.BLL {
         /// 修改数据
         /// </summary>
         public bool UpdateMember(MemberInfo member) {
-            return mm.UpdateMember(member) > 0;
+            return memberInfoService.UpdateMember(member) > 0;
         }
         /// <summary>
         /// 批量修改数据
         /// </summary>
         public bool UpdateMembers(int[] states, string[] userNames, string[] pwds, string[] emails, int[] ids) {
             // The arrays are passed as given; any affected row makes the batch count as updated.
-            return mm.UpdateMembers(states, userNames, pwds, emails, ids) > 0;
+            return memberInfoService.UpdateMembers(states, userNames, pwds, emails, ids) > 0;
 
 
         }
@@ -51,19 +51,19 @@ namespace MemberManage.BLL {
         /// 删除数据
         /// </summary>
         public bool DelMember(int id) {
-            return mm.DelMember(id) > 0;
+            return memberInfoService.DelMember(id) > 0;
         }
         /// <summary>
         /// 删除数据
         /// </summary>
         public bool DelMembers(int[] ids) {
-            return mm.DelMembers(ids) > 0;
+            return memberInfoService.DelMembers(ids) > 0;
         }
         /// <summary>
         /// 判断存在
         /// </summary>
         public bool ExistsMember(MemberInfo member) {
-            return mm.ExistsMember(member) > 0;
+            return memberInfoService.ExistsMember(member) > 0;
         }
 
         //查询会员
@@ -74,7 +74,7 @@ namespace MemberManage.BLL {
             // A null or empty order falls back to sorting by Id; any other value passes through
             // unchanged.
             order = string.IsNullOrEmpty(order) ? "Id" : order;
-            return mm.SelectByPage(startIndex, count, order);
+            return memberInfoService.SelectByPage(startIndex, count, order);
         }
     }
 

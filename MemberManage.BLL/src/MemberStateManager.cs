@@ -9,10 +9,10 @@ namespace MemberManage.BLL {
     /// when the manager is created.
     /// </summary>
     public class MemberStateManager {
-        private readonly IMemberState ms = AbstractFactory.CreateMemberStateService();
+        private readonly IMemberState memberStateService = AbstractFactory.CreateMemberStateService();
         //查询会员状态
         public List<MemberState> SelectAll() {
-            return ms.SelectAll();
+            return memberStateService.SelectAll();
         }
     }
 }
