@@ -17,17 +17,15 @@ namespace MemberManage.DALFactory
         {
             // Path和TypeName分别表示数据库工程的名字和类的名字
             string typename = string.Format("MemberManage.{0}.MemberInfoService", path);
-            object obj = Assembly.Load(path).CreateInstance(typename);
             // "as" returns null rather than throwing when the type is not found or does not
             // implement IMemberInfo.
-            return obj as IDAL.IMemberInfo;
+            return Assembly.Load(path).CreateInstance(typename) as IDAL.IMemberInfo;
         }
         public static IDAL.IMemberState CreateMemberStateService()
         {
             // Path和TypeName分别表示数据库工程的名字和类的名字
             string typename = string.Format("MemberManage.{0}.MemberStateService", path);
-            object obj = Assembly.Load(path).CreateInstance(typename);
-            return obj as IDAL.IMemberState;
+            return Assembly.Load(path).CreateInstance(typename) as IDAL.IMemberState;
         }
     }
 }
