@@ -46,7 +46,7 @@ namespace EvnoLix
 						_chkbox.Checked = true;
 						// ServerChange fires only on postback when the posted box state differs
 						// from view state, which raises the owner's check-changed event.
-						_chkbox.ServerChange += new EventHandler(_onChange);
+						_chkbox.ServerChange += new EventHandler(CheckBox_ServerChange);
 
 						Controls.Add(_chkbox);
 				}
@@ -64,14 +64,14 @@ namespace EvnoLix
 						}
 				}
 
-				void _onChange(object a, EventArgs b)
+				void CheckBox_ServerChange(object sender, EventArgs e)
 				{
 						Owner.RaiseAttachmentCheckChanged(new AttachmentItemEventArgs(this));
 				}
 
-				internal bool SetFileInfo(Guid g, bool custom)
+				internal bool SetFileInfo(Guid fileGuid, bool custom)
 				{
-						_fileGuid = g;
+						_fileGuid = fileGuid;
 						_isCustom = custom;
 
 						// Returns false when the file is missing or not accepted; callers decide
