@@ -103,19 +103,19 @@ namespace EvnoLix
 						}
 						else
 						{
-								UploaderProvider fp = Owner.GetUploaderProvider();
+								UploaderProvider provider = Owner.GetUploaderProvider();
 
 								// Only providers backed by the file system expose a temp path;
 								// otherwise _tempPath stays null.
-								if (fp.SupportFS)
-										_tempPath = fp.GetFSPath(FileGuid);
+								if (provider.SupportFS)
+										_tempPath = provider.GetFSPath(FileGuid);
 
-								bool under;
-								if (! fp.GetInfo(FileGuid, out _fileName, out _fileSize, out under))
+								bool persisted;
+								if (! provider.GetInfo(FileGuid, out _fileName, out _fileSize, out persisted))
 										return false;
-								// A file the provider knows but reports as not "under" is treated
+								// A file the provider knows but reports as not persisted is treated
 								// like a missing one, and the item is rejected.
-								if (! under)
+								if (! persisted)
 										return false;
 						}
 						return true;
@@ -130,12 +130,12 @@ namespace EvnoLix
 
 				protected override void LoadViewState(object savedState)
 				{
-						object[] ss = (object[])savedState;
+						object[] state = (object[])savedState;
 
-						base.LoadViewState(ss[0]);
+						base.LoadViewState(state[0]);
 
-						_fileGuid = (Guid)ss[1];
-						_isCustom = (bool)ss[2];
+						_fileGuid = (Guid)state[1];
+						_isCustom = (bool)state[2];
 
 						// A file that vanished between requests removes its own item from the
 						// table during view state loading, and the owner's count is refreshed.
@@ -294,21 +294,21 @@ namespace EvnoLix
 														// Streams in 64 KB blocks; a read of zero, a
 														// negative count or an end-of-stream exception ends
 														// the copy.
-														byte[] ss = new byte[65536];
+														byte[] buffer = new byte[65536];
 														while (true)
 														{
-																int c;
+																int count;
 																try
 																{
-																		c = input.Read(ss, 0, ss.Length );
+																		count = input.Read(buffer, 0, buffer.Length );
 																}
 																catch (EndOfStreamException)
 																{
 																		return;
 																}
-																if (c <= 0)
+																if (count <= 0)
 																		return;
-																output.Write(ss, 0, c);
+																output.Write(buffer, 0, count);
 														}
 												}
 										}
@@ -351,21 +351,21 @@ namespace EvnoLix
 										{
 												using (Stream output = new FileStream(newpath, FileMode.Create, FileAccess.Write))
 												{
-														byte[] ss = new byte[65536];
+														byte[] buffer = new byte[65536];
 														while (true)
 														{
-																int c;
+																int count;
 																try
 																{
-																		c = input.Read(ss, 0, ss.Length);
+																		count = input.Read(buffer, 0, buffer.Length);
 																}
 																catch (EndOfStreamException)
 																{
 																		return;
 																}
-																if (c <= 0)
+																if (count <= 0)
 																		return;
-																output.Write(ss, 0, c);
+																output.Write(buffer, 0, count);
 														}
 												}
 										}
@@ -578,32 +578,32 @@ namespace EvnoLix
 
 				void IPostBackEventHandler.RaisePostBackEvent(string eventArgument)
 				{
-						AttachmentItemEventArgs ex = new AttachmentItemEventArgs(this);
+						AttachmentItemEventArgs args = new AttachmentItemEventArgs(this);
 
 						if (eventArgument == "REMOVE")
 						{
-								// The owner's handler may overwrite ex.Behavior before it is acted
+								// The owner's handler may overwrite args.Behavior before it is acted
 								// on below.
-								ex.Behavior = Owner.RemoveButtonBehavior;
-								Owner.OnAttachmentRemoveClicked(ex);
+								args.Behavior = Owner.RemoveButtonBehavior;
+								Owner.OnAttachmentRemoveClicked(args);
 						}
 						if (eventArgument == "ACTION")
 						{
-								ex.Behavior = Owner.ActionButtonBehavior;
-								Owner.OnAttachmentActionClicked(ex);
+								args.Behavior = Owner.ActionButtonBehavior;
+								Owner.OnAttachmentActionClicked(args);
 						}
 
 						// 这里上传文件控件自己特有的内部处理 - 文件删除，还是隐藏。
 
-						if (ex.Behavior == AttachmentItemBehavior.AutoRemove)
+						if (args.Behavior == AttachmentItemBehavior.AutoRemove)
 						{
 								if (IsCustom)
-										ex.Behavior = AttachmentItemBehavior.HideAndUncheck;
+										args.Behavior = AttachmentItemBehavior.HideAndUncheck;
 								else
-										ex.Behavior = AttachmentItemBehavior.Delete;
+										args.Behavior = AttachmentItemBehavior.Delete;
 						}
 
-						if (ex.Behavior == AttachmentItemBehavior.HideAndUncheck)
+						if (args.Behavior == AttachmentItemBehavior.HideAndUncheck)
 						{
 								// The state is captured first so check-changed is raised only when
 								// hiding actually cleared a checked box.
@@ -612,12 +612,12 @@ namespace EvnoLix
 								HideAndUncheck();
 
 								if (ischecked)
-										Owner.RaiseAttachmentCheckChanged( ex );
+										Owner.RaiseAttachmentCheckChanged( args );
 
-								Owner.OnAttachmentHided(ex);
+								Owner.OnAttachmentHided(args);
 								}
 
-						if (ex.Behavior == AttachmentItemBehavior.Delete)
+						if (args.Behavior == AttachmentItemBehavior.Delete)
 						{
 								Delete();
 						}
