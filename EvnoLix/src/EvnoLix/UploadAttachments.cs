@@ -194,11 +194,11 @@ namespace EvnoLix
         /// </summary>
         protected override int GetUploadedFileCount()
         {
-            int c = 0;
+            int count = 0;
             foreach (AttachmentItem item in Items)
                 if (item.Visible)
-                    c++;
-            return c;
+                    count++;
+            return count;
         }
 
         /// <summary>
@@ -780,12 +780,12 @@ namespace EvnoLix
         {
             EnsureChildControls();
             base.OnFileUploaded(args);
-            string fn; int fs; bool cancelled;
+            string fileName; int fileSize; bool persisted;
             // If the provider has no information for the file guid, no item is created for this
             // upload.
-            bool r = GetUploaderProvider().GetInfo(args.FileGuid, out fn, out fs, out cancelled);
+            bool exists = GetUploaderProvider().GetInfo(args.FileGuid, out fileName, out fileSize, out persisted);
 
-            if (!r)
+            if (!exists)
                 return;
 
             AttachmentItem item = CreateAttachmentItem();
@@ -798,19 +798,19 @@ namespace EvnoLix
                 item.ClientData = args.ClientData;
                 UpdateItemCount();
 
-                AttachmentItemEventArgs arg = new AttachmentItemEventArgs(item);
+                AttachmentItemEventArgs itemArgs = new AttachmentItemEventArgs(item);
 
                 try
                 {
-                    OnAttachmentAdded(arg);
+                    OnAttachmentAdded(itemArgs);
                 }
                 finally
                 {
                     // The handler may delete the file or swap the item's file; re-reading the
                     // provider after it runs decides whether the row stays, and the finally block
                     // removes the row even when a handler throws.
-                    r = GetUploaderProvider().GetInfo(arg.Item.FileGuid, out fn, out fs, out cancelled);
-                    if (!r)
+                    exists = GetUploaderProvider().GetInfo(itemArgs.Item.FileGuid, out fileName, out fileSize, out persisted);
+                    if (!exists)
                     {
                         itemsTable.Controls.Remove(item);
                         UpdateItemCount();
@@ -819,7 +819,7 @@ namespace EvnoLix
 
                 // Only a row whose file still exists after AttachmentAdded is data bound, so
                 // AttachmentDataBound never fires for an item that was taken back out.
-                if (r)
+                if (exists)
                     item.DataBind();
             }
         }
@@ -848,11 +848,11 @@ namespace EvnoLix
         {
             base.CreateChildControls();
 
-            int c = GetAttachmentCount();
+            int count = GetAttachmentCount();
 
-            if (c > 0)
+            if (count > 0)
             {
-                for (int i = 0; i < c; i++)
+                for (int i = 0; i < count; i++)
                 {
                     AttachmentItem item = CreateAttachmentItem();
                     itemsTable.Controls.Add(item);
@@ -1136,8 +1136,8 @@ namespace EvnoLix
                     writer.RenderEndTag();
                 }
 
-                string str = _parent.ItemTextTemplate;
-                string dt = _parent.DirtyText;
+                string itemFormat = _parent.ItemTextTemplate;
+                string uploadMarker = _parent.DirtyText;
 
                 foreach (AttachmentItem item in Controls)
                 {
@@ -1148,8 +1148,8 @@ namespace EvnoLix
                         writer.RenderBeginTag(HtmlTextWriterTag.Tr);
                         // Each visible item gets the current text template and marker just before
                         // rendering, so changes to them reach every row.
-                        item.ItemFormat = str;
-                        item.UploadMarker = dt;
+                        item.ItemFormat = itemFormat;
+                        item.UploadMarker = uploadMarker;
                         item.RenderControl(writer);
                         writer.RenderEndTag();
                     }
