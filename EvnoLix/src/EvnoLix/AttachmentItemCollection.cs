@@ -40,27 +40,27 @@ namespace EvnoLix
 
 				public AttachmentItem[] ToArray()
 				{
-						AttachmentItem[] ss = _parent.itemsTable.GetItems();
-						AttachmentItem[] sss = new AttachmentItem[ss.Length];
+						AttachmentItem[] items = _parent.itemsTable.GetItems();
+						AttachmentItem[] copy = new AttachmentItem[items.Length];
 						// Returns a separate array, so callers can bind or change it without
 						// touching the table.
-						for (int i = 0; i < ss.Length; i++)
+						for (int i = 0; i < items.Length; i++)
 						{
-								sss[i] = ss[i];
+								copy[i] = items[i];
 						}
-						return sss;
+						return copy;
 				}
 
 				// ICollection
 
 				public void CopyTo(Array array, int index)
 				{
-						AttachmentItem[] ss = _parent.itemsTable.GetItems();
-						for (int i = 0, l = ss.Length; i < l; i++)
+						AttachmentItem[] items = _parent.itemsTable.GetItems();
+						for (int i = 0, l = items.Length; i < l; i++)
 						{
 								// Assumes the target has room from index onward; SetValue throws
 								// otherwise.
-								array.SetValue(ss[i], index + i);
+								array.SetValue(items[i], index + i);
 						}
 				}
 
