@@ -1627,7 +1627,7 @@ namespace EvnoLix
 
 		protected override void OnInit(EventArgs e)
 		{
-			string name;
+			string flashUploadPage;
 			// Every UploaderAdvancedOption name is copied from appSettings. An unset key leaves
 			// the option as set in markup or code.
 			foreach(string enumName in System.Enum.GetNames(typeof(UploaderAdvancedOption)))
@@ -1639,15 +1639,15 @@ namespace EvnoLix
 				
 			}
 
-			name=FlashUploadPage;
-			if(UploadHelpers.IsNullOrEmpty(name))
+			flashUploadPage=FlashUploadPage;
+			if(UploadHelpers.IsNullOrEmpty(flashUploadPage))
 			{
-				name=UploadHelpers.AppSettings["EvnoLix.AjaxUploader.FlashUploadPage"];
+				flashUploadPage=UploadHelpers.AppSettings["EvnoLix.AjaxUploader.FlashUploadPage"];
 			}
 			// A FlashUploadPage from the property or from config also sets NoFlash to "false".
-			if(!UploadHelpers.IsNullOrEmpty(name))
+			if(!UploadHelpers.IsNullOrEmpty(flashUploadPage))
 			{
-				FlashUploadPage=name;
+				FlashUploadPage=flashUploadPage;
 				SetAdvancedOption(UploaderAdvancedOption.NoFlash,"false");
 			}
 			
@@ -1924,9 +1924,9 @@ namespace EvnoLix
 			{
                 int origFilesize;
 				string origFilename;
-                bool vcode;
+                bool verified;
 
-                if (!provider.GetInfo(guid, out origFilename, out origFilesize, out vcode))
+                if (!provider.GetInfo(guid, out origFilename, out origFilesize, out verified))
                 {
 
                     // The addon reports a zero-byte file that the provider never received, so an
@@ -1936,7 +1936,7 @@ namespace EvnoLix
                         origFilename = UploadHelpers.GetUploadParam(Context, "_AddonFileName");
                         origFilename = UploadHelpers.GetFileName(origFilename);
                         origFilesize = 0;
-                        vcode = false;
+                        verified = false;
 
                         provider.Save(guid, origFilename, new MemoryStream());
                     }

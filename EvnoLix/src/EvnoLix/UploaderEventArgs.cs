@@ -23,8 +23,8 @@ namespace EvnoLix
             _uploader = uploader;
 
             _fileguid = guid;
-            bool pers;
-            uploader.GetUploaderProvider().GetInfo(guid, out _FileName, out _FileSize, out pers);
+            bool persisted;
+            uploader.GetUploaderProvider().GetInfo(guid, out _FileName, out _FileSize, out persisted);
 
         }
         public UploaderEventArgs(UploaderBase uploader, Guid guid, string filename)
