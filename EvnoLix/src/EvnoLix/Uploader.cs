@@ -194,29 +194,29 @@ namespace EvnoLix
 						}
 				}
 
-				protected override void AddControlIDToAttribute(HtmlTextWriter writer, string browseid, string buttonName)
+				protected override void AddControlIDToAttribute(HtmlTextWriter writer, string buttonid, string buttonName)
 				{
 						// An empty configured ID falls back to the built-in child control, so the
 						// client script always has a target.
-						if (UploadHelpers.IsNullOrEmpty(browseid))
+						if (UploadHelpers.IsNullOrEmpty(buttonid))
 						{
 								switch (buttonName)
 								{
 										case "InsertButtonID":
-												browseid = _btnInsert.ID;
+												buttonid = _btnInsert.ID;
 												break;
 										case "ProgressCtrlID":
-												browseid = _pnlProgress.ID;
+												buttonid = _pnlProgress.ID;
 												break;
 										case "ProgressTextID":
-												browseid = _lblProgress.ID;
+												buttonid = _lblProgress.ID;
 												break;
 										case "CancelButtonID":
-												browseid = _btnCancel.ID;
+												buttonid = _btnCancel.ID;
 												break;
 								}
 						}
-						base.AddControlIDToAttribute(writer, browseid, buttonName);
+						base.AddControlIDToAttribute(writer, buttonid, buttonName);
 				}
 
 				protected override void RenderDesignMode(HtmlTextWriter writer)
