@@ -2422,10 +2422,10 @@ namespace EvnoLix
 
 
         /// <summary>
-        /// A visible value of true hides the control with CSS so client script can still find it. A
+        /// A keepRendered value of true hides the control with CSS so client script can still find it. A
         /// value of false removes it from rendering entirely.
         /// </summary>
-        private void SetCtrlInvisible(string ctrlID, bool visible)
+        private void SetCtrlInvisible(string ctrlID, bool keepRendered)
         {
             if (UploadHelpers.IsNullOrEmpty(ctrlID))
                 return;
@@ -2438,7 +2438,7 @@ namespace EvnoLix
             }
             if (ctrl != null)
             {
-                if (visible)
+                if (keepRendered)
                 {
                     HtmlControl htmlCtrl = ctrl as HtmlControl;
                     if (htmlCtrl != null)
