@@ -553,7 +553,7 @@ namespace EvnoLix {
 
 
 		private void HandleStreamUpload(HttpContext context) {
-			if(! HandlerWillExectue(context)){
+			if(! HandlerWillExecute(context)){
 				HandleAddonUpload(context);
 				CompleteRequest(context);
 				return;
@@ -729,7 +729,7 @@ namespace EvnoLix {
 
 		}
 
-		bool HandlerWillExectue(HttpContext context){
+		bool HandlerWillExecute(HttpContext context){
 			if(context.Request.ContentLength < 200*1024 ){
 				return false;
 			}
@@ -790,7 +790,7 @@ namespace EvnoLix {
 			if(!isResource){
 				string uploadModuleParam=UploadHelpers.GetUploadParam(context,"UseUploadModule");
 				string checkStatus=UploadHelpers.GetUploadParam(context,"CheckUploadStatus");
-				if(uploadModuleParam!=null && checkStatus!="True" && HandlerWillExectue(context)){
+				if(uploadModuleParam!=null && checkStatus!="True" && HandlerWillExecute(context)){
 					try{
 						uploadStatus.ContentLength=context.Request.ContentLength;
 						uploadStatus.UploadedLength=0;
