@@ -509,15 +509,15 @@ namespace EvnoLix
 
         private static string GuessMimeType(string filename)
         {
-            if (_ext2minemap == null)
+            if (_ext2mimemap == null)
             {
                 lock (obj)
                 {
-                    if (_ext2minemap == null)
+                    if (_ext2mimemap == null)
                     {
                         _tmp = new Hashtable();
                         InitExt2Map();
-                        _ext2minemap = _tmp;
+                        _ext2mimemap = _tmp;
                     }
                 }
             }
@@ -527,7 +527,7 @@ namespace EvnoLix
                 return null;
             }
             ext = ext.TrimStart(new char[] { '.' }).ToLower();
-            return (string)_ext2minemap[ext];
+            return (string)_ext2mimemap[ext];
         }
 
         private static void Add(string ext, string mime)
@@ -863,7 +863,7 @@ namespace EvnoLix
         }
 
         private static Hashtable _tmp = null;
-        private static Hashtable _ext2minemap = null;
+        private static Hashtable _ext2mimemap = null;
 
         private static object obj = new Object();
     }
