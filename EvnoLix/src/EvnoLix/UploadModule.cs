@@ -170,7 +170,7 @@ namespace EvnoLix {
 			return;
 		}
 
-		static Hashtable setStatus=Hashtable.Synchronized(new Hashtable());
+		static Hashtable activeUploadStatus=Hashtable.Synchronized(new Hashtable());
 
 		private static void HandleWithRewritePath(HttpContext context) {
 			if(rewritePath!=null){
@@ -335,7 +335,7 @@ namespace EvnoLix {
 			}
 
 			uploadStatus.Intercept=true;
-			setStatus[cacheID]=uploadStatus;
+			activeUploadStatus[cacheID]=uploadStatus;
 			try{
 				uploadStatus.UploadedLength=httpWorkerRequest.GetPreloadedEntityBodyLength();
 				EntityBodyHelper.ChangeToStreamModeIfNeeded(wrappedWorkerRequest,context);
@@ -356,7 +356,7 @@ namespace EvnoLix {
 				return;
 			}finally{
 				HttpRuntime.Cache.Insert(cacheID,uploadStatus,null,DateTime.MaxValue,TimeSpan.FromSeconds(30),CacheItemPriority.NotRemovable,null);
-				setStatus.Remove(cacheID);
+				activeUploadStatus.Remove(cacheID);
 				if(!EntityBodyHelper.IsStreamMode(wrappedWorkerRequest)) {
 					PreInitializeHttpRequest(context.Request,httpWorkerRequest);
 				}
@@ -365,7 +365,7 @@ namespace EvnoLix {
 
 		internal static void WriteUploadStatusJson(HttpContext context){
 			string cacheID=GetCacheID(context);
-			UploadStatus uploadStatus=(UploadStatus) setStatus[cacheID];
+			UploadStatus uploadStatus=(UploadStatus) activeUploadStatus[cacheID];
 			if(uploadStatus==null)uploadStatus=(UploadStatus)HttpRuntime.Cache[cacheID];
 			if(uploadStatus==null){
 				context.Response.Write("JSON:null");
