@@ -698,23 +698,23 @@ namespace EvnoLix {
 		Exception workerRequestException;
 		#endregion
 
-		private ArrayList objects;
+		private ArrayList providers;
 
 		internal static void RegisterProvider(HttpContext context,UploaderProvider provider){
 			UploadModule me=((UploadModule)context.Items[typeof(UploadModule)]);
 			if(me!=null){
-				if(me.objects==null){
-					me.objects=new ArrayList();
+				if(me.providers==null){
+					me.providers=new ArrayList();
 				}
-				me.objects.Add(provider);
+				me.providers.Add(provider);
 			}
 		}
 
 		private void HttpApplication_EndRequest(object sender, EventArgs e){
 			try{
 				HttpContext context=((HttpApplication)sender).Context;
-				if(objects!=null){
-					foreach(UploaderProvider provider in objects){
+				if(providers!=null){
+					foreach(UploaderProvider provider in providers){
 						if(!provider.IsDisposed) provider.Dispose();
 					}
 				}
@@ -777,7 +777,7 @@ namespace EvnoLix {
 			httpWorkerRequest=null;
 			wrappedWorkerRequest=null;
 			workerRequestException=null;
-			objects=null;
+			providers=null;
 
 			uploadStatus=new UploadStatus();
 			context.Items[typeof(UploadModule)]=this;
