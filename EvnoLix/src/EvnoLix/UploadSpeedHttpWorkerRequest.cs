@@ -128,8 +128,8 @@ namespace EvnoLix
 			}
 			else
 			{
-                int x= this._wr.ReadEntityBody(buffer,size);
-                this._status.UploadedLength+=x;
+                int read= this._wr.ReadEntityBody(buffer,size);
+                this._status.UploadedLength+=read;
                 if(bandwidthint>0)
                 {
                     while(true)
@@ -163,7 +163,7 @@ namespace EvnoLix
                         }
                     }
                 }
-                return x;
+                return read;
 			}
 		}
 	}
