@@ -14,9 +14,9 @@ namespace EvnoLix
 	/// </summary>
 	internal class EntityBodyHelper
 	{
-		public static HttpWorkerRequest New(HttpWorkerRequest wr, UploadStatus us)
+		public static HttpWorkerRequest New(HttpWorkerRequest wr, UploadStatus status)
 		{
-			return new ThrottledWorkerRequest(wr, us);
+			return new ThrottledWorkerRequest(wr, status);
 		}
 		public static void ChangeToStreamModeIfNeeded(HttpWorkerRequest wr, HttpContext context)
 		{
