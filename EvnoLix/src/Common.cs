@@ -84,17 +84,17 @@ internal class UploadHelpers
 		else
 		{
 			char[] chars=filepath.ToCharArray();
-			StringBuilder sb2=new StringBuilder();
+			StringBuilder sb=new StringBuilder();
 			foreach(char c in chars)
 			{
 				// Each disallowed character becomes "_x" plus its hex code plus "_", so '?' (63)
 				// becomes "_x3F_".
 				if (Array.IndexOf(totalinvalid,c)!=-1)
-					sb2.Append("_x").Append(((int)c).ToString("X")).Append("_");
+					sb.Append("_x").Append(((int)c).ToString("X")).Append("_");
 				else
-					sb2.Append(c);
+					sb.Append(c);
 			}
-			return sb2.ToString();
+			return sb.ToString();
 		}
 	}
 
