@@ -236,17 +236,17 @@ namespace EvnoLix
                 throw new Exception("file not exists");
             }
             string mimetype = GuessMimeType(filename);
-            string m = VerifyMimeType(provider, fileguid, mimetype);
-            if (m == null)
+            string mismatch = VerifyMimeType(provider, fileguid, mimetype);
+            if (mismatch == null)
             {
                 return;
             }
             
-            if (m == "len")
+            if (mismatch == "len")
             {
                 throw new Exception("The file is corrupt or has an incorrect extension! ");
             }
-            else if (m == "byte")
+            else if (mismatch == "byte")
             {
                 throw new Exception("The file is corrupt or has an incorrect extension. ");
             }
