@@ -511,7 +511,7 @@ namespace EvnoLix
         {
             if (_ext2mimemap == null)
             {
-                lock (obj)
+                lock (mapLock)
                 {
                     if (_ext2mimemap == null)
                     {
@@ -865,6 +865,6 @@ namespace EvnoLix
         private static Hashtable _tmp = null;
         private static Hashtable _ext2mimemap = null;
 
-        private static object obj = new Object();
+        private static object mapLock = new Object();
     }
 }
