@@ -37,7 +37,7 @@ namespace EvnoLix
 
 	internal class ThrottledWorkerRequest:WorkerRequestForwarder
 	{
-		DateTime _lastDate;
+		DateTime _startTime;
         UploadStatus _status;
         static string _bandwidth=UploadHelpers.AppSettings["EvnoLix.AjaxUploader.UploadSpeedKB"];
         int bandwidthint=0;
@@ -48,7 +48,7 @@ namespace EvnoLix
 
 		public ThrottledWorkerRequest(HttpWorkerRequest wr, UploadStatus status):base(wr)
 		{
-            this._lastDate=DateTime.Now;
+            this._startTime=DateTime.Now;
             this._status=status;
 
             byte[] buffer=wr.GetPreloadedEntityBody();
@@ -134,7 +134,7 @@ namespace EvnoLix
                 {
                     while(true)
                     {
-                        TimeSpan span=DateTime.Now-this._lastDate;
+                        TimeSpan span=DateTime.Now-this._startTime;
                         if(span.TotalSeconds>0)
                         {
                             double currentspeed=this._status.UploadedLength/span.TotalSeconds;
