@@ -440,9 +440,9 @@ internal class UploadHelpers
 		string h="0123456789ABCDEF";
 		// Emits a two-digit \x escape from the low byte, so '<' (0x3C) becomes "\x3C"; only ASCII
 		// characters are matched, so the byte fits.
-		int i2=((int)c) & 0xf;
-		int i1=(((int)c) & 0xF0)/16;
-		return @"\x"+h[i1]+h[i2];
+		int low=c & 0xf;
+		int high=(c & 0xF0)/16;
+		return @"\x"+h[high]+h[low];
 	}
 	#endregion
 
