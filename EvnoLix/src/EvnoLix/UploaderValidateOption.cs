@@ -51,16 +51,16 @@ namespace EvnoLix
                 UploadHelpers.GetDefaultMaxSizeKB(out kb);
             }
 
-            int g;
-            if (UploadHelpers.GetGlobalMaxSizeKB(out g))
+            int globalKB;
+            if (UploadHelpers.GetGlobalMaxSizeKB(out globalKB))
             {
                 if(kb > 0)
                 {
-                    return Math.Min(kb, g);
+                    return Math.Min(kb, globalKB);
                 }
                 else
                 {
-                    return g;
+                    return globalKB;
                 }
             }
             else
