@@ -84,17 +84,17 @@ internal class UploadHelpers
 		else
 		{
 			char[] chars=filepath.ToCharArray();
-			StringBuilder sb2=new StringBuilder();
+			StringBuilder sb=new StringBuilder();
 			foreach(char c in chars)
 			{
 				// Each disallowed character becomes "_x" plus its hex code plus "_", so '?' (63)
 				// becomes "_x3F_".
 				if (Array.IndexOf(totalinvalid,c)!=-1)
-					sb2.Append("_x").Append(((int)c).ToString("X")).Append("_");
+					sb.Append("_x").Append(((int)c).ToString("X")).Append("_");
 				else
-					sb2.Append(c);
+					sb.Append(c);
 			}
-			return sb2.ToString();
+			return sb.ToString();
 		}
 	}
 
@@ -440,9 +440,9 @@ internal class UploadHelpers
 		string h="0123456789ABCDEF";
 		// Emits a two-digit \x escape from the low byte, so '<' (0x3C) becomes "\x3C"; only ASCII
 		// characters are matched, so the byte fits.
-		int i2=((int)c) & 0xf;
-		int i1=(((int)c) & 0xF0)/16;
-		return @"\x"+h[i1]+h[i2];
+		int low=c & 0xf;
+		int high=(c & 0xF0)/16;
+		return @"\x"+h[high]+h[low];
 	}
 	#endregion
 

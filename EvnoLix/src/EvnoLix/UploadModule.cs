@@ -170,7 +170,7 @@ namespace EvnoLix {
 			return;
 		}
 
-		static Hashtable setStatus=Hashtable.Synchronized(new Hashtable());
+		static Hashtable activeUploadStatus=Hashtable.Synchronized(new Hashtable());
 
 		private static void HandleWithRewritePath(HttpContext context) {
 			if(rewritePath!=null){
@@ -335,7 +335,7 @@ namespace EvnoLix {
 			}
 
 			uploadStatus.Intercept=true;
-			setStatus[cacheID]=uploadStatus;
+			activeUploadStatus[cacheID]=uploadStatus;
 			try{
 				uploadStatus.UploadedLength=httpWorkerRequest.GetPreloadedEntityBodyLength();
 				EntityBodyHelper.ChangeToStreamModeIfNeeded(wrappedWorkerRequest,context);
@@ -356,7 +356,7 @@ namespace EvnoLix {
 				return;
 			}finally{
 				HttpRuntime.Cache.Insert(cacheID,uploadStatus,null,DateTime.MaxValue,TimeSpan.FromSeconds(30),CacheItemPriority.NotRemovable,null);
-				setStatus.Remove(cacheID);
+				activeUploadStatus.Remove(cacheID);
 				if(!EntityBodyHelper.IsStreamMode(wrappedWorkerRequest)) {
 					PreInitializeHttpRequest(context.Request,httpWorkerRequest);
 				}
@@ -365,7 +365,7 @@ namespace EvnoLix {
 
 		internal static void WriteUploadStatusJson(HttpContext context){
 			string cacheID=GetCacheID(context);
-			UploadStatus uploadStatus=(UploadStatus) setStatus[cacheID];
+			UploadStatus uploadStatus=(UploadStatus) activeUploadStatus[cacheID];
 			if(uploadStatus==null)uploadStatus=(UploadStatus)HttpRuntime.Cache[cacheID];
 			if(uploadStatus==null){
 				context.Response.Write("JSON:null");
@@ -553,7 +553,7 @@ namespace EvnoLix {
 
 
 		private void HandleStreamUpload(HttpContext context) {
-			if(! HandlerWillExectue(context)){
+			if(! HandlerWillExecute(context)){
 				HandleAddonUpload(context);
 				CompleteRequest(context);
 				return;
@@ -698,23 +698,23 @@ namespace EvnoLix {
 		Exception workerRequestException;
 		#endregion
 
-		private ArrayList objects;
+		private ArrayList providers;
 
 		internal static void RegisterProvider(HttpContext context,UploaderProvider provider){
 			UploadModule me=((UploadModule)context.Items[typeof(UploadModule)]);
 			if(me!=null){
-				if(me.objects==null){
-					me.objects=new ArrayList();
+				if(me.providers==null){
+					me.providers=new ArrayList();
 				}
-				me.objects.Add(provider);
+				me.providers.Add(provider);
 			}
 		}
 
 		private void HttpApplication_EndRequest(object sender, EventArgs e){
 			try{
 				HttpContext context=((HttpApplication)sender).Context;
-				if(objects!=null){
-					foreach(UploaderProvider provider in objects){
+				if(providers!=null){
+					foreach(UploaderProvider provider in providers){
 						if(!provider.IsDisposed) provider.Dispose();
 					}
 				}
@@ -729,7 +729,7 @@ namespace EvnoLix {
 
 		}
 
-		bool HandlerWillExectue(HttpContext context){
+		bool HandlerWillExecute(HttpContext context){
 			if(context.Request.ContentLength < 200*1024 ){
 				return false;
 			}
@@ -777,7 +777,7 @@ namespace EvnoLix {
 			httpWorkerRequest=null;
 			wrappedWorkerRequest=null;
 			workerRequestException=null;
-			objects=null;
+			providers=null;
 
 			uploadStatus=new UploadStatus();
 			context.Items[typeof(UploadModule)]=this;
@@ -790,7 +790,7 @@ namespace EvnoLix {
 			if(!isResource){
 				string uploadModuleParam=UploadHelpers.GetUploadParam(context,"UseUploadModule");
 				string checkStatus=UploadHelpers.GetUploadParam(context,"CheckUploadStatus");
-				if(uploadModuleParam!=null && checkStatus!="True" && HandlerWillExectue(context)){
+				if(uploadModuleParam!=null && checkStatus!="True" && HandlerWillExecute(context)){
 					try{
 						uploadStatus.ContentLength=context.Request.ContentLength;
 						uploadStatus.UploadedLength=0;

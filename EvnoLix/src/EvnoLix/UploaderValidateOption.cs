@@ -51,16 +51,16 @@ namespace EvnoLix
                 UploadHelpers.GetDefaultMaxSizeKB(out kb);
             }
 
-            int g;
-            if (UploadHelpers.GetGlobalMaxSizeKB(out g))
+            int globalKB;
+            if (UploadHelpers.GetGlobalMaxSizeKB(out globalKB))
             {
                 if(kb > 0)
                 {
-                    return Math.Min(kb, g);
+                    return Math.Min(kb, globalKB);
                 }
                 else
                 {
-                    return g;
+                    return globalKB;
                 }
             }
             else
@@ -236,17 +236,17 @@ namespace EvnoLix
                 throw new Exception("file not exists");
             }
             string mimetype = GuessMimeType(filename);
-            string m = VerifyMimeType(provider, fileguid, mimetype);
-            if (m == null)
+            string mismatch = VerifyMimeType(provider, fileguid, mimetype);
+            if (mismatch == null)
             {
                 return;
             }
             
-            if (m == "len")
+            if (mismatch == "len")
             {
                 throw new Exception("The file is corrupt or has an incorrect extension! ");
             }
-            else if (m == "byte")
+            else if (mismatch == "byte")
             {
                 throw new Exception("The file is corrupt or has an incorrect extension. ");
             }
@@ -509,15 +509,15 @@ namespace EvnoLix
 
         private static string GuessMimeType(string filename)
         {
-            if (_ext2minemap == null)
+            if (_ext2mimemap == null)
             {
-                lock (obj)
+                lock (mapLock)
                 {
-                    if (_ext2minemap == null)
+                    if (_ext2mimemap == null)
                     {
                         _tmp = new Hashtable();
                         InitExt2Map();
-                        _ext2minemap = _tmp;
+                        _ext2mimemap = _tmp;
                     }
                 }
             }
@@ -527,7 +527,7 @@ namespace EvnoLix
                 return null;
             }
             ext = ext.TrimStart(new char[] { '.' }).ToLower();
-            return (string)_ext2minemap[ext];
+            return (string)_ext2mimemap[ext];
         }
 
         private static void Add(string ext, string mime)
@@ -863,8 +863,8 @@ namespace EvnoLix
         }
 
         private static Hashtable _tmp = null;
-        private static Hashtable _ext2minemap = null;
+        private static Hashtable _ext2mimemap = null;
 
-        private static object obj = new Object();
+        private static object mapLock = new Object();
     }
 }

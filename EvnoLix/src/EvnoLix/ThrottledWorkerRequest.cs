@@ -14,9 +14,9 @@ namespace EvnoLix
 	/// </summary>
 	internal class EntityBodyHelper
 	{
-		public static HttpWorkerRequest New(HttpWorkerRequest wr, UploadStatus us)
+		public static HttpWorkerRequest New(HttpWorkerRequest wr, UploadStatus status)
 		{
-			return new ThrottledWorkerRequest(wr, us);
+			return new ThrottledWorkerRequest(wr, status);
 		}
 		public static void ChangeToStreamModeIfNeeded(HttpWorkerRequest wr, HttpContext context)
 		{
@@ -37,7 +37,7 @@ namespace EvnoLix
 
 	internal class ThrottledWorkerRequest:WorkerRequestForwarder
 	{
-		DateTime _lastDate;
+		DateTime _startTime;
         UploadStatus _status;
         static string _bandwidth=UploadHelpers.AppSettings["EvnoLix.AjaxUploader.UploadSpeedKB"];
         int bandwidthint=0;
@@ -48,7 +48,7 @@ namespace EvnoLix
 
 		public ThrottledWorkerRequest(HttpWorkerRequest wr, UploadStatus status):base(wr)
 		{
-            this._lastDate=DateTime.Now;
+            this._startTime=DateTime.Now;
             this._status=status;
 
             byte[] buffer=wr.GetPreloadedEntityBody();
@@ -128,13 +128,13 @@ namespace EvnoLix
 			}
 			else
 			{
-                int x= this._wr.ReadEntityBody(buffer,size);
-                this._status.UploadedLength+=x;
+                int read= this._wr.ReadEntityBody(buffer,size);
+                this._status.UploadedLength+=read;
                 if(bandwidthint>0)
                 {
                     while(true)
                     {
-                        TimeSpan span=DateTime.Now-this._lastDate;
+                        TimeSpan span=DateTime.Now-this._startTime;
                         if(span.TotalSeconds>0)
                         {
                             double currentspeed=this._status.UploadedLength/span.TotalSeconds;
@@ -163,7 +163,7 @@ namespace EvnoLix
                         }
                     }
                 }
-                return x;
+                return read;
 			}
 		}
 	}
