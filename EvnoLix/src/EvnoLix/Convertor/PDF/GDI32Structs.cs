@@ -127,11 +127,3 @@ namespace EvnoLix.Convertor.PDF
 namespace EvnoLix.PDF
 {
 }
-
-namespace EvnoLix.Convertor.XTF
-{
-}
-
-namespace EvnoLix.Convertor.TestXFA
-{
-}

@@ -16,10 +16,6 @@ using System.Drawing.Imaging;
 
 using System.Text;
 
-using EvnoLix.Convertor.XTF;
-
-using EvnoLix.Convertor.TestXFA;
-
 
 
 namespace EvnoLix.Convertor.PDF
