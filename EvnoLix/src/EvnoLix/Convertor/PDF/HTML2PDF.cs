@@ -511,22 +511,22 @@ namespace EvnoLix.Convertor.PDF
                 TableCols tablecols = (TableCols)_tableGrid[_tableGrid.Count-1];
                 // A null current column means there are more cells than columns, so the extra cell
                 // is dropped.
-                if(tablecols.CurreCol == null)
+                if(tablecols.CurrCol == null)
                     return;
-                currFs.Align = tablecols.CurreCol.Rect.Align;
-                int cellwidth = tablecols.CurreCol.Rect.Width;
-                if(tablecols.CurreCol.ColSpan > 1) {
+                currFs.Align = tablecols.CurrCol.Rect.Align;
+                int cellwidth = tablecols.CurrCol.Rect.Width;
+                if(tablecols.CurrCol.ColSpan > 1) {
                     // A spanning cell adds the widths of the columns it covers; for example, a
                     // colspan of 3 starting at column 1 adds the widths of columns 2 and 3.
-                    for(int x=tablecols.IndexOf(tablecols.CurreCol)+1;x<tablecols.IndexOf(tablecols.CurreCol)+tablecols.CurreCol.ColSpan; x++) {
+                    for(int x=tablecols.IndexOf(tablecols.CurrCol)+1;x<tablecols.IndexOf(tablecols.CurrCol)+tablecols.CurrCol.ColSpan; x++) {
                         cellwidth += tablecols[x].Rect.Width;
                     }
                 }
                 #region create table field
-                PDFRect pc = new PDFRect(_doc,cellwidth,tablecols.CurreWidth);
-                pc.ShowCol = tablecols.CurreCol.ColSpan;
-                pc.ShowRow = tablecols.CurreCol.RowSpan;
-                tablecols.CurreCol.Rect.AssignTo(pc.Rect);
+                PDFRect pc = new PDFRect(_doc,cellwidth,tablecols.CurrLeft);
+                pc.ShowCol = tablecols.CurrCol.ColSpan;
+                pc.ShowRow = tablecols.CurrCol.RowSpan;
+                tablecols.CurrCol.Rect.AssignTo(pc.Rect);
 
                 _currRects.Add(_currRect);
                 _currRect.CurrLine.AddRect(pc);
@@ -679,11 +679,11 @@ namespace EvnoLix.Convertor.PDF
             }
             else if(root.TagName.Equals("td") || root.TagName.Equals("th")) {
                 TableCols tablecols = (TableCols)_tableGrid[_tableGrid.Count-1];
-                tablecols.CurreCol.IsUsed = true;
+                tablecols.CurrCol.IsUsed = true;
                 _currRect.Finished();
                 // A cell is at least as tall as its column's declared height.
-                if(tablecols.CurreCol.Rect.Height > _currRect.Height) {
-                    _currRect.Height = tablecols.CurreCol.Rect.Height;
+                if(tablecols.CurrCol.Rect.Height > _currRect.Height) {
+                    _currRect.Height = tablecols.CurrCol.Rect.Height;
                 }
                 int heigh = _currRect.Height;
                 int showRow = _currRect.ShowRow;

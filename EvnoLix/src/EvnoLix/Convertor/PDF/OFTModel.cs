@@ -761,7 +761,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public int CurreWidth
+		public int CurrLeft
 
 		{
 
@@ -868,7 +868,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public TableCol CurreCol
+		public TableCol CurrCol
 
 		{
 
