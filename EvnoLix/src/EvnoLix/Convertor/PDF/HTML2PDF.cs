@@ -524,8 +524,8 @@ namespace EvnoLix.Convertor.PDF
                 }
                 #region create table field
                 PDFRect pc = new PDFRect(_doc,cellwidth,tablecols.CurrLeft);
-                pc.ShowCol = tablecols.CurrCol.ColSpan;
-                pc.ShowRow = tablecols.CurrCol.RowSpan;
+                pc.ColSpan = tablecols.CurrCol.ColSpan;
+                pc.RowSpan = tablecols.CurrCol.RowSpan;
                 tablecols.CurrCol.Rect.AssignTo(pc.Rect);
 
                 _currRects.Add(_currRect);
@@ -686,7 +686,7 @@ namespace EvnoLix.Convertor.PDF
                     _currRect.Height = tablecols.CurrCol.Rect.Height;
                 }
                 int heigh = _currRect.Height;
-                int showRow = _currRect.ShowRow;
+                int showRow = _currRect.RowSpan;
                 if(_currRects.Count > 0) {
                     _currRect = (PDFRect)_currRects[_currRects.Count-1];
                 } else {

@@ -1072,9 +1072,9 @@ namespace EvnoLix.Convertor.PDF
 
 		private bool m_Finished=false;
 
-		private int m_ShowRow=1;
+		private int m_RowSpan=1;
 
-		private int m_ShowCol=1;
+		private int m_ColSpan=1;
 
 
 
@@ -1098,9 +1098,9 @@ namespace EvnoLix.Convertor.PDF
 
 			m_Doc = doc;
 
-			m_ShowRow = 1;
+			m_RowSpan = 1;
 
-			m_ShowCol = 1;
+			m_ColSpan = 1;
 
 		}
 
@@ -2167,7 +2167,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public int ShowRow
+		public int RowSpan
 
 		{
 
@@ -2175,7 +2175,7 @@ namespace EvnoLix.Convertor.PDF
 
 			{
 
-				return m_ShowRow;
+				return m_RowSpan;
 
 			}
 
@@ -2189,13 +2189,13 @@ namespace EvnoLix.Convertor.PDF
 
 				{
 
-					m_ShowRow = 1;
+					m_RowSpan = 1;
 
 				}
 
 				else
 
-					m_ShowRow = value - 1;
+					m_RowSpan = value - 1;
 
 			}
 
@@ -2203,7 +2203,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public int ShowCol
+		public int ColSpan
 
 		{
 
@@ -2211,7 +2211,7 @@ namespace EvnoLix.Convertor.PDF
 
 			{
 
-				return m_ShowCol;
+				return m_ColSpan;
 
 			}
 
@@ -2221,11 +2221,11 @@ namespace EvnoLix.Convertor.PDF
 
 				if (value <= 1)
 
-					m_ShowCol = 1;
+					m_ColSpan = 1;
 
 				else
 
-					m_ShowCol = value;
+					m_ColSpan = value;
 
 			}
 
@@ -2346,7 +2346,7 @@ namespace EvnoLix.Convertor.PDF
 								// A cell spanning columns only affects width at its last column.
 								// There it claims whatever its content needs beyond the columns
 								// already sized to its left.
-								if (this[j].SubRect(subindex).ShowCol > 1)
+								if (this[j].SubRect(subindex).ColSpan > 1)
 
 								{
 
@@ -2356,7 +2356,7 @@ namespace EvnoLix.Convertor.PDF
 
 										int all = 0;
 
-										for (int k = i - this[j].SubRect(subindex).ShowCol + 1; k < i; k++)
+										for (int k = i - this[j].SubRect(subindex).ColSpan + 1; k < i; k++)
 
 										{
 
@@ -2419,7 +2419,7 @@ namespace EvnoLix.Convertor.PDF
 								// This sums the widths of every column the cell covers, including
 								// the current one, to test whether the cell already fits exactly.
 								// Otherwise the cell is re-flowed to that width.
-								for (int k = i - this[j].SubRect(subindex).ShowCol + 1;  k <= i; k++)
+								for (int k = i - this[j].SubRect(subindex).ColSpan + 1;  k <= i; k++)
 
 								{
 
@@ -2553,7 +2553,7 @@ namespace EvnoLix.Convertor.PDF
 
 						{
 
-							if (this[i].SubRect(j).Height > curheight && this[i].SubRect(j).ShowRow<=1)
+							if (this[i].SubRect(j).Height > curheight && this[i].SubRect(j).RowSpan<=1)
 
 							{
 
@@ -2585,17 +2585,17 @@ namespace EvnoLix.Convertor.PDF
 
 					PDFRect rect = this[cur].SubRect(j);
 
-					if (rect != null && rect.ShowRow > 1)
+					if (rect != null && rect.RowSpan > 1)
 
 					{
 
-						int showrow = rect.ShowRow;
+						int rows = rect.RowSpan;
 
 						int lastheight = rect.Height;
 
 						int currheignt = 0;
 
-						for (int i = cur; i < Count && showrow > 0; showrow--, i++)
+						for (int i = cur; i < Count && rows > 0; rows--, i++)
 
 						{
 
@@ -2603,7 +2603,7 @@ namespace EvnoLix.Convertor.PDF
 
 						}
 
-						// A cell spanning several rows (ShowRow > 1) is compared with the summed
+						// A cell spanning several rows (RowSpan > 1) is compared with the summed
 						// heights of the rows it covers, starting at its own row. For example,
 						// rows of 20 and 25 under a cell of 60 give 45 < 60, so the last row grows
 						// by 60 - 45 - 3 = 12.
@@ -2623,9 +2623,9 @@ namespace EvnoLix.Convertor.PDF
 							// 3) is added to the last spanned row, and that row's cells are
 							// re-stretched to match. A span reaching past the table's end stops at its
 							// last row.
-							this[Math.Min(cur + rect.ShowRow, Count) - 1].LineHeight += lastheight - currheignt - 3;
+							this[Math.Min(cur + rect.RowSpan, Count) - 1].LineHeight += lastheight - currheignt - 3;
 
-							this[Math.Min(cur + rect.ShowRow, Count) - 1].AdjustRectHeight();
+							this[Math.Min(cur + rect.RowSpan, Count) - 1].AdjustRectHeight();
 
 						}
 
@@ -2641,7 +2641,7 @@ namespace EvnoLix.Convertor.PDF
 
 		/// <summary>
 		/// Maps a logical column index to the position of the cell covering it in a row line. Each
-		/// rect covers ShowCol columns from its StartCol. Returns -1 when no cell covers the
+		/// rect covers ColSpan columns from its StartCol. Returns -1 when no cell covers the
 		/// column.
 		/// </summary>
 		private int GetSubIndex(PDFTextLine line, int colindex)
@@ -2661,7 +2661,7 @@ namespace EvnoLix.Convertor.PDF
 				{
 
 					j = StartCol(line, i);
-					if (line.SubRect(i).ShowCol + j - 1 >= colindex && colindex >= j)
+					if (line.SubRect(i).ColSpan + j - 1 >= colindex && colindex >= j)
 
 					{
 
@@ -2673,7 +2673,7 @@ namespace EvnoLix.Convertor.PDF
 
 					{
 
-						j += line.SubRect(i).ShowCol;
+						j += line.SubRect(i).ColSpan;
 
 					}
 
@@ -2696,8 +2696,8 @@ namespace EvnoLix.Convertor.PDF
 			int j = StartCol(line, subindex);
 
 			// This is true when colindex is the last column the cell at subindex spans. For
-			// example, with this cell starting at column 2 and ShowCol 3, it ends at column 4.
-			return j + line.SubRect(subindex).ShowCol - colindex == 1;
+			// example, with this cell starting at column 2 and ColSpan 3, it ends at column 4.
+			return j + line.SubRect(subindex).ColSpan - colindex == 1;
 
 		}
 
@@ -2714,7 +2714,7 @@ namespace EvnoLix.Convertor.PDF
 		}
 
 		// The first column of the cell at subindex: each cell of a row takes the next columns
-		// not still held by a cell spanning rows (ShowRow) from a row above.
+		// not still held by a cell spanning rows (RowSpan) from a row above.
 		private int StartCol(PDFTextLine line, int subindex)
 		{
 			int[] held = new int[m_ColCount];
@@ -2730,9 +2730,9 @@ namespace EvnoLix.Convertor.PDF
 						j++;
 					if (this[r] == line && i == subindex)
 						return j;
-					for (int k = j; k < j + rect.ShowCol && k < m_ColCount; k++)
-						held[k] = rect.ShowRow;
-					j += rect.ShowCol;
+					for (int k = j; k < j + rect.ColSpan && k < m_ColCount; k++)
+						held[k] = rect.RowSpan;
+					j += rect.ColSpan;
 				}
 				for (int k = 0; k < m_ColCount; k++)
 				{

@@ -263,7 +263,7 @@ namespace EvnoLix.Convertor.PDF
 
 	/// <summary>
 	/// One column of a table row. RowSpan counts one more than the rows a spanning cell covers
-	/// (TableCols.DecSpans counts it down after each row; PDFRect.ShowRow takes one off again).
+	/// (TableCols.DecSpans counts it down after each row; PDFRect.RowSpan takes one off again).
 	/// </summary>
 	public class TableCol
 	{
