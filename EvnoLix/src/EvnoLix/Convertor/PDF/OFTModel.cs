@@ -1054,7 +1054,7 @@ namespace EvnoLix.Convertor.PDF
 
 		private int m_Width;
 
-		private int m_OrgWidth;
+		private int m_InnerWidth;
 
 		private int m_Height = 10;
 
@@ -1086,7 +1086,7 @@ namespace EvnoLix.Convertor.PDF
 
 			m_Style = new RectStyle();
 
-			m_OrgWidth = width;
+			m_InnerWidth = width;
 
 			m_Width = width;
 
@@ -1106,12 +1106,12 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		private void AdjstWidth()
+		private void AdjustInnerWidth()
 
 		{
 
 			// The usable content width is the rect width less the left and right border margins.
-			m_OrgWidth = m_Width - m_Style.LeftBorder.Margin - m_Style.RightBorder.Margin;
+			m_InnerWidth = m_Width - m_Style.LeftBorder.Margin - m_Style.RightBorder.Margin;
 
 		}
 
@@ -1317,7 +1317,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-				subline.RenderPDF(m_Doc, (int)m_OrgWidth, m_Left + m_Style.LeftBorder.Margin);
+				subline.RenderPDF(m_Doc, (int)m_InnerWidth, m_Left + m_Style.LeftBorder.Margin);
 
 
 
@@ -1382,7 +1382,7 @@ namespace EvnoLix.Convertor.PDF
 
 		{
 
-			AdjstWidth();
+			AdjustInnerWidth();
 
 			object S_Object=null;
 
@@ -1520,7 +1520,7 @@ namespace EvnoLix.Convertor.PDF
 
 		{
 
-			AdjstWidth();
+			AdjustInnerWidth();
 
 			if (m_CurrLine.CurrWidth > 0)
 
@@ -1536,9 +1536,9 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			if (line.Width > m_OrgWidth)
+			if (line.Width > m_InnerWidth)
 
-				line.Width = m_OrgWidth;
+				line.Width = m_InnerWidth;
 
 
 
@@ -1572,7 +1572,7 @@ namespace EvnoLix.Convertor.PDF
 
 			}
 
-			AdjstWidth();
+			AdjustInnerWidth();
 
 
 
@@ -1656,19 +1656,19 @@ namespace EvnoLix.Convertor.PDF
 
 
 			// Images wider than the content are scaled down proportionally to the content width.
-			if (width > m_OrgWidth)
+			if (width > m_InnerWidth)
 
 			{
 
-				height = m_OrgWidth * height / width;
+				height = m_InnerWidth * height / width;
 
-				width = m_OrgWidth;
+				width = m_InnerWidth;
 
 			}
 
 
 
-			if (m_CurrLine.CurrWidth + width > m_OrgWidth)
+			if (m_CurrLine.CurrWidth + width > m_InnerWidth)
 
 			{
 
@@ -2036,7 +2036,7 @@ namespace EvnoLix.Convertor.PDF
 
 			m_Style.Width = width;
 
-			AdjstWidth();
+			AdjustInnerWidth();
 
 
 
