@@ -365,13 +365,13 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public void RenderPDF(PDFDocument doc, int swidth, int sleft)
+		public void RenderPDF(PDFDocument doc, int contentWidth, int left)
 
 		{
 
-			m_ContentWidth = swidth;
+			m_ContentWidth = contentWidth;
 
-			m_Left = sleft;
+			m_Left = left;
 
 			AdjustX();
 
@@ -594,11 +594,11 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public PDFSubText AddText(string content, object style, int width,object obj)
+		public PDFSubText AddText(string content, object style, int width,object link)
 
 		{
 
-			PDFSubText text = new PDFSubText(content, width, style, ContentType.Text, obj);
+			PDFSubText text = new PDFSubText(content, width, style, ContentType.Text, link);
 
 			this.m_array.Add(text);
 
@@ -630,13 +630,13 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public PDFSubText AddImage(string content, int width,object Image, object link)
+		public PDFSubText AddImage(string content, int width,object image, object link)
 
 		{
 
 			PDFSubText text = new PDFSubText(content, width, null, ContentType.Image, link);
 
-			text.ImageObject=Image;
+			text.ImageObject=image;
 
 			this.m_array.Add(text);
 
@@ -1378,13 +1378,13 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public object AddText(string text, FontStyle fontStyle, bool warp,PDFAnchor anchor)
+		public object AddText(string text, FontStyle fontStyle, bool wrap,PDFAnchor anchor)
 
 		{
 
 			AdjustInnerWidth();
 
-			object S_Object=null;
+			object subText=null;
 
 
 
@@ -1392,7 +1392,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			if (warp)
+			if (wrap)
 
 			{
 
@@ -1454,19 +1454,19 @@ namespace EvnoLix.Convertor.PDF
 
 					// Internal links match anchors by lower-cased name without the '#'. An unknown
 					// name leaves linkobj as the passed anchor.
-					string tmpstr = fontStyle.Link.Substring(1).ToLower();
+					string anchorName = fontStyle.Link.Substring(1).ToLower();
 
-					int anchorindex = m_Doc.Anchors.IndexOf(tmpstr);
+					int anchorindex = m_Doc.Anchors.IndexOf(anchorName);
 
 					if (anchorindex!=-1)
 
 					{
 
-						PDFAnchor tmp = m_Doc.Anchors[anchorindex];
+						PDFAnchor target = m_Doc.Anchors[anchorindex];
 
 						linkobj = m_Doc.CreateGoToLinkObj();
 
-						tmp.AnchorObj = (PDFObject)linkobj;
+						target.AnchorObj = (PDFObject)linkobj;
 
 					}
 
@@ -1474,7 +1474,7 @@ namespace EvnoLix.Convertor.PDF
 
 				}
 
-				S_Object = m_CurrLine.AddText(sub, fontStyle, (int)PDFUtils.StrLen(sub, fontStyle.FontSize),linkobj);
+				subText = m_CurrLine.AddText(sub, fontStyle, (int)PDFUtils.StrLen(sub, fontStyle.FontSize),linkobj);
 
 				// The anchor binds to the first piece of text only, so a jump lands at the start
 				// of the run.
@@ -1482,7 +1482,7 @@ namespace EvnoLix.Convertor.PDF
 
 				{
 
-					anchor.TargetObj = (PDFSubText)S_Object;
+					anchor.TargetObj = (PDFSubText)subText;
 
 					anchor = null;
 
@@ -1510,7 +1510,7 @@ namespace EvnoLix.Convertor.PDF
 
 			}
 
-			return S_Object;
+			return subText;
 
 		}
 
@@ -1692,19 +1692,19 @@ namespace EvnoLix.Convertor.PDF
 
 			{
 
-				string tmpstr = fontStyle.Link.Substring(1).ToLower();
+				string anchorName = fontStyle.Link.Substring(1).ToLower();
 
-				int anchorindex = m_Doc.Anchors.IndexOf(tmpstr);
+				int anchorindex = m_Doc.Anchors.IndexOf(anchorName);
 
 				if (anchorindex != -1)
 
 				{
 
-					PDFAnchor tmp = m_Doc.Anchors[anchorindex];
+					PDFAnchor target = m_Doc.Anchors[anchorindex];
 
 					linkobj = m_Doc.CreateGoToLinkObj();
 
-					tmp.AnchorObj = (PDFObject)linkobj;
+					target.AnchorObj = (PDFObject)linkobj;
 
 				}
 
@@ -1716,13 +1716,13 @@ namespace EvnoLix.Convertor.PDF
 
 			m_CurrLine.Align = fontStyle.Align;
 
-			PDFSubText image2 = m_CurrLine.AddImage(" /Im" + index + " Do", (int)width, pdfImage,linkobj);
+			PDFSubText imageText = m_CurrLine.AddImage(" /Im" + index + " Do", (int)width, pdfImage,linkobj);
 
 			if (anchor!=null)
 
 			{
 
-				anchor.TargetObj = image2;
+				anchor.TargetObj = imageText;
 
 			}
 
@@ -1738,7 +1738,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			return image2;
+			return imageText;
 
 		}
 
@@ -2040,13 +2040,13 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			ArrayList lastcontent = new ArrayList();
+			ArrayList newLines = new ArrayList();
 
 			// This assumes at least one line exists. The constructor always adds one through
 			// NewLine.
 			PDFTextLine subline = (PDFTextLine)this[0];
 
-			lastcontent.Add(subline);
+			newLines.Add(subline);
 
 
 
@@ -2060,7 +2060,7 @@ namespace EvnoLix.Convertor.PDF
 
 					subline = new PDFTextLine(m_Doc);
 
-					lastcontent.Add(subline);
+					newLines.Add(subline);
 
 					subline.Align = this[i].Align;
 
@@ -2095,7 +2095,7 @@ namespace EvnoLix.Convertor.PDF
 
 						PDFTextLine newline = new PDFTextLine(m_Doc);
 
-						lastcontent.Add(newline);
+						newLines.Add(newline);
 
 						newline.Align = this[i].Align;
 
@@ -2113,11 +2113,11 @@ namespace EvnoLix.Convertor.PDF
 
 							FontStyle fontstyle = (FontStyle)this[i].SubText(j).Style;
 
-							string freesize1 = PDFUtils.GetLenText(ref text, fontstyle.FontSize, width - subline.CurrWidth);
+							string sub = PDFUtils.GetLenText(ref text, fontstyle.FontSize, width - subline.CurrWidth);
 
-							subline.AddText(freesize1, fontstyle,(int)PDFUtils.StrLen(freesize1, fontstyle.FontSize),(PDFObject)this[i].SubText(j).LinkObject);
+							subline.AddText(sub, fontstyle,(int)PDFUtils.StrLen(sub, fontstyle.FontSize),(PDFObject)this[i].SubText(j).LinkObject);
 
-							subline.CurrWidth += (int)PDFUtils.StrLen(freesize1, fontstyle.FontSize);
+							subline.CurrWidth += (int)PDFUtils.StrLen(sub, fontstyle.FontSize);
 
 
 
@@ -2157,7 +2157,7 @@ namespace EvnoLix.Convertor.PDF
 
 			m_Lines = null;
 
-			m_Lines = lastcontent;
+			m_Lines = newLines;
 
 
 
@@ -2295,7 +2295,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			bool[] cols2 = new bool[m_ColCount];
+			bool[] autoCols = new bool[m_ColCount];
 
 			int startleft = 0;
 
@@ -2303,7 +2303,7 @@ namespace EvnoLix.Convertor.PDF
 
 			{
 
-				cols2[i] = true;
+				autoCols[i] = true;
 
 				for (int j = 0; j < Count; j++)
 
@@ -2318,14 +2318,14 @@ namespace EvnoLix.Convertor.PDF
 					{
 
 						// A cell with an explicit width fixes the column at that width. The column
-						// is then excluded from the auto-fit and surplus passes (cols2 false).
+						// is then excluded from the auto-fit and surplus passes (autoCols false).
 						if (this[j].SubRect(subindex).Rect.OrginWidth != -1)
 
 						{
 
 							cols[i] = this[j].SubRect(subindex).Rect.OrginWidth;
 
-							cols2[i] = false;
+							autoCols[i] = false;
 
 							break;
 
@@ -2394,7 +2394,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-				if (cols2[i])
+				if (autoCols[i])
 
 				{
 
@@ -2505,7 +2505,7 @@ namespace EvnoLix.Convertor.PDF
 
 				{
 
-					if (cols2[i])
+					if (autoCols[i])
 
 					{
 
@@ -2591,15 +2591,15 @@ namespace EvnoLix.Convertor.PDF
 
 						int rows = rect.RowSpan;
 
-						int lastheight = rect.Height;
+						int rectHeight = rect.Height;
 
-						int currheignt = 0;
+						int rowsHeight = 0;
 
 						for (int i = cur; i < Count && rows > 0; rows--, i++)
 
 						{
 
-							currheignt += this[i].LineHeight;
+							rowsHeight += this[i].LineHeight;
 
 						}
 
@@ -2607,11 +2607,11 @@ namespace EvnoLix.Convertor.PDF
 						// heights of the rows it covers, starting at its own row. For example,
 						// rows of 20 and 25 under a cell of 60 give 45 < 60, so the last row grows
 						// by 60 - 45 - 3 = 12.
-						if (currheignt > lastheight)
+						if (rowsHeight > rectHeight)
 
 						{
 
-							rect.Height = currheignt;
+							rect.Height = rowsHeight;
 
 						}
 
@@ -2623,7 +2623,7 @@ namespace EvnoLix.Convertor.PDF
 							// 3) is added to the last spanned row, and that row's cells are
 							// re-stretched to match. A span reaching past the table's end stops at its
 							// last row.
-							this[Math.Min(cur + rect.RowSpan, Count) - 1].LineHeight += lastheight - currheignt - 3;
+							this[Math.Min(cur + rect.RowSpan, Count) - 1].LineHeight += rectHeight - rowsHeight - 3;
 
 							this[Math.Min(cur + rect.RowSpan, Count) - 1].AdjustRectHeight();
 
