@@ -398,7 +398,7 @@ namespace EvnoLix.Convertor.PDF
 						// PDF places content from the bottom left, so items are positioned at
 						// LastY less the line height and margin. startx accumulates the widths of
 						// the items before this one.
-						sb.Append(string.Format("q {0} 0 0 {1} {2} {3} cm {4} Q\n", text.Width, m_Height, startx + X, m_LastY - m_Height - LineMargin, (string)text.Content));
+						sb.Append(string.Format("q {0} 0 0 {1} {2} {3} cm {4} Q\n", text.Width, m_Height, startx + X, m_LastY - m_Height - LineMargin, text.Content));
 
 						doc.CurrenPage.AddImage((PDFImageObject)text.ImageObject);
 
@@ -777,7 +777,7 @@ namespace EvnoLix.Convertor.PDF
 
 					if (this[i].Rect.Width > 0)
 
-						width += (int)this[i].Rect.Width;
+						width += this[i].Rect.Width;
 
 				}
 
@@ -1154,7 +1154,7 @@ namespace EvnoLix.Convertor.PDF
 
 			line.Height = h ;
 
-			if ((int)m_Style.LeftBorder.Type != 0)
+			if (m_Style.LeftBorder.Type != RectBorderType.None)
 
 			{
 
@@ -1168,7 +1168,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			if ((int)m_Style.RightBorder.Type != 0)
+			if (m_Style.RightBorder.Type != RectBorderType.None)
 
 			{
 
@@ -1258,7 +1258,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			if ((int)m_Style.TopBorder.Type != 0)
+			if (m_Style.TopBorder.Type != RectBorderType.None)
 
 			{
 
@@ -1317,7 +1317,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-				subline.RenderPDF(m_Doc, (int)m_InnerWidth, m_Left + m_Style.LeftBorder.Margin);
+				subline.RenderPDF(m_Doc, m_InnerWidth, m_Left + m_Style.LeftBorder.Margin);
 
 
 
@@ -1329,7 +1329,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			if ((int)m_Style.BottomBorder.Type != 0)
+			if (m_Style.BottomBorder.Type != RectBorderType.None)
 
 			{
 
@@ -1716,7 +1716,7 @@ namespace EvnoLix.Convertor.PDF
 
 			m_CurrLine.Align = fontStyle.Align;
 
-			PDFSubText imageText = m_CurrLine.AddImage(" /Im" + index + " Do", (int)width, pdfImage,linkobj);
+			PDFSubText imageText = m_CurrLine.AddImage(" /Im" + index + " Do", width, pdfImage,linkobj);
 
 			if (anchor!=null)
 
@@ -2044,7 +2044,7 @@ namespace EvnoLix.Convertor.PDF
 
 			// This assumes at least one line exists. The constructor always adds one through
 			// NewLine.
-			PDFTextLine subline = (PDFTextLine)this[0];
+			PDFTextLine subline = this[0];
 
 			newLines.Add(subline);
 
@@ -2123,7 +2123,7 @@ namespace EvnoLix.Convertor.PDF
 
 							newline.AddText(text, fontstyle, (int)PDFUtils.StrLen(text, fontstyle.FontSize),(PDFObject)this[i].SubText(j).LinkObject);
 
-							newline.CurrWidth += (int)PDFUtils.StrLen(text, fontstyle.FontSize); ;
+							newline.CurrWidth += (int)PDFUtils.StrLen(text, fontstyle.FontSize);
 
 						}
 
@@ -2380,7 +2380,7 @@ namespace EvnoLix.Convertor.PDF
 
 								{
 
-									cols[i] = (int)this[j].SubRect(subindex).ContentWidth + padding;
+									cols[i] = this[j].SubRect(subindex).ContentWidth + padding;
 
 								}
 
