@@ -307,7 +307,7 @@ namespace EvnoLix.Convertor.PDF
                 cssIdx = root.Css.Css.IndexOf("size",CssType.ForAll,"");
                 if(cssIdx != -1) {		// if font-size not specified, use size
                     sstr = root.Css.Css[cssIdx].Value.Trim();
-                    currFs.FontSize = (uint)HTMLTree.FontSizeFromHTML(sstr);
+                    currFs.FontSize = (uint)HTMLTree.SizeFromHTML(sstr);
                     // Size is from 1 to 7, map to 10 to 34
                     currFs.FontSize = (currFs.FontSize-1)*2+10;
                     // We need to render one time each to solve the font size problem
@@ -317,7 +317,7 @@ namespace EvnoLix.Convertor.PDF
             else
             {
                 str = root.Css.Css[cssIdx].Value.Trim();
-                currFs.FontSize = (uint)HTMLTree.FontSizeFromHTML(str);
+                currFs.FontSize = (uint)HTMLTree.SizeFromHTML(str);
             }
             #endregion
 
@@ -624,11 +624,11 @@ namespace EvnoLix.Convertor.PDF
                     ImageStyle ims = new ImageStyle(src);
                     Param widthParam = root.Param.ByName("width");
                     if(widthParam != null) {
-                        ims.Width = HTMLTree.FontSizeFromHTML(widthParam.Value.Trim());
+                        ims.Width = HTMLTree.SizeFromHTML(widthParam.Value.Trim());
                     }
                     Param heightParam = root.Param.ByName("height");
                     if(heightParam != null) {
-                        ims.Height = HTMLTree.FontSizeFromHTML(heightParam.Value.Trim());
+                        ims.Height = HTMLTree.SizeFromHTML(heightParam.Value.Trim());
                     }
                     _currRect.AddImage(ims,currFs,currA);
                 }
@@ -647,7 +647,7 @@ namespace EvnoLix.Convertor.PDF
                 _tableGrid.RemoveAt(_tableGrid.Count-1);
                 Param cpParam = root.Param.ByName("cellpadding");
                 if(cpParam != null) {
-                    ((PDFTable)_currRect).AdjustWidth(HTMLTree.FontSizeFromHTML(cpParam.Value.Trim()));
+                    ((PDFTable)_currRect).AdjustWidth(HTMLTree.SizeFromHTML(cpParam.Value.Trim()));
                 }
                 else {
                     ((PDFTable)_currRect).AdjustWidth(0);

@@ -424,7 +424,7 @@ namespace EvnoLix.Convertor.PDF
 		/// and px/pt are taken as they are, em and % are relative to the default font size; the font
 		/// size keywords give their usual sizes.
 		/// </summary>
-		public static int FontSizeFromHTML(string value)
+		public static int SizeFromHTML(string value)
 		{
 			int normal = (int)(defaultFontSize / 2);
 			string v = value.Trim().ToLower();
@@ -526,12 +526,12 @@ namespace EvnoLix.Convertor.PDF
 			string v = StyleValue(node, "width", "width");
 			if (v != null && !v.EndsWith("%") && v != "auto")
 			{
-				style.Width = FontSizeFromHTML(v);
+				style.Width = SizeFromHTML(v);
 				style.OrginWidth = style.Width;
 			}
 			v = StyleValue(node, "height", "height");
 			if (v != null && !v.EndsWith("%") && v != "auto")
-				style.Height = FontSizeFromHTML(v);
+				style.Height = SizeFromHTML(v);
 			v = StyleValue(node, "align", null);
 			if (v != null)
 				style.Align = AlignFromHtml(v);
@@ -543,7 +543,7 @@ namespace EvnoLix.Convertor.PDF
 			Color color = Color.Black;
 			Param border = node.Param.ByName("border");
 			if (border != null)
-				width = border.Value.Trim().Length == 0 ? 1 : FontSizeFromHTML(border.Value);
+				width = border.Value.Trim().Length == 0 ? 1 : SizeFromHTML(border.Value);
 			v = StyleValue(node, "border", null);
 			if (v != null)
 			{
@@ -554,7 +554,7 @@ namespace EvnoLix.Convertor.PDF
 					if (part == "none" || part == "hidden")
 						width = 0;
 					else if (char.IsDigit(part[0]))
-						width = FontSizeFromHTML(part);
+						width = SizeFromHTML(part);
 					else if (ColorFromHTML(part) != Color.Empty)
 						color = ColorFromHTML(part);
 				}
@@ -581,7 +581,7 @@ namespace EvnoLix.Convertor.PDF
 		{
 			string v = StyleValue(node, "width", "width");
 			if (v != null && !v.EndsWith("%") && v != "auto")
-				pos.Width = FontSizeFromHTML(v);
+				pos.Width = SizeFromHTML(v);
 			v = StyleValue(node, "position", null);
 			if (v != null)
 			{
@@ -593,10 +593,10 @@ namespace EvnoLix.Convertor.PDF
 			}
 			v = StyleValue(node, "left", null);
 			if (v != null && v != "auto")
-				pos.Left = FontSizeFromHTML(v);
+				pos.Left = SizeFromHTML(v);
 			v = StyleValue(node, "top", null);
 			if (v != null && v != "auto")
-				pos.Top = FontSizeFromHTML(v);
+				pos.Top = SizeFromHTML(v);
 		}
 
 		public static bool IsForm(string tagName)
@@ -695,7 +695,7 @@ namespace EvnoLix.Convertor.PDF
 					v = Css.Css[i].Value.Trim();
 				if (v == null || v.EndsWith("%") || v == "auto")
 					return -1;
-				return HTMLTree.FontSizeFromHTML(v);
+				return HTMLTree.SizeFromHTML(v);
 			}
 		}
 	}

@@ -124,7 +124,7 @@ namespace EvnoLix.Convertor.PDF
 			{
 				Param cp = table.Param.ByName("cellpadding");
 				if (cp != null)
-					padding = HTMLTree.FontSizeFromHTML(cp.Value.Trim());
+					padding = HTMLTree.SizeFromHTML(cp.Value.Trim());
 			}
 			Param rowBg = node.Param.ByName("bgcolor");
 
@@ -170,7 +170,7 @@ namespace EvnoLix.Convertor.PDF
 				HTMLTree.ParseRectStyleFromHTML(cell, tc.Rect);
 				Param wp = cell.Param.ByName("width");
 				if (wp != null && wp.Value.Trim().EndsWith("%"))
-					tc.Rect.OrginWidth = tableWidth * HTMLTree.FontSizeFromHTML(wp.Value.Trim().TrimEnd('%')) / 100;
+					tc.Rect.OrginWidth = tableWidth * HTMLTree.SizeFromHTML(wp.Value.Trim().TrimEnd('%')) / 100;
 				tc.Rect.Width = tc.Rect.OrginWidth;
 				tc.ColSpan = colspan;
 				tc.RowSpan = rowspan > 1 ? rowspan + 1 : 1;
