@@ -828,11 +828,7 @@ namespace EvnoLix.Convertor.PDF
 			// Advances past the current cell's column span, then skips spanning cells already
 			// marked used by earlier rows. The catch stops the skip when the index runs past the
 			// end.
-			int count = this[m_Index].ColSpan;
-
-
-
-			m_Index+=count;
+			m_Index+=this[m_Index].ColSpan;
 
 
 
@@ -2707,9 +2703,7 @@ namespace EvnoLix.Convertor.PDF
 
 		{
 
-			int j = StartCol(line, subindex);
-
-			return colindex == j;
+			return colindex == StartCol(line, subindex);
 
 		}
 
