@@ -307,7 +307,7 @@ namespace EvnoLix.Convertor.PDF
                 cssIdx = root.Css.Css.IndexOf("size",CssType.ForAll,"");
                 if(cssIdx != -1) {		// if font-size not specified, use size
                     sstr = root.Css.Css[cssIdx].Value.Trim();
-                    currFs.FontSize = (uint)HTMLTree.FontSizeFromHTML(sstr);
+                    currFs.FontSize = (uint)HTMLTree.SizeFromHTML(sstr);
                     // Size is from 1 to 7, map to 10 to 34
                     currFs.FontSize = (currFs.FontSize-1)*2+10;
                     // We need to render one time each to solve the font size problem
@@ -317,7 +317,7 @@ namespace EvnoLix.Convertor.PDF
             else
             {
                 str = root.Css.Css[cssIdx].Value.Trim();
-                currFs.FontSize = (uint)HTMLTree.FontSizeFromHTML(str);
+                currFs.FontSize = (uint)HTMLTree.SizeFromHTML(str);
             }
             #endregion
 
@@ -511,22 +511,22 @@ namespace EvnoLix.Convertor.PDF
                 TableCols tablecols = (TableCols)_tableGrid[_tableGrid.Count-1];
                 // A null current column means there are more cells than columns, so the extra cell
                 // is dropped.
-                if(tablecols.CurreCol == null)
+                if(tablecols.CurrCol == null)
                     return;
-                currFs.Align = tablecols.CurreCol.Rect.Align;
-                int cellwidth = tablecols.CurreCol.Rect.Width;
-                if(tablecols.CurreCol.ColSpan > 1) {
+                currFs.Align = tablecols.CurrCol.Rect.Align;
+                int cellwidth = tablecols.CurrCol.Rect.Width;
+                if(tablecols.CurrCol.ColSpan > 1) {
                     // A spanning cell adds the widths of the columns it covers; for example, a
                     // colspan of 3 starting at column 1 adds the widths of columns 2 and 3.
-                    for(int x=tablecols.IndexOf(tablecols.CurreCol)+1;x<tablecols.IndexOf(tablecols.CurreCol)+tablecols.CurreCol.ColSpan; x++) {
+                    for(int x=tablecols.IndexOf(tablecols.CurrCol)+1;x<tablecols.IndexOf(tablecols.CurrCol)+tablecols.CurrCol.ColSpan; x++) {
                         cellwidth += tablecols[x].Rect.Width;
                     }
                 }
                 #region create table field
-                PDFRect pc = new PDFRect(_doc,cellwidth,tablecols.CurreWidth);
-                pc.ShowCol = tablecols.CurreCol.ColSpan;
-                pc.ShowRow = tablecols.CurreCol.RowSpan;
-                tablecols.CurreCol.Rect.AssignTo(pc.Rect);
+                PDFRect pc = new PDFRect(_doc,cellwidth,tablecols.CurrLeft);
+                pc.ColSpan = tablecols.CurrCol.ColSpan;
+                pc.RowSpan = tablecols.CurrCol.RowSpan;
+                tablecols.CurrCol.Rect.AssignTo(pc.Rect);
 
                 _currRects.Add(_currRect);
                 _currRect.CurrLine.AddRect(pc);
@@ -624,11 +624,11 @@ namespace EvnoLix.Convertor.PDF
                     ImageStyle ims = new ImageStyle(src);
                     Param widthParam = root.Param.ByName("width");
                     if(widthParam != null) {
-                        ims.Width = HTMLTree.FontSizeFromHTML(widthParam.Value.Trim());
+                        ims.Width = HTMLTree.SizeFromHTML(widthParam.Value.Trim());
                     }
                     Param heightParam = root.Param.ByName("height");
                     if(heightParam != null) {
-                        ims.Height = HTMLTree.FontSizeFromHTML(heightParam.Value.Trim());
+                        ims.Height = HTMLTree.SizeFromHTML(heightParam.Value.Trim());
                     }
                     _currRect.AddImage(ims,currFs,currA);
                 }
@@ -647,7 +647,7 @@ namespace EvnoLix.Convertor.PDF
                 _tableGrid.RemoveAt(_tableGrid.Count-1);
                 Param cpParam = root.Param.ByName("cellpadding");
                 if(cpParam != null) {
-                    ((PDFTable)_currRect).AdjustWidth(HTMLTree.FontSizeFromHTML(cpParam.Value.Trim()));
+                    ((PDFTable)_currRect).AdjustWidth(HTMLTree.SizeFromHTML(cpParam.Value.Trim()));
                 }
                 else {
                     ((PDFTable)_currRect).AdjustWidth(0);
@@ -679,14 +679,14 @@ namespace EvnoLix.Convertor.PDF
             }
             else if(root.TagName.Equals("td") || root.TagName.Equals("th")) {
                 TableCols tablecols = (TableCols)_tableGrid[_tableGrid.Count-1];
-                tablecols.CurreCol.IsUsed = true;
+                tablecols.CurrCol.IsUsed = true;
                 _currRect.Finished();
                 // A cell is at least as tall as its column's declared height.
-                if(tablecols.CurreCol.Rect.Height > _currRect.Height) {
-                    _currRect.Height = tablecols.CurreCol.Rect.Height;
+                if(tablecols.CurrCol.Rect.Height > _currRect.Height) {
+                    _currRect.Height = tablecols.CurrCol.Rect.Height;
                 }
                 int heigh = _currRect.Height;
-                int showRow = _currRect.ShowRow;
+                int showRow = _currRect.RowSpan;
                 if(_currRects.Count > 0) {
                     _currRect = (PDFRect)_currRects[_currRects.Count-1];
                 } else {

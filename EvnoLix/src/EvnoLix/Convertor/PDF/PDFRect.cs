@@ -16,10 +16,6 @@ using System.Drawing.Imaging;
 
 using System.Text;
 
-using EvnoLix.Convertor.XTF;
-
-using EvnoLix.Convertor.TestXFA;
-
 
 
 namespace EvnoLix.Convertor.PDF
@@ -369,13 +365,13 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public void RenderPDF(PDFDocument doc, int swidth, int sleft)
+		public void RenderPDF(PDFDocument doc, int contentWidth, int left)
 
 		{
 
-			m_ContentWidth = swidth;
+			m_ContentWidth = contentWidth;
 
-			m_Left = sleft;
+			m_Left = left;
 
 			AdjustX();
 
@@ -402,7 +398,7 @@ namespace EvnoLix.Convertor.PDF
 						// PDF places content from the bottom left, so items are positioned at
 						// LastY less the line height and margin. startx accumulates the widths of
 						// the items before this one.
-						sb.Append(string.Format("q {0} 0 0 {1} {2} {3} cm {4} Q\n", text.Width, m_Height, startx + X, m_LastY - m_Height - LineMargin, (string)text.Content));
+						sb.Append(string.Format("q {0} 0 0 {1} {2} {3} cm {4} Q\n", text.Width, m_Height, startx + X, m_LastY - m_Height - LineMargin, text.Content));
 
 						doc.CurrenPage.AddImage((PDFImageObject)text.ImageObject);
 
@@ -598,11 +594,11 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public PDFSubText AddText(string content, object style, int width,object obj)
+		public PDFSubText AddText(string content, object style, int width,object link)
 
 		{
 
-			PDFSubText text = new PDFSubText(content, width, style, ContentType.Text, obj);
+			PDFSubText text = new PDFSubText(content, width, style, ContentType.Text, link);
 
 			this.m_array.Add(text);
 
@@ -634,13 +630,13 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public PDFSubText AddImage(string content, int width,object Image, object link)
+		public PDFSubText AddImage(string content, int width,object image, object link)
 
 		{
 
 			PDFSubText text = new PDFSubText(content, width, null, ContentType.Image, link);
 
-			text.ImageObject=Image;
+			text.ImageObject=image;
 
 			this.m_array.Add(text);
 
@@ -765,7 +761,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public int CurreWidth
+		public int CurrLeft
 
 		{
 
@@ -781,7 +777,7 @@ namespace EvnoLix.Convertor.PDF
 
 					if (this[i].Rect.Width > 0)
 
-						width += (int)this[i].Rect.Width;
+						width += this[i].Rect.Width;
 
 				}
 
@@ -832,11 +828,7 @@ namespace EvnoLix.Convertor.PDF
 			// Advances past the current cell's column span, then skips spanning cells already
 			// marked used by earlier rows. The catch stops the skip when the index runs past the
 			// end.
-			int count = this[m_Index].ColSpan;
-
-
-
-			m_Index+=count;
+			m_Index+=this[m_Index].ColSpan;
 
 
 
@@ -872,7 +864,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public TableCol CurreCol
+		public TableCol CurrCol
 
 		{
 
@@ -1058,7 +1050,7 @@ namespace EvnoLix.Convertor.PDF
 
 		private int m_Width;
 
-		private int m_OrgWidth;
+		private int m_InnerWidth;
 
 		private int m_Height = 10;
 
@@ -1076,9 +1068,9 @@ namespace EvnoLix.Convertor.PDF
 
 		private bool m_Finished=false;
 
-		private int m_ShowRow=1;
+		private int m_RowSpan=1;
 
-		private int m_ShowCol=1;
+		private int m_ColSpan=1;
 
 
 
@@ -1090,7 +1082,7 @@ namespace EvnoLix.Convertor.PDF
 
 			m_Style = new RectStyle();
 
-			m_OrgWidth = width;
+			m_InnerWidth = width;
 
 			m_Width = width;
 
@@ -1102,20 +1094,20 @@ namespace EvnoLix.Convertor.PDF
 
 			m_Doc = doc;
 
-			m_ShowRow = 1;
+			m_RowSpan = 1;
 
-			m_ShowCol = 1;
+			m_ColSpan = 1;
 
 		}
 
 
 
-		private void AdjstWidth()
+		private void AdjustInnerWidth()
 
 		{
 
 			// The usable content width is the rect width less the left and right border margins.
-			m_OrgWidth = m_Width - m_Style.LeftBorder.Margin - m_Style.RightBorder.Margin;
+			m_InnerWidth = m_Width - m_Style.LeftBorder.Margin - m_Style.RightBorder.Margin;
 
 		}
 
@@ -1158,7 +1150,7 @@ namespace EvnoLix.Convertor.PDF
 
 			line.Height = h ;
 
-			if ((int)m_Style.LeftBorder.Type != 0)
+			if (m_Style.LeftBorder.Type != RectBorderType.None)
 
 			{
 
@@ -1172,7 +1164,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			if ((int)m_Style.RightBorder.Type != 0)
+			if (m_Style.RightBorder.Type != RectBorderType.None)
 
 			{
 
@@ -1262,7 +1254,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			if ((int)m_Style.TopBorder.Type != 0)
+			if (m_Style.TopBorder.Type != RectBorderType.None)
 
 			{
 
@@ -1321,7 +1313,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-				subline.RenderPDF(m_Doc, (int)m_OrgWidth, m_Left + m_Style.LeftBorder.Margin);
+				subline.RenderPDF(m_Doc, m_InnerWidth, m_Left + m_Style.LeftBorder.Margin);
 
 
 
@@ -1333,7 +1325,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			if ((int)m_Style.BottomBorder.Type != 0)
+			if (m_Style.BottomBorder.Type != RectBorderType.None)
 
 			{
 
@@ -1382,13 +1374,13 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public object AddText(string text, FontStyle fontStyle, bool warp,PDFAnchor anchor)
+		public object AddText(string text, FontStyle fontStyle, bool wrap,PDFAnchor anchor)
 
 		{
 
-			AdjstWidth();
+			AdjustInnerWidth();
 
-			object S_Object=null;
+			object subText=null;
 
 
 
@@ -1396,7 +1388,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			if (warp)
+			if (wrap)
 
 			{
 
@@ -1458,19 +1450,19 @@ namespace EvnoLix.Convertor.PDF
 
 					// Internal links match anchors by lower-cased name without the '#'. An unknown
 					// name leaves linkobj as the passed anchor.
-					string tmpstr = fontStyle.Link.Substring(1).ToLower();
+					string anchorName = fontStyle.Link.Substring(1).ToLower();
 
-					int anchorindex = m_Doc.Anchors.IndexOf(tmpstr);
+					int anchorindex = m_Doc.Anchors.IndexOf(anchorName);
 
 					if (anchorindex!=-1)
 
 					{
 
-						PDFAnchor tmp = m_Doc.Anchors[anchorindex];
+						PDFAnchor target = m_Doc.Anchors[anchorindex];
 
 						linkobj = m_Doc.CreateGoToLinkObj();
 
-						tmp.AnchorObj = (PDFObject)linkobj;
+						target.AnchorObj = (PDFObject)linkobj;
 
 					}
 
@@ -1478,7 +1470,7 @@ namespace EvnoLix.Convertor.PDF
 
 				}
 
-				S_Object = m_CurrLine.AddText(sub, fontStyle, (int)PDFUtils.StrLen(sub, fontStyle.FontSize),linkobj);
+				subText = m_CurrLine.AddText(sub, fontStyle, (int)PDFUtils.StrLen(sub, fontStyle.FontSize),linkobj);
 
 				// The anchor binds to the first piece of text only, so a jump lands at the start
 				// of the run.
@@ -1486,7 +1478,7 @@ namespace EvnoLix.Convertor.PDF
 
 				{
 
-					anchor.TargetObj = (PDFSubText)S_Object;
+					anchor.TargetObj = (PDFSubText)subText;
 
 					anchor = null;
 
@@ -1514,7 +1506,7 @@ namespace EvnoLix.Convertor.PDF
 
 			}
 
-			return S_Object;
+			return subText;
 
 		}
 
@@ -1524,7 +1516,7 @@ namespace EvnoLix.Convertor.PDF
 
 		{
 
-			AdjstWidth();
+			AdjustInnerWidth();
 
 			if (m_CurrLine.CurrWidth > 0)
 
@@ -1540,9 +1532,9 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			if (line.Width > m_OrgWidth)
+			if (line.Width > m_InnerWidth)
 
-				line.Width = m_OrgWidth;
+				line.Width = m_InnerWidth;
 
 
 
@@ -1576,7 +1568,7 @@ namespace EvnoLix.Convertor.PDF
 
 			}
 
-			AdjstWidth();
+			AdjustInnerWidth();
 
 
 
@@ -1660,19 +1652,19 @@ namespace EvnoLix.Convertor.PDF
 
 
 			// Images wider than the content are scaled down proportionally to the content width.
-			if (width > m_OrgWidth)
+			if (width > m_InnerWidth)
 
 			{
 
-				height = m_OrgWidth * height / width;
+				height = m_InnerWidth * height / width;
 
-				width = m_OrgWidth;
+				width = m_InnerWidth;
 
 			}
 
 
 
-			if (m_CurrLine.CurrWidth + width > m_OrgWidth)
+			if (m_CurrLine.CurrWidth + width > m_InnerWidth)
 
 			{
 
@@ -1696,19 +1688,19 @@ namespace EvnoLix.Convertor.PDF
 
 			{
 
-				string tmpstr = fontStyle.Link.Substring(1).ToLower();
+				string anchorName = fontStyle.Link.Substring(1).ToLower();
 
-				int anchorindex = m_Doc.Anchors.IndexOf(tmpstr);
+				int anchorindex = m_Doc.Anchors.IndexOf(anchorName);
 
 				if (anchorindex != -1)
 
 				{
 
-					PDFAnchor tmp = m_Doc.Anchors[anchorindex];
+					PDFAnchor target = m_Doc.Anchors[anchorindex];
 
 					linkobj = m_Doc.CreateGoToLinkObj();
 
-					tmp.AnchorObj = (PDFObject)linkobj;
+					target.AnchorObj = (PDFObject)linkobj;
 
 				}
 
@@ -1720,13 +1712,13 @@ namespace EvnoLix.Convertor.PDF
 
 			m_CurrLine.Align = fontStyle.Align;
 
-			PDFSubText image2 = m_CurrLine.AddImage(" /Im" + index + " Do", (int)width, pdfImage,linkobj);
+			PDFSubText imageText = m_CurrLine.AddImage(" /Im" + index + " Do", width, pdfImage,linkobj);
 
 			if (anchor!=null)
 
 			{
 
-				anchor.TargetObj = image2;
+				anchor.TargetObj = imageText;
 
 			}
 
@@ -1742,7 +1734,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			return image2;
+			return imageText;
 
 		}
 
@@ -2040,17 +2032,17 @@ namespace EvnoLix.Convertor.PDF
 
 			m_Style.Width = width;
 
-			AdjstWidth();
+			AdjustInnerWidth();
 
 
 
-			ArrayList lastcontent = new ArrayList();
+			ArrayList newLines = new ArrayList();
 
 			// This assumes at least one line exists. The constructor always adds one through
 			// NewLine.
-			PDFTextLine subline = (PDFTextLine)this[0];
+			PDFTextLine subline = this[0];
 
-			lastcontent.Add(subline);
+			newLines.Add(subline);
 
 
 
@@ -2064,7 +2056,7 @@ namespace EvnoLix.Convertor.PDF
 
 					subline = new PDFTextLine(m_Doc);
 
-					lastcontent.Add(subline);
+					newLines.Add(subline);
 
 					subline.Align = this[i].Align;
 
@@ -2099,7 +2091,7 @@ namespace EvnoLix.Convertor.PDF
 
 						PDFTextLine newline = new PDFTextLine(m_Doc);
 
-						lastcontent.Add(newline);
+						newLines.Add(newline);
 
 						newline.Align = this[i].Align;
 
@@ -2117,17 +2109,17 @@ namespace EvnoLix.Convertor.PDF
 
 							FontStyle fontstyle = (FontStyle)this[i].SubText(j).Style;
 
-							string freesize1 = PDFUtils.GetLenText(ref text, fontstyle.FontSize, width - subline.CurrWidth);
+							string sub = PDFUtils.GetLenText(ref text, fontstyle.FontSize, width - subline.CurrWidth);
 
-							subline.AddText(freesize1, fontstyle,(int)PDFUtils.StrLen(freesize1, fontstyle.FontSize),(PDFObject)this[i].SubText(j).LinkObject);
+							subline.AddText(sub, fontstyle,(int)PDFUtils.StrLen(sub, fontstyle.FontSize),(PDFObject)this[i].SubText(j).LinkObject);
 
-							subline.CurrWidth += (int)PDFUtils.StrLen(freesize1, fontstyle.FontSize);
+							subline.CurrWidth += (int)PDFUtils.StrLen(sub, fontstyle.FontSize);
 
 
 
 							newline.AddText(text, fontstyle, (int)PDFUtils.StrLen(text, fontstyle.FontSize),(PDFObject)this[i].SubText(j).LinkObject);
 
-							newline.CurrWidth += (int)PDFUtils.StrLen(text, fontstyle.FontSize); ;
+							newline.CurrWidth += (int)PDFUtils.StrLen(text, fontstyle.FontSize);
 
 						}
 
@@ -2161,7 +2153,7 @@ namespace EvnoLix.Convertor.PDF
 
 			m_Lines = null;
 
-			m_Lines = lastcontent;
+			m_Lines = newLines;
 
 
 
@@ -2171,7 +2163,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public int ShowRow
+		public int RowSpan
 
 		{
 
@@ -2179,7 +2171,7 @@ namespace EvnoLix.Convertor.PDF
 
 			{
 
-				return m_ShowRow;
+				return m_RowSpan;
 
 			}
 
@@ -2193,13 +2185,13 @@ namespace EvnoLix.Convertor.PDF
 
 				{
 
-					m_ShowRow = 1;
+					m_RowSpan = 1;
 
 				}
 
 				else
 
-					m_ShowRow = value - 1;
+					m_RowSpan = value - 1;
 
 			}
 
@@ -2207,7 +2199,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-		public int ShowCol
+		public int ColSpan
 
 		{
 
@@ -2215,7 +2207,7 @@ namespace EvnoLix.Convertor.PDF
 
 			{
 
-				return m_ShowCol;
+				return m_ColSpan;
 
 			}
 
@@ -2225,11 +2217,11 @@ namespace EvnoLix.Convertor.PDF
 
 				if (value <= 1)
 
-					m_ShowCol = 1;
+					m_ColSpan = 1;
 
 				else
 
-					m_ShowCol = value;
+					m_ColSpan = value;
 
 			}
 
@@ -2299,7 +2291,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			bool[] cols2 = new bool[m_ColCount];
+			bool[] autoCols = new bool[m_ColCount];
 
 			int startleft = 0;
 
@@ -2307,7 +2299,7 @@ namespace EvnoLix.Convertor.PDF
 
 			{
 
-				cols2[i] = true;
+				autoCols[i] = true;
 
 				for (int j = 0; j < Count; j++)
 
@@ -2322,14 +2314,14 @@ namespace EvnoLix.Convertor.PDF
 					{
 
 						// A cell with an explicit width fixes the column at that width. The column
-						// is then excluded from the auto-fit and surplus passes (cols2 false).
+						// is then excluded from the auto-fit and surplus passes (autoCols false).
 						if (this[j].SubRect(subindex).Rect.OrginWidth != -1)
 
 						{
 
 							cols[i] = this[j].SubRect(subindex).Rect.OrginWidth;
 
-							cols2[i] = false;
+							autoCols[i] = false;
 
 							break;
 
@@ -2350,7 +2342,7 @@ namespace EvnoLix.Convertor.PDF
 								// A cell spanning columns only affects width at its last column.
 								// There it claims whatever its content needs beyond the columns
 								// already sized to its left.
-								if (this[j].SubRect(subindex).ShowCol > 1)
+								if (this[j].SubRect(subindex).ColSpan > 1)
 
 								{
 
@@ -2360,7 +2352,7 @@ namespace EvnoLix.Convertor.PDF
 
 										int all = 0;
 
-										for (int k = i - this[j].SubRect(subindex).ShowCol + 1; k < i; k++)
+										for (int k = i - this[j].SubRect(subindex).ColSpan + 1; k < i; k++)
 
 										{
 
@@ -2384,7 +2376,7 @@ namespace EvnoLix.Convertor.PDF
 
 								{
 
-									cols[i] = (int)this[j].SubRect(subindex).ContentWidth + padding;
+									cols[i] = this[j].SubRect(subindex).ContentWidth + padding;
 
 								}
 
@@ -2398,7 +2390,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-				if (cols2[i])
+				if (autoCols[i])
 
 				{
 
@@ -2423,7 +2415,7 @@ namespace EvnoLix.Convertor.PDF
 								// This sums the widths of every column the cell covers, including
 								// the current one, to test whether the cell already fits exactly.
 								// Otherwise the cell is re-flowed to that width.
-								for (int k = i - this[j].SubRect(subindex).ShowCol + 1;  k <= i; k++)
+								for (int k = i - this[j].SubRect(subindex).ColSpan + 1;  k <= i; k++)
 
 								{
 
@@ -2509,7 +2501,7 @@ namespace EvnoLix.Convertor.PDF
 
 				{
 
-					if (cols2[i])
+					if (autoCols[i])
 
 					{
 
@@ -2557,7 +2549,7 @@ namespace EvnoLix.Convertor.PDF
 
 						{
 
-							if (this[i].SubRect(j).Height > curheight && this[i].SubRect(j).ShowRow<=1)
+							if (this[i].SubRect(j).Height > curheight && this[i].SubRect(j).RowSpan<=1)
 
 							{
 
@@ -2589,33 +2581,33 @@ namespace EvnoLix.Convertor.PDF
 
 					PDFRect rect = this[cur].SubRect(j);
 
-					if (rect != null && rect.ShowRow > 1)
+					if (rect != null && rect.RowSpan > 1)
 
 					{
 
-						int showrow = rect.ShowRow;
+						int rows = rect.RowSpan;
 
-						int lastheight = rect.Height;
+						int rectHeight = rect.Height;
 
-						int currheignt = 0;
+						int rowsHeight = 0;
 
-						for (int i = cur; i < Count && showrow > 0; showrow--, i++)
+						for (int i = cur; i < Count && rows > 0; rows--, i++)
 
 						{
 
-							currheignt += this[i].LineHeight;
+							rowsHeight += this[i].LineHeight;
 
 						}
 
-						// A cell spanning several rows (ShowRow > 1) is compared with the summed
+						// A cell spanning several rows (RowSpan > 1) is compared with the summed
 						// heights of the rows it covers, starting at its own row. For example,
 						// rows of 20 and 25 under a cell of 60 give 45 < 60, so the last row grows
 						// by 60 - 45 - 3 = 12.
-						if (currheignt > lastheight)
+						if (rowsHeight > rectHeight)
 
 						{
 
-							rect.Height = currheignt;
+							rect.Height = rowsHeight;
 
 						}
 
@@ -2627,9 +2619,9 @@ namespace EvnoLix.Convertor.PDF
 							// 3) is added to the last spanned row, and that row's cells are
 							// re-stretched to match. A span reaching past the table's end stops at its
 							// last row.
-							this[Math.Min(cur + rect.ShowRow, Count) - 1].LineHeight += lastheight - currheignt - 3;
+							this[Math.Min(cur + rect.RowSpan, Count) - 1].LineHeight += rectHeight - rowsHeight - 3;
 
-							this[Math.Min(cur + rect.ShowRow, Count) - 1].AdjustRectHeight();
+							this[Math.Min(cur + rect.RowSpan, Count) - 1].AdjustRectHeight();
 
 						}
 
@@ -2645,7 +2637,7 @@ namespace EvnoLix.Convertor.PDF
 
 		/// <summary>
 		/// Maps a logical column index to the position of the cell covering it in a row line. Each
-		/// rect covers ShowCol columns from its StartCol. Returns -1 when no cell covers the
+		/// rect covers ColSpan columns from its StartCol. Returns -1 when no cell covers the
 		/// column.
 		/// </summary>
 		private int GetSubIndex(PDFTextLine line, int colindex)
@@ -2665,7 +2657,7 @@ namespace EvnoLix.Convertor.PDF
 				{
 
 					j = StartCol(line, i);
-					if (line.SubRect(i).ShowCol + j - 1 >= colindex && colindex >= j)
+					if (line.SubRect(i).ColSpan + j - 1 >= colindex && colindex >= j)
 
 					{
 
@@ -2677,7 +2669,7 @@ namespace EvnoLix.Convertor.PDF
 
 					{
 
-						j += line.SubRect(i).ShowCol;
+						j += line.SubRect(i).ColSpan;
 
 					}
 
@@ -2700,8 +2692,8 @@ namespace EvnoLix.Convertor.PDF
 			int j = StartCol(line, subindex);
 
 			// This is true when colindex is the last column the cell at subindex spans. For
-			// example, with this cell starting at column 2 and ShowCol 3, it ends at column 4.
-			return j + line.SubRect(subindex).ShowCol - colindex == 1;
+			// example, with this cell starting at column 2 and ColSpan 3, it ends at column 4.
+			return j + line.SubRect(subindex).ColSpan - colindex == 1;
 
 		}
 
@@ -2711,14 +2703,12 @@ namespace EvnoLix.Convertor.PDF
 
 		{
 
-			int j = StartCol(line, subindex);
-
-			return colindex == j;
+			return colindex == StartCol(line, subindex);
 
 		}
 
 		// The first column of the cell at subindex: each cell of a row takes the next columns
-		// not still held by a cell spanning rows (ShowRow) from a row above.
+		// not still held by a cell spanning rows (RowSpan) from a row above.
 		private int StartCol(PDFTextLine line, int subindex)
 		{
 			int[] held = new int[m_ColCount];
@@ -2734,9 +2724,9 @@ namespace EvnoLix.Convertor.PDF
 						j++;
 					if (this[r] == line && i == subindex)
 						return j;
-					for (int k = j; k < j + rect.ShowCol && k < m_ColCount; k++)
-						held[k] = rect.ShowRow;
-					j += rect.ShowCol;
+					for (int k = j; k < j + rect.ColSpan && k < m_ColCount; k++)
+						held[k] = rect.RowSpan;
+					j += rect.ColSpan;
 				}
 				for (int k = 0; k < m_ColCount; k++)
 				{
