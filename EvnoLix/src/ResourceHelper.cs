@@ -6,7 +6,7 @@ internal class ResourceHelper
 	public const string Namespace = "EvnoLix";
 	public static string GetTempDirectoryFromSetting()
 	{
-		return  CEF.GetEditorTempPath();
+		return  EditorClientFiles.GetEditorTempPath();
 	}
 	public static void CheckGeneralLicense()
 	{
@@ -21,6 +21,6 @@ internal class ResourceHelper
 			return "~/EvnoLix_Uploader_Resource.axd";
 		}
 		else
-		return CEF.ResolveResource(context, "Uploader.ashx");
+		return EditorClientFiles.ResolveResource(context, "Uploader.ashx");
 	}
 }

@@ -233,7 +233,7 @@ namespace EvnoLix
         /// <summary>URL of the toolbar image of the current theme.</summary>
         public string ToolbarImageUrl
         {
-            get { return CEF.FilesAbsolutePath + "/Themes/" + ThemeType.ToString() + "/toolbar.gif"; }
+            get { return EditorClientFiles.FilesAbsolutePath + "/Themes/" + ThemeType.ToString() + "/toolbar.gif"; }
         }
 
         #endregion
@@ -288,11 +288,11 @@ namespace EvnoLix
             base.OnPreRender(e);
             if (Page == null) return;
             ClientScriptManager cs = Page.ClientScript;
-            cs.RegisterClientScriptInclude(typeof(Editor), "EvnoLixEditor", CEF.FilesAbsolutePath + "/Scripts/editor.js");
+            cs.RegisterClientScriptInclude(typeof(Editor), "EvnoLixEditor", EditorClientFiles.FilesAbsolutePath + "/Scripts/editor.js");
             cs.RegisterOnSubmitStatement(typeof(Editor), ClientID, "EvnoLixEditor_Save('" + ClientID + "');");
             StringBuilder init = new StringBuilder();
             init.Append("EvnoLixEditor_Init('").Append(ClientID).Append("',{");
-            init.Append("dialogs:'").Append(CEF.FilesAbsolutePath).Append("/Dialogs/',");
+            init.Append("dialogs:'").Append(EditorClientFiles.FilesAbsolutePath).Append("/Dialogs/',");
             init.Append("query:'").Append(GetDialogQuery()).Append("',");
             init.Append("promptUrl:'").Append(JsEncode(GetString("InsertLink"))).Append("'});");
             cs.RegisterStartupScript(typeof(Editor), ClientID, init.ToString(), true);

@@ -31,7 +31,7 @@ namespace EvnoLix.Impl
 			SecuritySetting setting = new SecuritySetting();
 			XmlDocument doc = new XmlDocument();
 			doc.XmlResolver = null;
-			doc.Load(context.Server.MapPath(CEF.FilesAbsolutePath + "/" + SecurityFileName));
+			doc.Load(context.Server.MapPath(EditorClientFiles.FilesAbsolutePath + "/" + SecurityFileName));
 			foreach (XmlNode node in doc.DocumentElement.ChildNodes)
 			{
 				if (node.NodeType != XmlNodeType.Element)
@@ -63,7 +63,7 @@ namespace EvnoLix.Impl
 		{
 			get
 			{
-				string dir = CEF.GetEditorTempPath();
+				string dir = EditorClientFiles.GetEditorTempPath();
 				if (dir.Length == 0)
 					dir = Path.GetTempPath();
 				return UploadHelpers.CheckWritePermission(dir);

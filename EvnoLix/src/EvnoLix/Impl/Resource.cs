@@ -19,7 +19,7 @@ namespace EvnoLix.Impl
             if (context==null) throw new ArgumentNullException("context");
             if (culture==null) culture = CultureInfo.CurrentUICulture;
 
-            string resourceps = CEF.FilesAbsolutePath;
+            string resourceps = EditorClientFiles.FilesAbsolutePath;
             NameValueCollection nvc = new NameValueCollection(System.StringComparer.InvariantCultureIgnoreCase);
             
             if (editor!=null)
@@ -103,11 +103,11 @@ namespace EvnoLix.Impl
         
         public static void LoadIntoNvc(NameValueCollection nvc , string filepath)
         {
-            if (!CEF.FileExists(filepath)) return;
+            if (!EditorClientFiles.FileExists(filepath)) return;
             
             System.Xml.XmlDocument doc=new XmlDocument();
             doc.XmlResolver = null;
-            using (Stream stream = CEF.OpenFileStream(filepath))
+            using (Stream stream = EditorClientFiles.OpenFileStream(filepath))
             {
                 doc.Load(stream);
             }

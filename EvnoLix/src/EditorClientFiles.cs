@@ -7,7 +7,7 @@ using System.Web;
 /// Client files of the editor: the folder of the site that holds its pages, scripts,
 /// language files and images, and the editor's temporary folder.
 /// </summary>
-internal static class CEF
+internal static class EditorClientFiles
 {
 	/// <summary>appSettings key of the client-files folder (a virtual path, default ~/EvnoLixClient).</summary>
 	public const string FilesPathKey = "EvnoLixFilesPath";
