@@ -1,21 +1,3 @@
-namespace EvnoLix
-{
-	/// <summary>What HtmlFilter.Apply returns: HTML (the default) or BBCode.</summary>
-	public enum RTEFilterOption
-	{
-		Default = 0,
-		HTML2BBCode
-	}
-
-	/// <summary>How HtmlFilter rewrites src and href URLs (NoChange, the default, leaves them).</summary>
-	public enum RTEURLType
-	{
-		NoChange = 0,
-		SiteRelative,
-		Absolute
-	}
-}
-
 /// <summary>HtmlFilter callback: false removes the tag.</summary>
 internal delegate bool TagCheck(string tagName);
 /// <summary>HtmlFilter callback: false removes the attribute.</summary>
