@@ -186,7 +186,7 @@ namespace EvnoLix
         /// The item's view state handling: a TreeListItem's own methods (which also carry its
         /// child items), otherwise the StateBag's.
         /// </summary>
-        internal object me
+        internal object StateManager
         {
             get { return new ItemStateManager(this); }
         }

@@ -111,7 +111,7 @@ namespace EvnoLix
 			this.tracking = true;
 			foreach(object item in this)
 			{
-				((IStateManager)((RichListItem)item).me).TrackViewState();
+				((IStateManager)((RichListItem)item).StateManager).TrackViewState();
 			}
 		}
 
@@ -126,7 +126,7 @@ namespace EvnoLix
 				for(int i=0;i<this.Count;i++)
 				{
 					this[i].SetDirty();
-					list.Add(((IStateManager)this[i].me).SaveViewState());
+					list.Add(((IStateManager)this[i].StateManager).SaveViewState());
 				}
 				return list;
 			}
@@ -138,7 +138,7 @@ namespace EvnoLix
 				int count=0;
 				for(int i=0;i<this.Count;i++)
 				{
-					object state = ((IStateManager)this[i].me).SaveViewState();
+					object state = ((IStateManager)this[i].StateManager).SaveViewState();
 					if(state!=null)
 					{
 						idxlist.Add(i);
@@ -168,7 +168,7 @@ namespace EvnoLix
 				for(int i=0;i<idxlist.Count;i++)
 				{
 					int idx = (int)idxlist[i];
-					((IStateManager)this[idx].me).LoadViewState(vslist[i]);
+					((IStateManager)this[idx].StateManager).LoadViewState(vslist[i]);
 				}
 			}
 			else
@@ -180,7 +180,7 @@ namespace EvnoLix
 				for(int i=0;i<list.Count;i++)
 				{
 					this.Add("");
-					((IStateManager)this[i].me).LoadViewState(list[i]);
+					((IStateManager)this[i].StateManager).LoadViewState(list[i]);
 				}
 			}
 		}
