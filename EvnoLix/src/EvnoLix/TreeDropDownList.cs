@@ -115,13 +115,13 @@ namespace EvnoLix
             {
                 // The flag marks items on the current path; meeting one again means an item
                 // contains itself, and rendering stops instead of looping forever.
-                if (node.hasItemsLoaded)
+                if (node.isRendering)
                 {
                     throw new ArgumentException("Recursive Items!");
                 }
-                node.hasItemsLoaded = true;
+                node.isRendering = true;
                 foreach (TreeListItem childnode in node.itemCollection) RenderItem(writer, childnode);
-                node.hasItemsLoaded = false;
+                node.isRendering = false;
             }
 
         }
@@ -138,11 +138,11 @@ namespace EvnoLix
 
             if (node.itemCollection != null)
             {
-                if (node.hasItemsLoaded)
+                if (node.isRendering)
                 {
                     throw new ArgumentException("Recursive Items!");
                 }
-                node.hasItemsLoaded = true;
+                node.isRendering = true;
                 // The flag is cleared in finally so that, after an exception, the same item can
                 // still be rendered later.
                 try
@@ -152,7 +152,7 @@ namespace EvnoLix
                 }
                 finally
                 {
-                    node.hasItemsLoaded = false;
+                    node.isRendering = false;
                 }
             }
             writer.RenderEndTag();

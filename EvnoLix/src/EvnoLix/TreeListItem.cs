@@ -8,7 +8,7 @@ namespace EvnoLix
     [ToolboxItem(false)]
     public class TreeListItem : RichListItem
     {
-        internal bool hasItemsLoaded = false;
+        internal bool isRendering = false;
         internal TreeListItemCollection itemCollection;
 
         public TreeListItemCollection Items
