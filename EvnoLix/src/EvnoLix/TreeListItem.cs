@@ -96,8 +96,8 @@ namespace EvnoLix
             get
             {
                 // An unset value counts as selectable, so only items marked false carry the flag.
-                object obj2 = ViewState["_s"];
-                return ((obj2 == null) || ((bool)obj2));
+                object selectable = ViewState["_s"];
+                return ((selectable == null) || ((bool)selectable));
             }
             set
             {
