@@ -52,8 +52,7 @@ namespace EvnoLix
         /// </summary>
         protected override object SaveViewState()
         {
-            Pair pair = new Pair(base.SaveViewState(), _RootItem.SaveViewState());
-            return pair;
+            return new Pair(base.SaveViewState(), _RootItem.SaveViewState());
         }
 
         protected override void LoadViewState(object savedState)
