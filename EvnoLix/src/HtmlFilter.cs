@@ -23,8 +23,8 @@ internal class HtmlFilter
         HtmlNode node = ParseHtmlCode(htmlcode);
         BuildNodeTree(node);
 
-        if (!AllowScriptCode) CurtScript(node);
-        if (!EditCompleteDocument) CutPorpHtmlDocument(node);
+        if (!AllowScriptCode) CutScript(node);
+        if (!EditCompleteDocument) CutHtmlDocument(node);
 
         if (CheckTag != null || CheckAttr != null || CheckStyle != null)
             FilterTagStyleAttr(node);
@@ -198,7 +198,7 @@ internal class HtmlFilter
         }
     }
 
-    private void CutPorpHtmlDocument(HtmlNode root)
+    private void CutHtmlDocument(HtmlNode root)
     {
         for (HtmlNode node = root; node != null; node = node.NextNode)
         {
@@ -224,7 +224,7 @@ internal class HtmlFilter
         }
     }
 
-    private void CurtScript(HtmlNode root)
+    private void CutScript(HtmlNode root)
     {
         for (HtmlNode node = root; node != null; node = node.NextNode)
         {
