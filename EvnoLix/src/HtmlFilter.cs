@@ -310,10 +310,10 @@ internal class HtmlFilter
             {
                 while (stack.Count > 0)
                 {
-                    TagNode letter = (TagNode)stack.Pop();
-                    if (letter.NameLower == ele.NameLower)
+                    TagNode opentag = (TagNode)stack.Pop();
+                    if (opentag.NameLower == ele.NameLower)
                     {
-                        letter.EndTag = ele;
+                        opentag.EndTag = ele;
                         break;
                     }
 
