@@ -47,9 +47,9 @@ internal class HtmlFilter
 
     private void FilterURLs(HtmlNode root)
     {
-        string[] servernames=HttpContext.Current.Request.Url.ToString().Split('#')[0].Split('?')[0].Split('/');
-        string host = string.Join("/", servernames, 0, 3);
-        string currdir = string.Join("/", servernames, 0, servernames.Length - 1) + "/";
+        string[] urlparts=HttpContext.Current.Request.Url.ToString().Split('#')[0].Split('?')[0].Split('/');
+        string host = string.Join("/", urlparts, 0, 3);
+        string currdir = string.Join("/", urlparts, 0, urlparts.Length - 1) + "/";
 
 
         for (HtmlNode node = root; node != null; node = node.NextNode)
