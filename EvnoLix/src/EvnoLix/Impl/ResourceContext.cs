@@ -161,11 +161,11 @@ namespace EvnoLix.Impl
         public string ReplaseWithResource(string text)
         {
             Regex re=new Regex("\\[\\[([\\w-_ ]+)\\]\\]", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-            text = re.Replace( text , new MatchEvaluator(this.ReplaseEvaluator));
+            text = re.Replace( text , new MatchEvaluator(this.ReplaceEvaluator));
             return text;
         }
 
-        string ReplaseEvaluator( Match m )
+        string ReplaceEvaluator( Match m )
         {
             string name=m.Groups[1].Value;
             string val=resources[name];
