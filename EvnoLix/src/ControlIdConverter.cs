@@ -13,7 +13,7 @@ internal class ControlIdConverter : System.ComponentModel.StringConverter{
         while (enumerator.MoveNext())
         {
             object component = enumerator.Current;
-            Control control = (IComponent)component as Control;
+            Control control = component as Control;
             if (control != null && !UploadHelpers.IsNullOrEmpty(control.ID))
             {
                 ids.Add(string.Copy(control.ID));
