@@ -631,8 +631,8 @@ internal class HtmlBBCodeConverter
                 break;
             }
 
-            int start = ubb.IndexOf(']', pos);
-            if (start == -1)
+            int closePos = ubb.IndexOf(']', pos);
+            if (closePos == -1)
             {
                 AddNode(BBCodeNode.CreateText(Substring(ubb, preBlock, len - preBlock)), ref currentNode);
                 break;
@@ -648,7 +648,7 @@ internal class HtmlBBCodeConverter
             c = ubb[pos + 1];
             if (!(c == '/' || Char.IsLetter(c)))
             {
-                if (c == '*' && pos + 2 == start)
+                if (c == '*' && pos + 2 == closePos)
                 {
                     AddNode(BBCodeNode.CreateTag("*", null), ref currentNode);
                     preBlock = pos + 3;
@@ -671,14 +671,14 @@ internal class HtmlBBCodeConverter
                 if (c == ']')
                 {
                     AddNode(BBCodeNode.CreateTag(Substring(ubb, preBlock + 1, pos - preBlock - 1), null), ref currentNode);
-                    preBlock = start + 1;
+                    preBlock = closePos + 1;
                     tagAdded = true;
                     break;
                 }
                 if (c == '=')
                 {
-                    AddNode(BBCodeNode.CreateTag(Substring(ubb, preBlock + 1, pos - preBlock - 1), Substring(ubb, pos + 1, start - pos - 1)), ref currentNode);
-                    preBlock = start + 1;
+                    AddNode(BBCodeNode.CreateTag(Substring(ubb, preBlock + 1, pos - preBlock - 1), Substring(ubb, pos + 1, closePos - pos - 1)), ref currentNode);
+                    preBlock = closePos + 1;
                     tagAdded = true;
                     break;
                 }
