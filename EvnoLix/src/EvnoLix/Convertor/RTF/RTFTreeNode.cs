@@ -170,7 +170,7 @@ namespace EvnoLix.Convertor.RTF
 			// symbol, so "\{" gives Key "{".
 			ch =tr.Peek ();
 			//キーワードではない場合、
-			if(!isChar (ch))
+			if(!isLetter (ch))
 			{
 				tr.Read ();
 				rtfObject.ObjectType =RTFObjectType.Control ;
@@ -192,7 +192,7 @@ namespace EvnoLix.Convertor.RTF
 			{
 				ch =tr.Peek ();
 			}
-			while(isChar (ch))
+			while(isLetter (ch))
 			{
 				tr.Read ();
 				s +=($"{(char)ch}");
@@ -245,7 +245,7 @@ namespace EvnoLix.Convertor.RTF
 		/// <summary>
 		/// 文字が英字か
 		/// </summary>
-		private bool isChar(int a)
+		private bool isLetter(int a)
 		{
 			return (isLower (a) || isUpper (a));
 		}
