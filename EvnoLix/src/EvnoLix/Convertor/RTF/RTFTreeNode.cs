@@ -139,7 +139,7 @@ namespace EvnoLix.Convertor.RTF
 			int rc;
 			rc =ch;
 			string buf="";
-			buf =($"{(char)rc}");
+			buf =((char)rc).ToString();
 			// Peek leaves the stopping brace or backslash in the reader for the next call, so
 			// "ab{" gives Key "ab". Line breaks inside a run are kept.
 			rc =tr.Peek();
@@ -149,7 +149,7 @@ namespace EvnoLix.Convertor.RTF
 				&&rc!= EOF)
 			{
 				tr.Read ();
-				buf +=($"{(char)rc}");
+				buf +=((char)rc).ToString();
 				rc =tr.Peek();
 			}
 			rtfObject.Key =buf;
@@ -174,14 +174,14 @@ namespace EvnoLix.Convertor.RTF
 			{
 				tr.Read ();
 				rtfObject.ObjectType =RTFObjectType.Control ;
-				rtfObject.Key =($"{(char)ch}");
+				rtfObject.Key =((char)ch).ToString();
 				if(rtfObject.Key =="'")
 				{
 					string buf="";
 					// After "\'" the next two characters are read as hex, so "\'e9" gives Param
 					// 233.
-					buf +=($"{(char)tr.Read ()}");
-					buf +=($"{(char)tr.Read ()}");
+					buf +=((char)tr.Read ()).ToString();
+					buf +=((char)tr.Read ()).ToString();
 					rtfObject.HasParam =true;
 					rtfObject.Param =Convert.ToInt32 (buf,16);
 
@@ -195,7 +195,7 @@ namespace EvnoLix.Convertor.RTF
 			while(isLetter (ch))
 			{
 				tr.Read ();
-				s +=($"{(char)ch}");
+				s +=((char)ch).ToString();
 				ch =tr.Peek ();
 			}
 			rtfObject.ObjectType =RTFObjectType.KeyWord ;
@@ -214,7 +214,7 @@ namespace EvnoLix.Convertor.RTF
 				while(isNum (ch))
 				{
 					tr.Read();
-					param +=($"{(char)ch}");
+					param +=((char)ch).ToString();
 					ch =tr.Peek ();	
 				}
 				p =Convert.ToInt32 (param);
