@@ -241,14 +241,14 @@ internal class TagNode : HtmlNode
             if (attrname == null) return;
 
 
-            int index1 = i;
+            int attrstart = i;
             i += attrname.Length;
             SkipWhiteSpace(code, ref i);
 
             c = code[i];
             if (c != '=')
             {
-                AddAttribute(new AttributeNode(code.Substring(index1, i - index1), attrname));
+                AddAttribute(new AttributeNode(code.Substring(attrstart, i - attrstart), attrname));
                 continue;
             }
             i++;
@@ -256,7 +256,7 @@ internal class TagNode : HtmlNode
             c = code[i];
             if (c == '>')
             {
-                AddAttribute(new AttributeNode(code.Substring(index1, i - index1), attrname));
+                AddAttribute(new AttributeNode(code.Substring(attrstart, i - attrstart), attrname));
                 break;
             }
             if (c == '"' || c == '\'')
@@ -264,7 +264,7 @@ internal class TagNode : HtmlNode
                 i++;
                 int q = code.IndexOf(c, i);
                 if (q == -1) return;
-                AttributeNode attrnode = new AttributeNode(code.Substring(index1, q + 1 - index1), attrname);
+                AttributeNode attrnode = new AttributeNode(code.Substring(attrstart, q + 1 - attrstart), attrname);
                 attrnode.Quote = c.ToString();
                 attrnode.SetValueCode(code.Substring(i, q - i));
                 AddAttribute(attrnode);
@@ -281,7 +281,7 @@ internal class TagNode : HtmlNode
                         break;
 
                 }
-                AttributeNode attrnode = new AttributeNode(code.Substring(index1, q - index1), attrname);
+                AttributeNode attrnode = new AttributeNode(code.Substring(attrstart, q - attrstart), attrname);
                 attrnode.SetValueCode(code.Substring(i, q - i));
                 AddAttribute(attrnode);
                 i = q;
