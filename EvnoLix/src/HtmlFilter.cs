@@ -23,8 +23,8 @@ internal class HtmlFilter
         HtmlNode node = ParseHtmlCode(htmlcode);
         BuildNodeTree(node);
 
-        if (!AllowScriptCode) CurtScript(node);
-        if (!EditCompleteDocument) CutPorpHtmlDocument(node);
+        if (!AllowScriptCode) CutScript(node);
+        if (!EditCompleteDocument) CutHtmlDocument(node);
 
         if (CheckTag != null || CheckAttr != null || CheckStyle != null)
             FilterTagStyleAttr(node);
@@ -47,9 +47,9 @@ internal class HtmlFilter
 
     private void FilterURLs(HtmlNode root)
     {
-        string[] servernames=HttpContext.Current.Request.Url.ToString().Split('#')[0].Split('?')[0].Split('/');
-        string host = string.Join("/", servernames, 0, 3);
-        string currdir = string.Join("/", servernames, 0, servernames.Length - 1) + "/";
+        string[] urlparts=HttpContext.Current.Request.Url.ToString().Split('#')[0].Split('?')[0].Split('/');
+        string host = string.Join("/", urlparts, 0, 3);
+        string currdir = string.Join("/", urlparts, 0, urlparts.Length - 1) + "/";
 
 
         for (HtmlNode node = root; node != null; node = node.NextNode)
@@ -198,7 +198,7 @@ internal class HtmlFilter
         }
     }
 
-    private void CutPorpHtmlDocument(HtmlNode root)
+    private void CutHtmlDocument(HtmlNode root)
     {
         for (HtmlNode node = root; node != null; node = node.NextNode)
         {
@@ -224,7 +224,7 @@ internal class HtmlFilter
         }
     }
 
-    private void CurtScript(HtmlNode root)
+    private void CutScript(HtmlNode root)
     {
         for (HtmlNode node = root; node != null; node = node.NextNode)
         {
@@ -310,10 +310,10 @@ internal class HtmlFilter
             {
                 while (stack.Count > 0)
                 {
-                    TagNode letter = (TagNode)stack.Pop();
-                    if (letter.NameLower == ele.NameLower)
+                    TagNode opentag = (TagNode)stack.Pop();
+                    if (opentag.NameLower == ele.NameLower)
                     {
-                        letter.EndTag = ele;
+                        opentag.EndTag = ele;
                         break;
                     }
 

@@ -8,7 +8,7 @@ namespace EvnoLix
     [ToolboxItem(false)]
     public class TreeListItem : RichListItem
     {
-        internal bool hasItemsLoaded = false;
+        internal bool isRendering = false;
         internal TreeListItemCollection itemCollection;
 
         public TreeListItemCollection Items
@@ -96,8 +96,8 @@ namespace EvnoLix
             get
             {
                 // An unset value counts as selectable, so only items marked false carry the flag.
-                object obj2 = ViewState["_s"];
-                return ((obj2 == null) || ((bool)obj2));
+                object selectable = ViewState["_s"];
+                return ((selectable == null) || ((bool)selectable));
             }
             set
             {

@@ -139,7 +139,7 @@ namespace EvnoLix.Convertor.RTF
 			int rc;
 			rc =ch;
 			string buf="";
-			buf =($"{(char)rc}");
+			buf =((char)rc).ToString();
 			// Peek leaves the stopping brace or backslash in the reader for the next call, so
 			// "ab{" gives Key "ab". Line breaks inside a run are kept.
 			rc =tr.Peek();
@@ -149,7 +149,7 @@ namespace EvnoLix.Convertor.RTF
 				&&rc!= EOF)
 			{
 				tr.Read ();
-				buf +=($"{(char)rc}");
+				buf +=((char)rc).ToString();
 				rc =tr.Peek();
 			}
 			rtfObject.Key =buf;
@@ -170,18 +170,18 @@ namespace EvnoLix.Convertor.RTF
 			// symbol, so "\{" gives Key "{".
 			ch =tr.Peek ();
 			//キーワードではない場合、
-			if(!isChar (ch))
+			if(!isLetter (ch))
 			{
 				tr.Read ();
 				rtfObject.ObjectType =RTFObjectType.Control ;
-				rtfObject.Key =($"{(char)ch}");
+				rtfObject.Key =((char)ch).ToString();
 				if(rtfObject.Key =="'")
 				{
 					string buf="";
 					// After "\'" the next two characters are read as hex, so "\'e9" gives Param
 					// 233.
-					buf +=($"{(char)tr.Read ()}");
-					buf +=($"{(char)tr.Read ()}");
+					buf +=((char)tr.Read ()).ToString();
+					buf +=((char)tr.Read ()).ToString();
 					rtfObject.HasParam =true;
 					rtfObject.Param =Convert.ToInt32 (buf,16);
 
@@ -192,10 +192,10 @@ namespace EvnoLix.Convertor.RTF
 			{
 				ch =tr.Peek ();
 			}
-			while(isChar (ch))
+			while(isLetter (ch))
 			{
 				tr.Read ();
-				s +=($"{(char)ch}");
+				s +=((char)ch).ToString();
 				ch =tr.Peek ();
 			}
 			rtfObject.ObjectType =RTFObjectType.KeyWord ;
@@ -214,7 +214,7 @@ namespace EvnoLix.Convertor.RTF
 				while(isNum (ch))
 				{
 					tr.Read();
-					param +=($"{(char)ch}");
+					param +=((char)ch).ToString();
 					ch =tr.Peek ();	
 				}
 				p =Convert.ToInt32 (param);
@@ -245,7 +245,7 @@ namespace EvnoLix.Convertor.RTF
 		/// <summary>
 		/// 文字が英字か
 		/// </summary>
-		private bool isChar(int a)
+		private bool isLetter(int a)
 		{
 			return (isLower (a) || isUpper (a));
 		}
