@@ -8,7 +8,7 @@ namespace EvnoLix.Tests
 {
     public class EditorTests
     {
-        // The demo page creates the licence-gated editor; with no licence file the page
+        // E1: the demo page creates the licence-gated editor; with no licence file the page
         // answers with the refusal.
         [Fact]
         public void DemoPageReportsMissingLicence()
@@ -23,7 +23,7 @@ namespace EvnoLix.Tests
             }
         }
 
-        // A page deriving from EditorUtilityPage shows the language file's string, leaves an
+        // E2: a page deriving from EditorUtilityPage shows the language file's string, leaves an
         // unknown key as it is, and answers 404 to a query value holding '<'.
         [Fact]
         public void DialogPageShowsLanguageStringsAndRejectsBadQuery()
@@ -42,7 +42,7 @@ namespace EvnoLix.Tests
             }
         }
 
-        // The dialog page is gzipped only when the browser says it takes it.
+        // E2: gzip only when the browser says it takes it.
         [Fact]
         public void DialogPageIsGzippedOnlyWhenAccepted()
         {
@@ -61,7 +61,7 @@ namespace EvnoLix.Tests
             }
         }
 
-        // The posted HTML goes through HtmlFilter as the editor sets it up: script, event
+        // E1: the posted HTML goes through HtmlFilter as the editor sets it up: script, event
         // handlers and script URLs go, the document wrapper goes, URLs stay as they were.
         [Fact]
         public void PostedHtmlLosesScriptButKeepsUrls()
