@@ -16,7 +16,7 @@ internal class InflateEngine2
 		stream.Message = null;
 		InflateState state = new InflateState();
 		stream.InternalState = state;
-		state.Window = null;
+		state.Blocks = null;
 		state.NoHeader = 0;
 		if (windowBits < 0)
 		{
@@ -29,8 +29,8 @@ internal class InflateEngine2
 			return ReturnCode.Z_STREAM_ERROR;
 		}
 		state.WindowBits = (uint)windowBits;
-		// A null window is reported as Z_MEM_ERROR.
-		if ((state.Window = ao.jn(ref stream, state.NoHeader == 0, 1u << windowBits)) == null)
+		// A null blocks state is reported as Z_MEM_ERROR.
+		if ((state.Blocks = InflateBlocks.Create(ref stream, state.NoHeader == 0, 1u << windowBits)) == null)
 		{
 			EndInflate(ref stream);
 			return ReturnCode.Z_MEM_ERROR;
@@ -52,7 +52,7 @@ internal class InflateEngine2
 		// Raw streams have no header, so parsing starts at the blocks.
 		state.State = state.NoHeader != 0 ? InflateMode.BLOCKS : InflateMode.METHOD;
 		uint check = 0u;
-		ao.jm(state.Window, ref stream, ref check);
+		InflateBlocks.Reset(state.Blocks, ref stream, ref check);
 		return ReturnCode.Z_OK;
 	}
 
@@ -63,9 +63,9 @@ internal class InflateEngine2
 			return ReturnCode.Z_STREAM_ERROR;
 		}
 		InflateState state = (InflateState)stream.InternalState;
-		if (state.Window != null)
+		if (state.Blocks != null)
 		{
-			ao.jl(ref state.Window, ref stream);
+			InflateBlocks.Free(ref state.Blocks, ref stream);
 		}
 		// With InternalState cleared, every later call returns Z_STREAM_ERROR.
 		stream.InternalState = null;
@@ -180,7 +180,7 @@ internal class InflateEngine2
 				case InflateMode.BLOCKS:
 					// A data error is sticky via BAD; any result other than stream end is passed
 					// straight back.
-					result = ao.jk(ref state.Window, ref stream, result);
+					result = InflateBlocks.Inflate(ref state.Blocks, ref stream, result);
 					if (result == ReturnCode.Z_DATA_ERROR)
 					{
 						state.State = InflateMode.BAD;
@@ -192,7 +192,7 @@ internal class InflateEngine2
 					if (result != ReturnCode.Z_STREAM_END)
 						return result;
 					result = flushResult;
-					ao.jm(state.Window, ref stream, ref state.ComputedCheck);
+					InflateBlocks.Reset(state.Blocks, ref stream, ref state.ComputedCheck);
 					// ComputedCheck, filled by the call above, is compared with the 4-byte trailer
 					// in CHECK1; raw streams have no trailer.
 					state.State = state.NoHeader != 0 ? InflateMode.DONE : InflateMode.CHECK4;
@@ -275,7 +275,7 @@ internal class InflateEngine2
 		internal uint ErrorFlag;
 		internal int NoHeader;
 		internal uint WindowBits;
-		internal ao.aq Window;
+		internal InflateBlocks.InflateBlocksState Blocks;
 
 		public InflateState()
 		{

@@ -12,7 +12,7 @@ using Xceed.Compression.CompressionEngine.Managed;
 /// completely into the pending buffer, so the end of the data is seen as soon as its last byte is
 /// given, and the bytes behind it (the trailer) are handed back to the ZStream at once.
 /// </summary>
-internal class ao
+internal class InflateBlocks
 {
 	/// <summary>
 	/// The most input given to the Inflater at once.
@@ -23,16 +23,16 @@ internal class ao
 	/// inflate_blocks_new: check tells whether the Adler-32 of the output is kept. The Inflater's
 	/// window is always 32 KB, the largest windowSize InflateEngine2 asks for.
 	/// </summary>
-	internal static aq jn(ref ZStream stream, bool check, uint windowSize)
+	internal static InflateBlocksState Create(ref ZStream stream, bool check, uint windowSize)
 	{
-		return new aq(check);
+		return new InflateBlocksState(check);
 	}
 
 	/// <summary>
 	/// inflate_blocks_reset: hands out the Adler-32 of the output so far in check, then starts
 	/// over for a new stream.
 	/// </summary>
-	internal static void jm(aq blocks, ref ZStream stream, ref uint check)
+	internal static void Reset(InflateBlocksState blocks, ref ZStream stream, ref uint check)
 	{
 		check = blocks.Check;
 		blocks.Inflater.Reset();
@@ -46,7 +46,7 @@ internal class ao
 	/// <summary>
 	/// inflate_blocks_free.
 	/// </summary>
-	internal static void jl(ref aq blocks, ref ZStream stream)
+	internal static void Free(ref InflateBlocksState blocks, ref ZStream stream)
 	{
 		blocks = null;
 	}
@@ -56,7 +56,7 @@ internal class ao
 	/// out. Returns Z_STREAM_END once the last block is decoded and all its output given,
 	/// Z_DATA_ERROR for bad data, otherwise r, or Z_OK when some progress was made.
 	/// </summary>
-	internal static ReturnCode jk(ref aq blocks, ref ZStream stream, ReturnCode r)
+	internal static ReturnCode Inflate(ref InflateBlocksState blocks, ref ZStream stream, ReturnCode r)
 	{
 		while (true)
 		{
@@ -124,7 +124,7 @@ internal class ao
 		}
 	}
 
-	public ao()
+	public InflateBlocks()
 	{
 	}
 
@@ -132,7 +132,7 @@ internal class ao
 	/// The state of the blocks: the raw Inflater, the decoded output not yet given, the running
 	/// Adler-32 and where the last input came from.
 	/// </summary>
-	internal class aq
+	internal class InflateBlocksState
 	{
 		internal Inflater Inflater = new Inflater(true);
 		internal bool CheckOutput;
@@ -146,7 +146,7 @@ internal class ao
 		internal uint FedStart;
 		internal uint FedEnd;
 
-		internal aq(bool check)
+		internal InflateBlocksState(bool check)
 		{
 			CheckOutput = check;
 		}
