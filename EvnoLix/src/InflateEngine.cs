@@ -15,12 +15,12 @@ internal class InflateEngine
 
 	internal static ReturnCode Deflate(ZStream stream, FlushValue flush)
 	{
-		return be.of(stream, flush);
+		return DeflateEngine.Deflate(stream, flush);
 	}
 
 	internal static ReturnCode DeflateEnd(ZStream stream)
 	{
-		return be.og(stream);
+		return DeflateEngine.End(stream);
 	}
 
 	/// <summary>
@@ -44,17 +44,17 @@ internal class InflateEngine
 
 	internal static ReturnCode InitializeDeflateFull(ZStream stream, int level, int method, int windowBits, int memLevel, CompressionStrategy strategy)
 	{
-		return be.od(stream, level, method, windowBits, memLevel, strategy);
+		return DeflateEngine.Initialize(stream, level, method, windowBits, memLevel, strategy);
 	}
 
 	internal static ReturnCode ResetDeflate(ZStream stream)
 	{
-		return be.oe(stream);
+		return DeflateEngine.Reset(stream);
 	}
 
 	internal static ReturnCode SetDeflateParams(ZStream stream, int level, CompressionStrategy strategy)
 	{
-		return be.oh(stream, level, strategy);
+		return DeflateEngine.SetParams(stream, level, strategy);
 	}
 
 	internal static ReturnCode InitializeInflateWindow(ref ZStream stream, int method, int windowBits)

@@ -7,11 +7,11 @@ using Xceed.Compression.CompressionEngine.Managed;
 /// ZStream.InternalState and hands the work to SharpZipLib's Deflater; a negative windowBits gives
 /// raw deflate data, a positive one the zlib header and Adler-32 trailer.
 /// </summary>
-internal class be : StreamStateBase
+internal class DeflateEngine : StreamStateBase
 {
 	private Deflater m_deflater;
 
-	private be(Deflater deflater)
+	private DeflateEngine(Deflater deflater)
 	{
 		m_deflater = deflater;
 	}
@@ -19,7 +19,7 @@ internal class be : StreamStateBase
 	/// <summary>
 	/// deflateInit2: only method 8 and window bits 8 to 15 (either sign) are taken.
 	/// </summary>
-	internal static ReturnCode od(ZStream stream, int level, int method, int windowBits, int memLevel, CompressionStrategy strategy)
+	internal static ReturnCode Initialize(ZStream stream, int level, int method, int windowBits, int memLevel, CompressionStrategy strategy)
 	{
 		if (stream == null)
 			return ReturnCode.Z_STREAM_ERROR;
@@ -35,16 +35,16 @@ internal class be : StreamStateBase
 		stream.Message = null;
 		stream.TotalIn = 0;
 		stream.TotalOut = 0;
-		stream.InternalState = new be(deflater);
+		stream.InternalState = new DeflateEngine(deflater);
 		return ReturnCode.Z_OK;
 	}
 
 	/// <summary>
 	/// deflateReset.
 	/// </summary>
-	internal static ReturnCode oe(ZStream stream)
+	internal static ReturnCode Reset(ZStream stream)
 	{
-		be state = GetState(stream);
+		DeflateEngine state = GetState(stream);
 		if (state == null)
 			return ReturnCode.Z_STREAM_ERROR;
 		state.m_deflater.Reset();
@@ -58,9 +58,9 @@ internal class be : StreamStateBase
 	/// so far on a byte boundary; Z_FINISH returns Z_STREAM_END once all output is out, Z_OK while
 	/// output space ran short.
 	/// </summary>
-	internal static ReturnCode of(ZStream stream, FlushValue flush)
+	internal static ReturnCode Deflate(ZStream stream, FlushValue flush)
 	{
-		be state = GetState(stream);
+		DeflateEngine state = GetState(stream);
 		if (state == null || stream.OutputBuffer == null || (stream.InputBuffer == null && stream.AvailableIn != 0))
 			return ReturnCode.Z_STREAM_ERROR;
 		Deflater deflater = state.m_deflater;
@@ -90,7 +90,7 @@ internal class be : StreamStateBase
 	/// <summary>
 	/// deflateEnd.
 	/// </summary>
-	internal static ReturnCode og(ZStream stream)
+	internal static ReturnCode End(ZStream stream)
 	{
 		if (GetState(stream) == null)
 			return ReturnCode.Z_STREAM_ERROR;
@@ -101,9 +101,9 @@ internal class be : StreamStateBase
 	/// <summary>
 	/// deflateParams: the new level and strategy apply to the data given from now on.
 	/// </summary>
-	internal static ReturnCode oh(ZStream stream, int level, CompressionStrategy strategy)
+	internal static ReturnCode SetParams(ZStream stream, int level, CompressionStrategy strategy)
 	{
-		be state = GetState(stream);
+		DeflateEngine state = GetState(stream);
 		if (level == -1)
 			level = 6;
 		if (state == null || level < 0 || level > 9)
@@ -113,8 +113,8 @@ internal class be : StreamStateBase
 		return ReturnCode.Z_OK;
 	}
 
-	private static be GetState(ZStream stream)
+	private static DeflateEngine GetState(ZStream stream)
 	{
-		return stream == null ? null : stream.InternalState as be;
+		return stream == null ? null : stream.InternalState as DeflateEngine;
 	}
 }
