@@ -21,7 +21,7 @@ internal class DeflateCompressor : Compressor
 	/// <summary>
 	/// The buffer that receives the compressed data.
 	/// </summary>
-	byte[] uncompressedBuffer;
+	byte[] compressedBuffer;
 
 	/// <summary>
 	/// A flag indicating whether the last call flushed without any input data.
@@ -202,17 +202,17 @@ internal class DeflateCompressor : Compressor
 			}
 
 			// Allocate our internal buffer or expand it if it's too small
-			if(uncompressedBuffer == null || uncompressedBuffer.Length < bytesWritten)
+			if(compressedBuffer == null || compressedBuffer.Length < bytesWritten)
 			{
 				// The buffer only ever grows. When it is already large enough, its full length is
 				// offered as output space.
-				uncompressedBuffer = new byte[bytesWritten];
+				compressedBuffer = new byte[bytesWritten];
 			}
 			else
-				bytesWritten = uncompressedBuffer.Length;
+				bytesWritten = compressedBuffer.Length;
 		
 			// Setup our internal buffer as the output buffer
-			stream.OutputBuffer                 = uncompressedBuffer;
+			stream.OutputBuffer                 = compressedBuffer;
 			stream.OutputNext   = 0;
 			stream.AvailableOut     = (uint) bytesWritten;
 
@@ -231,9 +231,9 @@ internal class DeflateCompressor : Compressor
 				{
 					bytesWritten += ChunkSize;
 					byte[] newBuffer = new byte[bytesWritten];
-					uncompressedBuffer.CopyTo(newBuffer, 0);
-					uncompressedBuffer = newBuffer;
-					stream.OutputBuffer                         = uncompressedBuffer;
+					compressedBuffer.CopyTo(newBuffer, 0);
+					compressedBuffer = newBuffer;
+					stream.OutputBuffer                         = compressedBuffer;
 					stream.OutputNext       = (uint)(stream.TotalOut - oldBytesRead);
 					stream.AvailableOut     = (uint)bytesWritten - (uint)(stream.TotalOut - oldBytesRead);
 
@@ -272,9 +272,9 @@ internal class DeflateCompressor : Compressor
 				{
 					bytesWritten += ChunkSize;
 					byte[] newBuffer = new byte[bytesWritten];
-					uncompressedBuffer.CopyTo(newBuffer, 0);
-					uncompressedBuffer = newBuffer;
-					stream.OutputBuffer                         = uncompressedBuffer;
+					compressedBuffer.CopyTo(newBuffer, 0);
+					compressedBuffer = newBuffer;
+					stream.OutputBuffer                         = compressedBuffer;
 					stream.OutputNext   = (uint)(stream.TotalOut - oldBytesRead);
 					stream.AvailableOut      = (uint)bytesWritten - (uint)(stream.TotalOut - oldBytesRead);
 
@@ -291,7 +291,7 @@ internal class DeflateCompressor : Compressor
 
 			// The returned array is the reused internal buffer, and only its first bytesWritten
 			// bytes are valid. They must be consumed before the next call overwrites them.
-			compressed = uncompressedBuffer;
+			compressed = compressedBuffer;
 			return bytesWritten;
 		}
 		catch(DecompressionException)
