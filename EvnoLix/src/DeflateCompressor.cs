@@ -219,7 +219,7 @@ internal class DeflateCompressor : Compressor
 			// Store the total output before running deflate because we're going to
 			// be reusing stream and we need to know at which position our
 			// data starts.
-			ulong oldBytesRead = stream.TotalOut;
+			ulong initialTotalOut = stream.TotalOut;
 
 			// Run deflate
 			if (endOfData)
@@ -234,8 +234,8 @@ internal class DeflateCompressor : Compressor
 					compressedBuffer.CopyTo(newBuffer, 0);
 					compressedBuffer = newBuffer;
 					stream.OutputBuffer                         = compressedBuffer;
-					stream.OutputNext       = (uint)(stream.TotalOut - oldBytesRead);
-					stream.AvailableOut     = (uint)bytesWritten - (uint)(stream.TotalOut - oldBytesRead);
+					stream.OutputNext       = (uint)(stream.TotalOut - initialTotalOut);
+					stream.AvailableOut     = (uint)bytesWritten - (uint)(stream.TotalOut - initialTotalOut);
 
 					result = InflateEngine.Deflate(stream, FlushValue.Z_FINISH);
 				}
@@ -244,7 +244,7 @@ internal class DeflateCompressor : Compressor
 				// reported as an error.
 				if (result == ReturnCode.Z_STREAM_END)
 				{
-					bytesWritten = (int)(stream.TotalOut - oldBytesRead);
+					bytesWritten = (int)(stream.TotalOut - initialTotalOut);
 				}
 				else
 					throw new DecompressionException("Expected end of stream not found");
@@ -275,15 +275,15 @@ internal class DeflateCompressor : Compressor
 					compressedBuffer.CopyTo(newBuffer, 0);
 					compressedBuffer = newBuffer;
 					stream.OutputBuffer                         = compressedBuffer;
-					stream.OutputNext   = (uint)(stream.TotalOut - oldBytesRead);
-					stream.AvailableOut      = (uint)bytesWritten - (uint)(stream.TotalOut - oldBytesRead);
+					stream.OutputNext   = (uint)(stream.TotalOut - initialTotalOut);
+					stream.AvailableOut      = (uint)bytesWritten - (uint)(stream.TotalOut - initialTotalOut);
 
 					result = InflateEngine.Deflate(stream, flushValue);
 				}
 
 				if (result == ReturnCode.Z_OK)
 				{
-					bytesWritten = (int)(stream.TotalOut - oldBytesRead);
+					bytesWritten = (int)(stream.TotalOut - initialTotalOut);
 				}
 				else
 					throw new DecompressionException("Expected end of stream not found");
