@@ -6,7 +6,7 @@ using Xceed.Compression.CompressionEngine.Managed;
 internal class DeflateDecompressor
   : DecompressorBase
 {
-  private ZStream m_engineBase;
+  private ZStream m_stream;
   private byte[] m_outputBuffer;
 
   #region Constructors
@@ -20,7 +20,7 @@ internal class DeflateDecompressor
   {
     try
     {
-      m_engineBase = new ZStream();
+      m_stream = new ZStream();
 
       // A negative window size selects raw deflate without zlib header or checksum; a positive one
       // expects the zlib wrapper.
@@ -28,7 +28,7 @@ internal class DeflateDecompressor
         ? this.MaxWindowBits
         : -this.MaxWindowBits;
 
-      if( InflateEngine.InitializeInflateWindow( ref m_engineBase, this.Method, windowBits ) != ReturnCode.Z_OK )
+      if( InflateEngine.InitializeInflateWindow( ref m_stream, this.Method, windowBits ) != ReturnCode.Z_OK )
         throw new DecompressionException( "Unable to initialize the managed deflate decompression engine." );
     }
     catch( DecompressionException )
@@ -85,7 +85,7 @@ internal class DeflateDecompressor
       ArgumentChecks.ThrowArgumentOutOfRangeException( "count", count, "The count parameter exceeds the buffer's remaining length after offset." );
 
     // Make it a do nothing if count == 0 unless there is data still to decompress.
-    if( count == 0 && ( m_engineBase.TotalIn == 0 ) )
+    if( count == 0 && ( m_stream.TotalIn == 0 ) )
     {
       endOfData = true;
       decompressed = new byte[ 0 ];
@@ -100,9 +100,9 @@ internal class DeflateDecompressor
       // big.
       int outputBufferSize = count * 2;
 
-      m_engineBase.InputBuffer = buffer;
-      m_engineBase.InputNext = (uint)offset;
-      m_engineBase.AvailableIn = (uint)count;
+      m_stream.InputBuffer = buffer;
+      m_stream.InputNext = (uint)offset;
+      m_stream.AvailableIn = (uint)count;
 
       if( count == 0 )
         outputBufferSize = 65536;
@@ -120,11 +120,11 @@ internal class DeflateDecompressor
         outputBufferSize = m_outputBuffer.Length;
       }
 
-      m_engineBase.OutputBuffer = m_outputBuffer;
-      m_engineBase.OutputNext = 0;
-      m_engineBase.AvailableOut = (uint)outputBufferSize;
+      m_stream.OutputBuffer = m_outputBuffer;
+      m_stream.OutputNext = 0;
+      m_stream.AvailableOut = (uint)outputBufferSize;
 
-      ulong initialTotalOut = m_engineBase.TotalOut;
+      ulong initialTotalOut = m_stream.TotalOut;
 
       if( endOfData )
       {
@@ -144,11 +144,11 @@ internal class DeflateDecompressor
         // the extra byte has an arbitrary value, but needs to be equal to 0 
         // to support the uncompressed stream size that cannot be Zipped further
 
-        m_engineBase.InputBuffer = buffer2;
-        m_engineBase.InputNext = 0;
-        m_engineBase.AvailableIn = (uint)( count + 1 );
+        m_stream.InputBuffer = buffer2;
+        m_stream.InputNext = 0;
+        m_stream.AvailableIn = (uint)( count + 1 );
 
-        ReturnCode result = InflateEngine.Inflate( ref m_engineBase, FlushValue.Z_FINISH );
+        ReturnCode result = InflateEngine.Inflate( ref m_stream, FlushValue.Z_FINISH );
 
         while( ( result == ReturnCode.Z_OK ) || ( result == ReturnCode.Z_BUF_ERROR ) )
         {
@@ -162,29 +162,29 @@ internal class DeflateDecompressor
           m_outputBuffer.CopyTo( newOutputBuffer, 0 );
           m_outputBuffer = newOutputBuffer;
 
-          m_engineBase.OutputBuffer = m_outputBuffer;
+          m_stream.OutputBuffer = m_outputBuffer;
           // The engine's totalOut counts bytes written across all calls, so subtracting
           // initialTotalOut gives how much of this call's output is already in the buffer; writing
           // resumes there and availOut covers only the unused tail.
-          m_engineBase.OutputNext = (uint)( m_engineBase.TotalOut - initialTotalOut );
-          m_engineBase.AvailableOut = (uint)( outputBufferSize ) - (uint)( m_engineBase.TotalOut - initialTotalOut );
+          m_stream.OutputNext = (uint)( m_stream.TotalOut - initialTotalOut );
+          m_stream.AvailableOut = (uint)( outputBufferSize ) - (uint)( m_stream.TotalOut - initialTotalOut );
 
           // No progress means there is no more data in the input to be decompressed
-          ulong savedTotalOut = m_engineBase.TotalOut;
-          result = InflateEngine.Inflate( ref m_engineBase, FlushValue.Z_FINISH );
+          ulong savedTotalOut = m_stream.TotalOut;
+          result = InflateEngine.Inflate( ref m_stream, FlushValue.Z_FINISH );
           // If a retry with fresh output space yields no new bytes, the loop would spin forever on
           // Z_BUF_ERROR, so the lack of progress is turned into a data error that ends the loop
           // and raises the exception below.
-          if( savedTotalOut == m_engineBase.TotalOut )
+          if( savedTotalOut == m_stream.TotalOut )
             result = ReturnCode.Z_DATA_ERROR;
         }
 
         // The padding byte appended above was never part of the caller's input, so it is taken off
         // the count before it is reported back as remaining.
-        m_engineBase.AvailableIn = m_engineBase.AvailableIn - 1;
+        m_stream.AvailableIn = m_stream.AvailableIn - 1;
 
         if( result == ReturnCode.Z_STREAM_END )
-          outputBufferSize = (int)( m_engineBase.TotalOut - initialTotalOut );
+          outputBufferSize = (int)( m_stream.TotalOut - initialTotalOut );
         else // Since there is an extra byte in the byte stream and no more output space to write to, means the last block wasn't processed properly
           throw new DecompressionException( "Expected end of stream not found" );
       }
@@ -197,11 +197,11 @@ internal class DeflateDecompressor
         if( count == 0 )
           flush = FlushValue.Z_SYNC_FLUSH;
 
-        ReturnCode result = InflateEngine.Inflate( ref m_engineBase, flush );
+        ReturnCode result = InflateEngine.Inflate( ref m_stream, flush );
 
         // The loop runs only while the engine filled the whole buffer and still holds unread
         // input; either condition alone means this chunk has been fully processed.
-        while( ( m_engineBase.AvailableOut == 0 ) && ( m_engineBase.AvailableIn != 0 ) )
+        while( ( m_stream.AvailableOut == 0 ) && ( m_stream.AvailableIn != 0 ) )
         {
           // at that point, there is no more space in the buffer.
           // Needs to double the size of the current buffer
@@ -213,18 +213,18 @@ internal class DeflateDecompressor
           m_outputBuffer.CopyTo( newOutputBuffer, 0 );
           m_outputBuffer = newOutputBuffer;
 
-          m_engineBase.OutputBuffer = m_outputBuffer;
-          m_engineBase.OutputNext = (uint)( m_engineBase.TotalOut - initialTotalOut );
-          m_engineBase.AvailableOut = (uint)( outputBufferSize ) - (uint)( m_engineBase.TotalOut - initialTotalOut );
+          m_stream.OutputBuffer = m_outputBuffer;
+          m_stream.OutputNext = (uint)( m_stream.TotalOut - initialTotalOut );
+          m_stream.AvailableOut = (uint)( outputBufferSize ) - (uint)( m_stream.TotalOut - initialTotalOut );
 
-          result = InflateEngine.Inflate( ref m_engineBase, flush );
+          result = InflateEngine.Inflate( ref m_stream, flush );
         }
 
         if( result == ReturnCode.Z_OK )
-          outputBufferSize = (int)( m_engineBase.TotalOut - initialTotalOut );
+          outputBufferSize = (int)( m_stream.TotalOut - initialTotalOut );
         else if( result == ReturnCode.Z_STREAM_END )
         {
-          outputBufferSize = (int)( m_engineBase.TotalOut - initialTotalOut );
+          outputBufferSize = (int)( m_stream.TotalOut - initialTotalOut );
           endOfData = true;
         }
         else // Since there is no more output space to write to, means the last block wasn't processed properly
@@ -234,7 +234,7 @@ internal class DeflateDecompressor
       // The returned array can be longer than the data it holds; only the first returnValue bytes
       // are output, and the same array is reused by the next call.
       decompressed = m_outputBuffer;
-      remaining = (int)( m_engineBase.AvailableIn );
+      remaining = (int)( m_stream.AvailableIn );
 
       return outputBufferSize;
     }
