@@ -136,15 +136,15 @@ internal class DeflateDecompressor
         // For an unknown reason (Zlib), if you don't add the extra byte on
         // certain uncompressed data, the Z_FINISH (Z_STREAM_END) flag will never be returned.
 
-        byte[] buffer2 = new byte[ count + 1 ];
+        byte[] paddedBuffer = new byte[ count + 1 ];
 
         if( count > 0 )
-          Array.Copy( buffer, offset, buffer2, 0, count );
+          Array.Copy( buffer, offset, paddedBuffer, 0, count );
 
         // the extra byte has an arbitrary value, but needs to be equal to 0 
         // to support the uncompressed stream size that cannot be Zipped further
 
-        m_stream.InputBuffer = buffer2;
+        m_stream.InputBuffer = paddedBuffer;
         m_stream.InputNext = 0;
         m_stream.AvailableIn = (uint)( count + 1 );
 
