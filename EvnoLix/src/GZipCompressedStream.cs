@@ -8,8 +8,7 @@ internal class GZipCompressedStream : CompressionStreamBase
 	#region Private Fields
 
 	/// <summary>
-	/// FLG bit values of the gzip header. ReadHeader and WriteHeader use the literals 1, 2, 4, 8
-	/// and 16 directly, so those must change together with these constants.
+	/// FLG bit values of the gzip header, as ReadHeader tests them and WriteHeader sets them.
 	/// </summary>
 	private const byte FlagText = 1;
 	private const byte FlagHeaderChecksum = 2;
@@ -302,12 +301,12 @@ internal class GZipCompressedStream : CompressionStreamBase
 				throw new System.NotSupportedException("An attempt was made to use an unsupported compression method. Only Deflate is supported by the GZipCompressedStream.");
 			}
 			
-			m_header.IsTextFile = ((data[3] & 1) != 0);
-			m_header.HasHeaderChecksum = ((data[3] & 2) != 0);
+			m_header.IsTextFile = ((data[3] & FlagText) != 0);
+			m_header.HasHeaderChecksum = ((data[3] & FlagHeaderChecksum) != 0);
 
-			has_extra = ((data[3] & 4) != 0);
-			has_name = ((data[3] & 8) != 0);
-			has_comment = ((data[3] & 16) != 0);
+			has_extra = ((data[3] & FlagExtra) != 0);
+			has_name = ((data[3] & FlagName) != 0);
+			has_comment = ((data[3] & FlagComment) != 0);
 				
 			// MTIME is seconds since 1970-01-01 UTC. Multiplying by 10,000,000 gives 100-ns ticks,
 			// and adding the 1601-to-1970 tick offset gives a FILETIME. Example: MTIME 0 gives
@@ -459,27 +458,27 @@ internal class GZipCompressedStream : CompressionStreamBase
 			headerBuffer[ 3 ] = 0; // Flags   
 
 			if( m_header.IsTextFile )
-				headerBuffer[ 3 ] |= 1;
+				headerBuffer[ 3 ] |= FlagText;
 			if( m_header.HasHeaderChecksum )
-				headerBuffer[ 3 ] |= 2;
+				headerBuffer[ 3 ] |= FlagHeaderChecksum;
 			// The properties never return null, so these Length checks cannot throw. An empty
 			// field sets no flag and writes nothing.
 			if( 0 < m_header.ExtraHeader.Length )
 			{ 
 				has_extra = true;
-				headerBuffer[ 3 ] |= 4;
+				headerBuffer[ 3 ] |= FlagExtra;
 			}
 
 			if( 0 < m_header.FileName.Length )
 			{ 
 				has_name = true;
-				headerBuffer[ 3 ] |= 8;
+				headerBuffer[ 3 ] |= FlagName;
 			}
 
 			if( 0 < m_header.Comment.Length )
 			{ 
 				has_comment = true;
-				headerBuffer[ 3 ] |= 16;
+				headerBuffer[ 3 ] |= FlagComment;
 			}
 
 			System.DateTime universalTime = m_header.LastWriteDateTime.ToUniversalTime();
