@@ -311,9 +311,9 @@ internal class GZipCompressedStream : CompressionStreamBase
 			// MTIME is seconds since 1970-01-01 UTC. Multiplying by 10,000,000 gives 100-ns ticks,
 			// and adding the 1601-to-1970 tick offset gives a FILETIME. Example: MTIME 0 gives
 			// 116444736000000000, which is 1970-01-01 UTC.
-			long lwdt = System.BitConverter.ToUInt32( data, 4 ) * 10000000L + 116444736000000000L;
+			long fileTime = System.BitConverter.ToUInt32( data, 4 ) * 10000000L + 116444736000000000L;
 
-			m_header.LastWriteDateTime = System.DateTime.FromFileTime( lwdt ).ToLocalTime();
+			m_header.LastWriteDateTime = System.DateTime.FromFileTime( fileTime ).ToLocalTime();
 
 			if (m_header.HasHeaderChecksum)
 			{
@@ -326,24 +326,24 @@ internal class GZipCompressedStream : CompressionStreamBase
 
 			if (has_extra)
 			{
-				ushort bytesRead;
+				ushort extraHeaderLength;
 
 				// XLEN is little-endian. BitConverter.GetBytes below yields the same two bytes on
 				// a little-endian machine.
-				bytesRead = headerReader.ReadUInt16();
+				extraHeaderLength = headerReader.ReadUInt16();
 
 				// With XLEN 0 ExtraHeader stays an empty array, because the setter turns null into
 				// one.
-				if (bytesRead > 0)
-					m_header.ExtraHeader = headerReader.ReadBytes(bytesRead);
+				if (extraHeaderLength > 0)
+					m_header.ExtraHeader = headerReader.ReadBytes(extraHeaderLength);
 
 				if (m_header.HasHeaderChecksum)
 				{
-					byte[] bytes = System.BitConverter.GetBytes(bytesRead);
+					byte[] bytes = System.BitConverter.GetBytes(extraHeaderLength);
 					checksum = ChecksumStream.CalculateCrc32(bytes, 0, bytes.Length, checksum);
-					if (bytesRead > 0)
+					if (extraHeaderLength > 0)
 					{
-						checksum = ChecksumStream.CalculateCrc32(m_header.ExtraHeader, 0, (int)bytesRead, checksum);
+						checksum = ChecksumStream.CalculateCrc32(m_header.ExtraHeader, 0, extraHeaderLength, checksum);
 					}
 				}
 			}
@@ -354,13 +354,13 @@ internal class GZipCompressedStream : CompressionStreamBase
 			{
 				using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
 				{
-					byte data2 = 0;
+					byte fieldByte = 0;
 					
 					// Reads byte by byte up to the zero terminator. BinaryReader.ReadByte throws
 					// EndOfStreamException if the terminator never comes.
-					while ((data2 = headerReader.ReadByte()) != 0) 
+					while ((fieldByte = headerReader.ReadByte()) != 0) 
 					{
-						ms.WriteByte(data2);
+						ms.WriteByte(fieldByte);
 					}
 
 					byte[] bytes = ms.ToArray();
@@ -387,11 +387,11 @@ internal class GZipCompressedStream : CompressionStreamBase
 			{
 				using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
 				{
-					byte data2 = 0;
+					byte fieldByte = 0;
 					
-					while ((data2 = headerReader.ReadByte()) != 0) 
+					while ((fieldByte = headerReader.ReadByte()) != 0) 
 					{
-						ms.WriteByte(data2);
+						ms.WriteByte(fieldByte);
 					}
 
 					byte[] bytes = ms.ToArray();
@@ -505,7 +505,7 @@ internal class GZipCompressedStream : CompressionStreamBase
 				{
 					byte[] bytes = System.BitConverter.GetBytes(extraHeaderLength);
 					checksum = ChecksumStream.CalculateCrc32(bytes, 0, bytes.Length, checksum);
-					checksum = ChecksumStream.CalculateCrc32(m_header.ExtraHeader, 0, (int)extraHeaderLength, checksum);
+					checksum = ChecksumStream.CalculateCrc32(m_header.ExtraHeader, 0, extraHeaderLength, checksum);
 				}
 
 				// Written in the same order the checksum was fed and ReadHeader parses: XLEN, then
@@ -568,11 +568,11 @@ internal class GZipCompressedStream : CompressionStreamBase
 		// check.
 		if( m_decompressedBytes > 0 )
 		{
-			byte[] zMinGZipFooterBuffer = new byte[ 8 ];
+			byte[] footerBuffer = new byte[ 8 ];
 
-			ReadDataAfterFooter( zMinGZipFooterBuffer, 0 );
+			ReadDataAfterFooter( footerBuffer, 0 );
 
-			uint crc32 = System.BitConverter.ToUInt32( zMinGZipFooterBuffer, 0 );
+			uint crc32 = System.BitConverter.ToUInt32( footerBuffer, 0 );
 			ChecksumStream checksum = m_compressionStream as ChecksumStream;
 
 			// The stored uint is cast to int because Checksum is signed; the bit pattern is what
@@ -580,7 +580,7 @@ internal class GZipCompressedStream : CompressionStreamBase
 			if( (int)crc32 != checksum.Checksum )
 				throw new System.IO.IOException( "The calculated checksum differs from the stored checksum." );
 
-			uint decompressedBytes = System.BitConverter.ToUInt32( zMinGZipFooterBuffer, 4 );
+			uint decompressedBytes = System.BitConverter.ToUInt32( footerBuffer, 4 );
 
 			// ISIZE is the size modulo 2^32. Example: 4294967297 bytes stores 1.
 			if( (uint)( m_uncompressedBytes & 0xffffffff ) != decompressedBytes )
