@@ -56,14 +56,14 @@ internal class DeflateCompressor : Compressor
 		try
 		{
 			// Start with the maximum value for the window bits ...
-			int totalBits = this.MaxWindowBits;
+			int windowBits = this.MaxWindowBits;
 
 			// ... but if we are not using zlib headers, ...
 			if(!useZlibHeaders)
 			{
 				// ... then set it to a negative value so that no zlib headers
 				// are generated.
-				totalBits = -totalBits;
+				windowBits = -windowBits;
 			}
 
 			this.stream = new ZStream();
@@ -75,7 +75,7 @@ internal class DeflateCompressor : Compressor
 						stream,
                         compressionLevel,
                         this.Method,
-                        totalBits,
+                        windowBits,
                         8,
                     CompressionStrategy.Z_DEFAULT_STRATEGY) != ReturnCode.Z_OK)
 			{
@@ -298,11 +298,11 @@ internal class DeflateCompressor : Compressor
 		{
 			throw;
 		}
-		catch(Exception withError)
+		catch(Exception exception)
 		{
-			if(ExceptionFilter.IsPublicException(withError))
+			if(ExceptionFilter.IsPublicException(exception))
 				throw;
-			throw new CompressionWrapperException(withError);
+			throw new CompressionWrapperException(exception);
 		}
 	}
 }
