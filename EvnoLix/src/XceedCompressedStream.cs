@@ -331,11 +331,11 @@ internal class XceedCompressedStream : CompressionStreamBase
 
 			ReadDataAfterFooter(footerBuffer, 0);
 
-			uint crc32 = ((uint)System.BitConverter.ToUInt32(footerBuffer, 0));
+			uint adler32 = System.BitConverter.ToUInt32(footerBuffer, 0);
 			ChecksumStream checksum = m_compressionStream as ChecksumStream;
 
 			// The stored uint is cast to int to compare bit patterns with the signed Checksum.
-			if ((int)crc32 != checksum.Checksum)
+			if ((int)adler32 != checksum.Checksum)
 			{
 				throw new System.IO.IOException("The calculated checksum differs from the stored checksum.");
 			}
