@@ -21,7 +21,7 @@ internal class DeflateCompressor : Compressor
 	/// <summary>
 	/// The buffer that receives the compressed data.
 	/// </summary>
-	byte[] uncompressedBuffer;
+	byte[] compressedBuffer;
 
 	/// <summary>
 	/// A flag indicating whether the last call flushed without any input data.
@@ -56,14 +56,14 @@ internal class DeflateCompressor : Compressor
 		try
 		{
 			// Start with the maximum value for the window bits ...
-			int totalBits = this.MaxWindowBits;
+			int windowBits = this.MaxWindowBits;
 
 			// ... but if we are not using zlib headers, ...
 			if(!useZlibHeaders)
 			{
 				// ... then set it to a negative value so that no zlib headers
 				// are generated.
-				totalBits = -totalBits;
+				windowBits = -windowBits;
 			}
 
 			this.stream = new ZStream();
@@ -75,7 +75,7 @@ internal class DeflateCompressor : Compressor
 						stream,
                         compressionLevel,
                         this.Method,
-                        totalBits,
+                        windowBits,
                         8,
                     CompressionStrategy.Z_DEFAULT_STRATEGY) != ReturnCode.Z_OK)
 			{
@@ -202,24 +202,24 @@ internal class DeflateCompressor : Compressor
 			}
 
 			// Allocate our internal buffer or expand it if it's too small
-			if(uncompressedBuffer == null || uncompressedBuffer.Length < bytesWritten)
+			if(compressedBuffer == null || compressedBuffer.Length < bytesWritten)
 			{
 				// The buffer only ever grows. When it is already large enough, its full length is
 				// offered as output space.
-				uncompressedBuffer = new byte[bytesWritten];
+				compressedBuffer = new byte[bytesWritten];
 			}
 			else
-				bytesWritten = uncompressedBuffer.Length;
+				bytesWritten = compressedBuffer.Length;
 		
 			// Setup our internal buffer as the output buffer
-			stream.OutputBuffer                 = uncompressedBuffer;
+			stream.OutputBuffer                 = compressedBuffer;
 			stream.OutputNext   = 0;
 			stream.AvailableOut     = (uint) bytesWritten;
 
 			// Store the total output before running deflate because we're going to
 			// be reusing stream and we need to know at which position our
 			// data starts.
-			ulong oldBytesRead = stream.TotalOut;
+			ulong initialTotalOut = stream.TotalOut;
 
 			// Run deflate
 			if (endOfData)
@@ -231,11 +231,11 @@ internal class DeflateCompressor : Compressor
 				{
 					bytesWritten += ChunkSize;
 					byte[] newBuffer = new byte[bytesWritten];
-					uncompressedBuffer.CopyTo(newBuffer, 0);
-					uncompressedBuffer = newBuffer;
-					stream.OutputBuffer                         = uncompressedBuffer;
-					stream.OutputNext       = (uint)(stream.TotalOut - oldBytesRead);
-					stream.AvailableOut     = (uint)bytesWritten - (uint)(stream.TotalOut - oldBytesRead);
+					compressedBuffer.CopyTo(newBuffer, 0);
+					compressedBuffer = newBuffer;
+					stream.OutputBuffer                         = compressedBuffer;
+					stream.OutputNext       = (uint)(stream.TotalOut - initialTotalOut);
+					stream.AvailableOut     = (uint)bytesWritten - (uint)(stream.TotalOut - initialTotalOut);
 
 					result = InflateEngine.Deflate(stream, FlushValue.Z_FINISH);
 				}
@@ -244,7 +244,7 @@ internal class DeflateCompressor : Compressor
 				// reported as an error.
 				if (result == ReturnCode.Z_STREAM_END)
 				{
-					bytesWritten = (int)(stream.TotalOut - oldBytesRead);
+					bytesWritten = (int)(stream.TotalOut - initialTotalOut);
 				}
 				else
 					throw new DecompressionException("Expected end of stream not found");
@@ -272,18 +272,18 @@ internal class DeflateCompressor : Compressor
 				{
 					bytesWritten += ChunkSize;
 					byte[] newBuffer = new byte[bytesWritten];
-					uncompressedBuffer.CopyTo(newBuffer, 0);
-					uncompressedBuffer = newBuffer;
-					stream.OutputBuffer                         = uncompressedBuffer;
-					stream.OutputNext   = (uint)(stream.TotalOut - oldBytesRead);
-					stream.AvailableOut      = (uint)bytesWritten - (uint)(stream.TotalOut - oldBytesRead);
+					compressedBuffer.CopyTo(newBuffer, 0);
+					compressedBuffer = newBuffer;
+					stream.OutputBuffer                         = compressedBuffer;
+					stream.OutputNext   = (uint)(stream.TotalOut - initialTotalOut);
+					stream.AvailableOut      = (uint)bytesWritten - (uint)(stream.TotalOut - initialTotalOut);
 
 					result = InflateEngine.Deflate(stream, flushValue);
 				}
 
 				if (result == ReturnCode.Z_OK)
 				{
-					bytesWritten = (int)(stream.TotalOut - oldBytesRead);
+					bytesWritten = (int)(stream.TotalOut - initialTotalOut);
 				}
 				else
 					throw new DecompressionException("Expected end of stream not found");
@@ -291,18 +291,18 @@ internal class DeflateCompressor : Compressor
 
 			// The returned array is the reused internal buffer, and only its first bytesWritten
 			// bytes are valid. They must be consumed before the next call overwrites them.
-			compressed = uncompressedBuffer;
+			compressed = compressedBuffer;
 			return bytesWritten;
 		}
 		catch(DecompressionException)
 		{
 			throw;
 		}
-		catch(Exception withError)
+		catch(Exception exception)
 		{
-			if(ExceptionFilter.IsPublicException(withError))
+			if(ExceptionFilter.IsPublicException(exception))
 				throw;
-			throw new CompressionWrapperException(withError);
+			throw new CompressionWrapperException(exception);
 		}
 	}
 }

@@ -8,8 +8,7 @@ internal class GZipCompressedStream : CompressionStreamBase
 	#region Private Fields
 
 	/// <summary>
-	/// FLG bit values of the gzip header. ReadHeader and WriteHeader use the literals 1, 2, 4, 8
-	/// and 16 directly, so those must change together with these constants.
+	/// FLG bit values of the gzip header, as ReadHeader tests them and WriteHeader sets them.
 	/// </summary>
 	private const byte FlagText = 1;
 	private const byte FlagHeaderChecksum = 2;
@@ -302,19 +301,19 @@ internal class GZipCompressedStream : CompressionStreamBase
 				throw new System.NotSupportedException("An attempt was made to use an unsupported compression method. Only Deflate is supported by the GZipCompressedStream.");
 			}
 			
-			m_header.IsTextFile = ((data[3] & 1) != 0);
-			m_header.HasHeaderChecksum = ((data[3] & 2) != 0);
+			m_header.IsTextFile = ((data[3] & FlagText) != 0);
+			m_header.HasHeaderChecksum = ((data[3] & FlagHeaderChecksum) != 0);
 
-			has_extra = ((data[3] & 4) != 0);
-			has_name = ((data[3] & 8) != 0);
-			has_comment = ((data[3] & 16) != 0);
+			has_extra = ((data[3] & FlagExtra) != 0);
+			has_name = ((data[3] & FlagName) != 0);
+			has_comment = ((data[3] & FlagComment) != 0);
 				
 			// MTIME is seconds since 1970-01-01 UTC. Multiplying by 10,000,000 gives 100-ns ticks,
 			// and adding the 1601-to-1970 tick offset gives a FILETIME. Example: MTIME 0 gives
 			// 116444736000000000, which is 1970-01-01 UTC.
-			long lwdt = System.BitConverter.ToUInt32( data, 4 ) * 10000000L + 116444736000000000L;
+			long fileTime = System.BitConverter.ToUInt32( data, 4 ) * 10000000L + 116444736000000000L;
 
-			m_header.LastWriteDateTime = System.DateTime.FromFileTime( lwdt ).ToLocalTime();
+			m_header.LastWriteDateTime = System.DateTime.FromFileTime( fileTime ).ToLocalTime();
 
 			if (m_header.HasHeaderChecksum)
 			{
@@ -327,24 +326,24 @@ internal class GZipCompressedStream : CompressionStreamBase
 
 			if (has_extra)
 			{
-				ushort bytesRead;
+				ushort extraHeaderLength;
 
 				// XLEN is little-endian. BitConverter.GetBytes below yields the same two bytes on
 				// a little-endian machine.
-				bytesRead = headerReader.ReadUInt16();
+				extraHeaderLength = headerReader.ReadUInt16();
 
 				// With XLEN 0 ExtraHeader stays an empty array, because the setter turns null into
 				// one.
-				if (bytesRead > 0)
-					m_header.ExtraHeader = headerReader.ReadBytes(bytesRead);
+				if (extraHeaderLength > 0)
+					m_header.ExtraHeader = headerReader.ReadBytes(extraHeaderLength);
 
 				if (m_header.HasHeaderChecksum)
 				{
-					byte[] bytes = System.BitConverter.GetBytes(bytesRead);
+					byte[] bytes = System.BitConverter.GetBytes(extraHeaderLength);
 					checksum = ChecksumStream.CalculateCrc32(bytes, 0, bytes.Length, checksum);
-					if (bytesRead > 0)
+					if (extraHeaderLength > 0)
 					{
-						checksum = ChecksumStream.CalculateCrc32(m_header.ExtraHeader, 0, (int)bytesRead, checksum);
+						checksum = ChecksumStream.CalculateCrc32(m_header.ExtraHeader, 0, extraHeaderLength, checksum);
 					}
 				}
 			}
@@ -355,13 +354,13 @@ internal class GZipCompressedStream : CompressionStreamBase
 			{
 				using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
 				{
-					byte data2 = 0;
+					byte fieldByte = 0;
 					
 					// Reads byte by byte up to the zero terminator. BinaryReader.ReadByte throws
 					// EndOfStreamException if the terminator never comes.
-					while ((data2 = headerReader.ReadByte()) != 0) 
+					while ((fieldByte = headerReader.ReadByte()) != 0) 
 					{
-						ms.WriteByte(data2);
+						ms.WriteByte(fieldByte);
 					}
 
 					byte[] bytes = ms.ToArray();
@@ -388,11 +387,11 @@ internal class GZipCompressedStream : CompressionStreamBase
 			{
 				using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
 				{
-					byte data2 = 0;
+					byte fieldByte = 0;
 					
-					while ((data2 = headerReader.ReadByte()) != 0) 
+					while ((fieldByte = headerReader.ReadByte()) != 0) 
 					{
-						ms.WriteByte(data2);
+						ms.WriteByte(fieldByte);
 					}
 
 					byte[] bytes = ms.ToArray();
@@ -459,27 +458,27 @@ internal class GZipCompressedStream : CompressionStreamBase
 			headerBuffer[ 3 ] = 0; // Flags   
 
 			if( m_header.IsTextFile )
-				headerBuffer[ 3 ] |= 1;
+				headerBuffer[ 3 ] |= FlagText;
 			if( m_header.HasHeaderChecksum )
-				headerBuffer[ 3 ] |= 2;
+				headerBuffer[ 3 ] |= FlagHeaderChecksum;
 			// The properties never return null, so these Length checks cannot throw. An empty
 			// field sets no flag and writes nothing.
 			if( 0 < m_header.ExtraHeader.Length )
 			{ 
 				has_extra = true;
-				headerBuffer[ 3 ] |= 4;
+				headerBuffer[ 3 ] |= FlagExtra;
 			}
 
 			if( 0 < m_header.FileName.Length )
 			{ 
 				has_name = true;
-				headerBuffer[ 3 ] |= 8;
+				headerBuffer[ 3 ] |= FlagName;
 			}
 
 			if( 0 < m_header.Comment.Length )
 			{ 
 				has_comment = true;
-				headerBuffer[ 3 ] |= 16;
+				headerBuffer[ 3 ] |= FlagComment;
 			}
 
 			System.DateTime universalTime = m_header.LastWriteDateTime.ToUniversalTime();
@@ -506,7 +505,7 @@ internal class GZipCompressedStream : CompressionStreamBase
 				{
 					byte[] bytes = System.BitConverter.GetBytes(extraHeaderLength);
 					checksum = ChecksumStream.CalculateCrc32(bytes, 0, bytes.Length, checksum);
-					checksum = ChecksumStream.CalculateCrc32(m_header.ExtraHeader, 0, (int)extraHeaderLength, checksum);
+					checksum = ChecksumStream.CalculateCrc32(m_header.ExtraHeader, 0, extraHeaderLength, checksum);
 				}
 
 				// Written in the same order the checksum was fed and ReadHeader parses: XLEN, then
@@ -569,11 +568,11 @@ internal class GZipCompressedStream : CompressionStreamBase
 		// check.
 		if( m_decompressedBytes > 0 )
 		{
-			byte[] zMinGZipFooterBuffer = new byte[ 8 ];
+			byte[] footerBuffer = new byte[ 8 ];
 
-			ReadDataAfterFooter( zMinGZipFooterBuffer, 0 );
+			ReadDataAfterFooter( footerBuffer, 0 );
 
-			uint crc32 = System.BitConverter.ToUInt32( zMinGZipFooterBuffer, 0 );
+			uint crc32 = System.BitConverter.ToUInt32( footerBuffer, 0 );
 			ChecksumStream checksum = m_compressionStream as ChecksumStream;
 
 			// The stored uint is cast to int because Checksum is signed; the bit pattern is what
@@ -581,7 +580,7 @@ internal class GZipCompressedStream : CompressionStreamBase
 			if( (int)crc32 != checksum.Checksum )
 				throw new System.IO.IOException( "The calculated checksum differs from the stored checksum." );
 
-			uint decompressedBytes = System.BitConverter.ToUInt32( zMinGZipFooterBuffer, 4 );
+			uint decompressedBytes = System.BitConverter.ToUInt32( footerBuffer, 4 );
 
 			// ISIZE is the size modulo 2^32. Example: 4294967297 bytes stores 1.
 			if( (uint)( m_uncompressedBytes & 0xffffffff ) != decompressedBytes )
