@@ -3,7 +3,7 @@ using System.Collections;
 
 namespace EvnoLix.Dialogs
 {
-	// The file browser's folder, its files and upload checks (the other part of FileBrowserPage).
+	// The file browser's gallery: its folder, the files it lists and the upload check (the other part of FileBrowserPage).
 	public partial class FileBrowserPage
 	{
 		protected virtual void InitOfType()

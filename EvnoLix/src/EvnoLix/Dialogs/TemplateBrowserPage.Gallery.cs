@@ -4,7 +4,7 @@ using EvnoLix.Impl;
 
 namespace EvnoLix.Dialogs
 {
-	// The template browser's folder, its files and upload checks (the other part of TemplateBrowserPage).
+	// The template browser's gallery: its folder, the files it lists and the upload check (the other part of TemplateBrowserPage).
 	public partial class TemplateBrowserPage
 	{
 		protected virtual void InitOfType()
