@@ -20,7 +20,7 @@ namespace EvnoLix.Dialogs
         protected System.Web.UI.WebControls.DropDownList cbSorts;
 
         protected string Str_imageTitle;
-        protected string Sr_Cancel;
+        protected string Str_Cancel;
         protected string Str_Size;
         protected string Str_Columns;
         protected string Str_Rows;
@@ -226,7 +226,7 @@ namespace EvnoLix.Dialogs
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            FormToDirectoires();
+            FillFolders();
         }
         protected bool AllowFileName(string filename)
         {
@@ -502,7 +502,7 @@ namespace EvnoLix.Dialogs
             }
             return this.TestItem(dfList, item.Path);
         }
-        private void FormToDirectoires()
+        private void FillFolders()
         {
             TableRow row = new TableRow();
             TableCell rightCell = new TableCell();
