@@ -181,16 +181,16 @@ namespace EvnoLix.Dialogs
                     {
                         continue;
                     }
-                    bool f = false;
+                    bool listed = false;
                     foreach (ListItem li in cbTypes.Items)
                     {
                         if (string.Compare("*" + type, li.Value, true) == 0)
                         {
-                            f = true;
+                            listed = true;
                             break;
                         }
                     }
-                    if (!f)
+                    if (!listed)
                     {
                         cbTypes.Items.Add(new ListItem("*" + type));
                     }
@@ -441,8 +441,8 @@ namespace EvnoLix.Dialogs
             }
             return list;
         }
-        ArrayList deList;
-        ArrayList dfList;
+        ArrayList hideDirs;
+        ArrayList hideFiles;
 
         protected virtual bool TestItem(ArrayList list, string itempath)
         {
@@ -480,27 +480,27 @@ namespace EvnoLix.Dialogs
         }
         protected virtual bool HideDirectoryItem(EvnoLix.Impl.DirectoryItem item)
         {
-            if (deList == null)
+            if (hideDirs == null)
             {
                 if (secset == null || secset.HideDirectoryList == null || secset.HideDirectoryList.Length == 0)
                 {
                     return false;
                 }
-                deList = this.getItemList(secset.HideDirectoryList);
+                hideDirs = this.getItemList(secset.HideDirectoryList);
             }
-            return this.TestItem(deList, item.Path);
+            return this.TestItem(hideDirs, item.Path);
         }
         protected virtual bool HideFileItem(EvnoLix.Impl.FileItem item)
         {
-            if (dfList == null)
+            if (hideFiles == null)
             {
                 if (secset == null || secset.HideFileList == null || secset.HideFileList.Length == 0)
                 {
                     return false;
                 }
-                dfList = this.getItemList(secset.HideFileList);
+                hideFiles = this.getItemList(secset.HideFileList);
             }
-            return this.TestItem(dfList, item.Path);
+            return this.TestItem(hideFiles, item.Path);
         }
         private void FillFolders()
         {
