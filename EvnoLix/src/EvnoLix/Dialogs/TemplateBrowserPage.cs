@@ -141,8 +141,8 @@ namespace EvnoLix.Dialogs
 			ArrayList tempExcludeList = new ArrayList();
 			if(hide == null)
 				return tempExcludeList;
-			string[] str1 = hide.Split("|".ToCharArray());
-			foreach(string temp in str1) {
+			string[] items = hide.Split("|".ToCharArray());
+			foreach(string temp in items) {
 				if(temp == "")
 					continue;
 				if(temp.StartsWith("^")) {
@@ -222,10 +222,10 @@ namespace EvnoLix.Dialogs
 
 			ArrayList tempfiles = (ArrayList) ViewState["files"];
 			if(tempfiles == null) {
-				ArrayList tempfiles2 = new ArrayList();
+				ArrayList allFiles = new ArrayList();
 				tempfiles = new ArrayList();
-				GetFiles(tempfiles2);
-				foreach(FileItem item in tempfiles2) {
+				GetFiles(allFiles);
+				foreach(FileItem item in allFiles) {
 					if(!HideFileItem(item))
 						tempfiles.Add(item);
 				}
