@@ -466,8 +466,7 @@ namespace EvnoLix.Dialogs
 		{
 			using(StreamReader stream = new StreamReader(HttpContext.Current.Server.MapPath(path), Encoding.UTF8 ,true))
 			{
-				string data = stream.ReadToEnd();
-				return data;
+				return stream.ReadToEnd();
 			}
 		}
 		protected string CurrentDirectory
