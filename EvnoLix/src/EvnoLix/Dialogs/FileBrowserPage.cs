@@ -626,10 +626,10 @@ namespace EvnoLix.Dialogs
                             hiddenAlert.Value = "[[NoPermission]]";
                             return;
                         }
-                        string[] orginitem = this.hiddenActionData.Value.Split(":".ToCharArray());
-                        bool isdir = bool.Parse(orginitem[0]);
-                        string orginpath = orginitem[1];
-                        string newname = orginitem[2];
+                        string[] originitem = this.hiddenActionData.Value.Split(":".ToCharArray());
+                        bool isdir = bool.Parse(originitem[0]);
+                        string originpath = originitem[1];
+                        string newname = originitem[2];
 
                         //check valid name
                         if(!System.Text.RegularExpressions.Regex.IsMatch(newname, secset.filenamePattern, System.Text.RegularExpressions.RegexOptions.Compiled))
@@ -647,11 +647,11 @@ namespace EvnoLix.Dialogs
                         {
                             if (isdir)
                             {
-                                newpath = Storage.RenameDirectory(orginpath, newname);
+                                newpath = Storage.RenameDirectory(originpath, newname);
                             }
                             else
                             {
-                                string parentPath = GetParentPath(orginpath);
+                                string parentPath = GetParentPath(originpath);
                                 if (Storage.FileExists(parentPath, newname))
                                 {
                                     hiddenAlert.Value = "[[FileWithNameExist]]";
@@ -664,7 +664,7 @@ namespace EvnoLix.Dialogs
                                     return;
                                 }
 
-                                newpath = Storage.RenameFile(orginpath, newname);
+                                newpath = Storage.RenameFile(originpath, newname);
 
                                 this.TargetUrl.Value = parentPath + newname;
                             }
@@ -680,7 +680,7 @@ namespace EvnoLix.Dialogs
                             FileBrowserRow row = o as FileBrowserRow;
                             if (row == null)
                                 continue;
-                            if (row.path == orginpath)
+                            if (row.path == originpath)
                             {
                                 row.path = newpath;
                                 break;
