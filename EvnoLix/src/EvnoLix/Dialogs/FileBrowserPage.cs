@@ -68,7 +68,7 @@ namespace EvnoLix.Dialogs
 			".zip",
 			".png",
 			".flv"};
-        string[] filefilter = new string[]{".asa",
+        string[] htmlcode_includeables = new string[]{".asa",
 			".asax",
 			".ascx",
 			".asmx",
@@ -393,8 +393,8 @@ namespace EvnoLix.Dialogs
             string ext = Path.GetExtension(file);
             if (ext != null)
                 ext = ext.ToLower();
-            bool isfilefilter = false;
-            isfilefilter = Array.IndexOf(this.filefilter, ext) > -1;
+            bool includehtmlcode = false;
+            includehtmlcode = Array.IndexOf(this.htmlcode_includeables, ext) > -1;
             FileBrowserRow row = new FileBrowserRow();
             row.ID = "row" + index.ToString();
             index++;
@@ -402,7 +402,7 @@ namespace EvnoLix.Dialogs
             row.path = path;
             row.text = text;
             row.url = url;
-            if (!isdir && isfilefilter && url.IndexOf("aspx?") < 0 && ext==".txt")
+            if (!isdir && includehtmlcode && url.IndexOf("aspx?") < 0 && ext==".txt")
             {
                 try
                 {
