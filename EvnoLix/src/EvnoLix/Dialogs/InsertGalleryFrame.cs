@@ -34,7 +34,7 @@ namespace EvnoLix.Dialogs
         protected System.Web.UI.WebControls.Label FolderDescription;
         protected System.Web.UI.HtmlControls.HtmlInputHidden hiddenAlert;
         string DirPath = string.Empty;
-        string vRoot = string.Empty;
+        string theme = string.Empty;
         string queryStr = string.Empty;
         string PageToLink = string.Empty;
         protected virtual void InitOfType()
@@ -100,8 +100,8 @@ namespace EvnoLix.Dialogs
             Str_PopupColor = "";
             DirPath = fs.VirtualRoot;
             queryStr = Request.QueryString["C_GP"];
-            vRoot = Request.QueryString["theme"];
-            if (vRoot == null) vRoot = "";
+            theme = Request.QueryString["theme"];
+            if (theme == null) theme = "";
             if (queryStr == null || queryStr == "")
             {
                 queryStr = "";
@@ -410,7 +410,7 @@ namespace EvnoLix.Dialogs
         {
             if (reload == true)
             {
-                Response.Redirect(PageToLink + "&C_GP=" + queryStr + "&theme=" + vRoot);
+                Response.Redirect(PageToLink + "&C_GP=" + queryStr + "&theme=" + theme);
             }
             base.OnPreRender(e);
         }
@@ -514,7 +514,7 @@ namespace EvnoLix.Dialogs
             cell1.Width=460;
             rootHL = new HyperLink();
 
-            rootHL.NavigateUrl = PageToLink + "&C_GP=" + fs.GetParentDirectory(queryStr) + "&theme=" + vRoot;
+            rootHL.NavigateUrl = PageToLink + "&C_GP=" + fs.GetParentDirectory(queryStr) + "&theme=" + theme;
             rootHL.Text = " ... ";
             mygraph = new HyperLink();
             mygraph.Text = "<img src='Load.ashx?type=image&file=ParentFolder.gif' alt='Go up one level' valign=middle border=0>";
@@ -546,7 +546,7 @@ namespace EvnoLix.Dialogs
                 mygraph = new HyperLink();
                 rightCell.Width = 20;
                 cell1.Width =460;
-                rootHL.NavigateUrl = PageToLink + "&C_GP=" + de.Path + "&theme=" + vRoot;
+                rootHL.NavigateUrl = PageToLink + "&C_GP=" + de.Path + "&theme=" + theme;
                 rootHL.Text = de.Name;
                 cell1.Controls.Add(rootHL);
                 mygraph.Text = "<img src='Load.ashx?type=image&file=closedfolder.gif' alt='Open this folder' valign=middle border=0>";
