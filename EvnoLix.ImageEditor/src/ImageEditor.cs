@@ -34,8 +34,8 @@ namespace EvnoLix.ImageEditor
             "select,drawline,text,pen,erase,drawtransparentrectangle,drawtransparentellipse,drawrectangle,drawellipse";
 
         #region "Private members"
-        private int _width    = System.Convert.ToInt32(400);
-        private int _height     = System.Convert.ToInt32(300);
+        private int _width    = 400;
+        private int _height     = 300;
 		private System.Web.UI.HtmlControls.HtmlInputHidden _cursor = null;
         private System.Web.UI.HtmlControls.HtmlInputHidden _currentbutton = null;
 
@@ -175,7 +175,7 @@ namespace EvnoLix.ImageEditor
             table.CellSpacing = 1;
             table.Rows.Add( row);
             row.Cells.Add( cell);
-			table.Width = System.Convert.ToInt32( _width);            
+			table.Width = _width;            
             cell.ColumnSpan = 3;
 
             //top
@@ -192,7 +192,7 @@ namespace EvnoLix.ImageEditor
 
             //center
 			cell = new System.Web.UI.WebControls.TableCell();						
-			cell.Height = System.Convert.ToInt32( _height);
+			cell.Height = _height;
 			_imgarea = new ImageArea( this);
 
 			cell.Controls.Add( _imgarea);
@@ -205,7 +205,7 @@ namespace EvnoLix.ImageEditor
             divright.Controls.Add(CreateRightToolbars( this ));
 			cell = new System.Web.UI.WebControls.TableCell();
             cell.VerticalAlign = VerticalAlign.Top;
-            cell.Height = System.Convert.ToInt32( _height);
+            cell.Height = _height;
             cell.Controls.Add(divright);
             row.Cells.Add(cell);
             table.Rows.Add( row);
