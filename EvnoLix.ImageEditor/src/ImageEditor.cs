@@ -279,9 +279,7 @@ namespace EvnoLix.ImageEditor
                 
             }
 
-            string script = string.Format("\r\n\t\t\t\t<script language=\"javascript\">\t\r\n\t\t\t\t\tinitializeEditor('{0}','{1}');\r\n\t\t\t\t</script>\r\n\t\t\t\t", ID, inputImageName);
-
-            return script;
+            return string.Format("\r\n\t\t\t\t<script language=\"javascript\">\t\r\n\t\t\t\t\tinitializeEditor('{0}','{1}');\r\n\t\t\t\t</script>\r\n\t\t\t\t", ID, inputImageName);
         }
 
 
