@@ -500,13 +500,13 @@ namespace EvnoLix.ImageEditor
         {
             string selectdiv = string.Format("<div id ='{0}selectedarea' style = 'z-index:10;width:1px;height:1px;border:1px dotted  #000000;display:none;position:absolute;background-color:transparent;top:1;left:1;overflow:hidden;' ></div>", _wps.ID);
             
-            string s64imageurl = "";
+            string encodedImageUrl = "";
             if (_imageurl != "")
             {
-                s64imageurl = this.Page.Server.UrlEncode(_imageurl);
+                encodedImageUrl = this.Page.Server.UrlEncode(_imageurl);
             }
 
-            string drawurl = string.Format("ImageEditor_ShowImage.aspx?drawid={0}&filepath={1}&action=&GID={2}",_wps.ID, s64imageurl,_wps.GUID);
+            string drawurl = string.Format("ImageEditor_ShowImage.aspx?drawid={0}&filepath={1}&action=&GID={2}",_wps.ID, encodedImageUrl,_wps.GUID);
             _image.ImageUrl = drawurl;
 
             _image.Attributes["onclick"] = "return false;";
