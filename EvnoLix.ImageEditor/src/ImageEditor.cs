@@ -345,11 +345,11 @@ namespace EvnoLix.ImageEditor
             try
             {
                 DirectoryInfo di = new DirectoryInfo(this.Context.Server.MapPath(path));
-                FileInfo[] fwa = di.GetFiles();
+                FileInfo[] files = di.GetFiles();
 
                 TableRow tr = null;
                 TableCell tc = null;
-                foreach (FileInfo fi in fwa)
+                foreach (FileInfo fi in files)
                 {
                     if (fi.Extension.ToLower() == ".jpg" ||
                         fi.Extension.ToLower() == ".gif" ||
