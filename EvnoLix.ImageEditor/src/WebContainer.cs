@@ -141,16 +141,16 @@ namespace EvnoLix.ImageEditor
         {
             StringBuilder response = new StringBuilder();
 
-            ApplicationRecords urc = (ApplicationRecords)this.Context.Cache[WebPSConsts.AppFlags];
-            ApplicationRecord ur = urc == null ? null : urc.SearchRecord(gid);
-            if (ur == null)
+            ApplicationRecords records = (ApplicationRecords)this.Context.Cache[WebPSConsts.AppFlags];
+            ApplicationRecord record = records == null ? null : records.SearchRecord(gid);
+            if (record == null)
             {
                 this.Context.Response.StatusCode = 404;
                 this.Context.Response.End();
                 return;
             }
 
-            string gfolder = ur.GraphicPath;
+            string gfolder = record.GraphicPath;
             path =gfolder + "\\" + path;
 
             if (!IsWithinFolder(gfolder, path))
@@ -163,10 +163,10 @@ namespace EvnoLix.ImageEditor
             {
                 response.Append(string.Format("AddFilesFiles('{0}', '{1}');", idname, HttpUtility.JavaScriptStringEncode(jpgfiles[i].Replace(path, ""))));
             }
-            string[] gitfiles = Directory.GetFiles(path, "*.gif");
-            for (int i = 0; i < gitfiles.Length; i++)
+            string[] giffiles = Directory.GetFiles(path, "*.gif");
+            for (int i = 0; i < giffiles.Length; i++)
             {
-                response.Append(string.Format("AddFilesFiles('{0}', '{1}');", idname, HttpUtility.JavaScriptStringEncode(gitfiles[i].Replace(path, ""))));
+                response.Append(string.Format("AddFilesFiles('{0}', '{1}');", idname, HttpUtility.JavaScriptStringEncode(giffiles[i].Replace(path, ""))));
             }
             string[] bmpfiles = Directory.GetFiles(path, "*.bmp");
             for (int i = 0; i < bmpfiles.Length; i++)
