@@ -241,8 +241,8 @@ namespace EvnoLix.ImageEditor
             _currentbutton.Name = string.Format("{0}currentbutton", this.UniqueID);
 			_currentbutton.ID = string.Format("{0}currentbutton", this.UniqueID);
 
-            this.Page.RegisterClientScriptBlock("WPSScript", string.Format("<SCRIPT LANGUAGE='JavaScript' src='xmllib.js'></SCRIPT><SCRIPT LANGUAGE='JavaScript' src='EvnoLix_ImageEditor.js.aspx?{1}'></SCRIPT><script LANGUAGE='JavaScript'>var sperator = '{0}';</script>", WebPSConsts.Separator, QueryString));
-            this.Page.RegisterClientScriptBlock(string.Format("{0}variant",this.UniqueID),string.Format("<SCRIPT LANGUAGE='JavaScript'>var {0}selected = false; var {0}fromx = 0; var {0}fromy = 0; var {0}tox = 0; var {0}toy = 0; var {0}poins = ''; var {0}graphicpath= '{1}';var {0}gid='{2}';</SCRIPT>",this.UniqueID,this.Page.Server.UrlEncode(this.GraphicsPath),GUID));
+            this.Page.RegisterClientScriptBlock("WPSScript", string.Format("<SCRIPT LANGUAGE='JavaScript' src='xmllib.js'></SCRIPT><SCRIPT LANGUAGE='JavaScript' src='EvnoLix_ImageEditor.js.aspx?{1}'></SCRIPT><script LANGUAGE='JavaScript'>var separator = '{0}';</script>", WebPSConsts.Separator, QueryString));
+            this.Page.RegisterClientScriptBlock(string.Format("{0}variant",this.UniqueID),string.Format("<SCRIPT LANGUAGE='JavaScript'>var {0}selected = false; var {0}fromx = 0; var {0}fromy = 0; var {0}tox = 0; var {0}toy = 0; var {0}points = ''; var {0}graphicpath= '{1}';var {0}gid='{2}';</SCRIPT>",this.UniqueID,this.Page.Server.UrlEncode(this.GraphicsPath),GUID));
             _imgarea.ImageUrl = this.ImageUrl;
 
             //only once 

@@ -1,7 +1,7 @@
 <%@ Page Language="C#" ContentType="text/javascript" EnableViewState="false" EnableSessionState="false" %>
 // Script of the image editor (EvnoLix.ImageEditor.ImageEditor). The control renders the toolbars,
 // the image (<id>image), the selection frame (<id>selectedarea) and the variables <id>fromx, <id>fromy,
-// <id>tox, <id>toy, <id>poins, <id>selected, <id>gid; each change is asked from ImageEditor_ShowImage.aspx,
+// <id>tox, <id>toy, <id>points, <id>selected, <id>gid; each change is asked from ImageEditor_ShowImage.aspx,
 // which answers the new image.
 
 var ie_editors = {};
@@ -183,7 +183,7 @@ function DoMouseDown(e, id)
 	if (e.preventDefault) e.preventDefault();
 	window[id + 'fromx'] = window[id + 'tox'] = p.x;
 	window[id + 'fromy'] = window[id + 'toy'] = p.y;
-	window[id + 'poins'] = p.x + ',' + p.y;
+	window[id + 'points'] = p.x + ',' + p.y;
 	window[id + 'selected'] = false;
 	ie_hidesel(id);
 	if (s.tool == 'text')
@@ -200,7 +200,7 @@ function DoMouseMove(e, id)
 	window[id + 'tox'] = p.x;
 	window[id + 'toy'] = p.y;
 	if (s.tool == 'pen' || s.tool == 'erase')
-		window[id + 'poins'] += sperator + p.x + ',' + p.y;
+		window[id + 'points'] += separator + p.x + ',' + p.y;
 	else
 		ie_showsel(id);
 }
@@ -217,7 +217,7 @@ function DoMouseUp(e, id)
 			window[id + 'selected'] = true;
 			break;
 		case 'pen': case 'erase':
-			ie_send(id, s.tool, '&points=' + encodeURIComponent(window[id + 'poins']) + ie_pen(id));
+			ie_send(id, s.tool, '&points=' + encodeURIComponent(window[id + 'points']) + ie_pen(id));
 			break;
 		default: // drawline and the rectangles and ellipses
 			ie_hidesel(id);
