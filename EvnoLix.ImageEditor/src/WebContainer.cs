@@ -84,8 +84,7 @@ namespace EvnoLix.ImageEditor
         private ArrayList _items = null;
         public ApplicationRecords(string temppath)
         {
-            string[] s = Directory.GetFiles(temppath, "*.tmp");
-            foreach (string f in s)
+            foreach (string f in Directory.GetFiles(temppath, "*.tmp"))
             {
                 File.Delete(f);
             }
