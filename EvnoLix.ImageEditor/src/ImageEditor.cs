@@ -34,8 +34,8 @@ namespace EvnoLix.ImageEditor
             "select,drawline,text,pen,erase,drawtransparentrectangle,drawtransparentellipse,drawrectangle,drawellipse";
 
         #region "Private members"
-        private int _width    = System.Convert.ToInt32(400);
-        private int _height     = System.Convert.ToInt32(300);
+        private int _width    = 400;
+        private int _height     = 300;
 		private System.Web.UI.HtmlControls.HtmlInputHidden _cursor = null;
         private System.Web.UI.HtmlControls.HtmlInputHidden _currentbutton = null;
 
@@ -175,7 +175,7 @@ namespace EvnoLix.ImageEditor
             table.CellSpacing = 1;
             table.Rows.Add( row);
             row.Cells.Add( cell);
-			table.Width = System.Convert.ToInt32( _width);            
+			table.Width = _width;            
             cell.ColumnSpan = 3;
 
             //top
@@ -192,7 +192,7 @@ namespace EvnoLix.ImageEditor
 
             //center
 			cell = new System.Web.UI.WebControls.TableCell();						
-			cell.Height = System.Convert.ToInt32( _height);
+			cell.Height = _height;
 			_imgarea = new ImageArea( this);
 
 			cell.Controls.Add( _imgarea);
@@ -205,7 +205,7 @@ namespace EvnoLix.ImageEditor
             divright.Controls.Add(CreateRightToolbars( this ));
 			cell = new System.Web.UI.WebControls.TableCell();
             cell.VerticalAlign = VerticalAlign.Top;
-            cell.Height = System.Convert.ToInt32( _height);
+            cell.Height = _height;
             cell.Controls.Add(divright);
             row.Cells.Add(cell);
             table.Rows.Add( row);
@@ -241,10 +241,8 @@ namespace EvnoLix.ImageEditor
             _currentbutton.Name = string.Format("{0}currentbutton", this.UniqueID);
 			_currentbutton.ID = string.Format("{0}currentbutton", this.UniqueID);
 
-            _ = this.Page.Request.UserAgent;
-
-            this.Page.RegisterClientScriptBlock("WPSScript", string.Format("<SCRIPT LANGUAGE='JavaScript' src='xmllib.js'></SCRIPT><SCRIPT LANGUAGE='JavaScript' src='EvnoLix_ImageEditor.js.aspx?{1}'></SCRIPT><script LANGUAGE='JavaScript'>var sperator = '{0}';</script>", WebPSConsts.Separator, QueryString));
-            this.Page.RegisterClientScriptBlock(string.Format("{0}variant",this.UniqueID),string.Format("<SCRIPT LANGUAGE='JavaScript'>var {0}selected = false; var {0}fromx = 0; var {0}fromy = 0; var {0}tox = 0; var {0}toy = 0; var {0}poins = ''; var {0}graphicpath= '{1}';var {0}gid='{2}';</SCRIPT>",this.UniqueID,this.Page.Server.UrlEncode(this.GraphicsPath),GUID));
+            this.Page.RegisterClientScriptBlock("WPSScript", string.Format("<SCRIPT LANGUAGE='JavaScript' src='xmllib.js'></SCRIPT><SCRIPT LANGUAGE='JavaScript' src='EvnoLix_ImageEditor.js.aspx?{1}'></SCRIPT><script LANGUAGE='JavaScript'>var separator = '{0}';</script>", WebPSConsts.Separator, QueryString));
+            this.Page.RegisterClientScriptBlock(string.Format("{0}variant",this.UniqueID),string.Format("<SCRIPT LANGUAGE='JavaScript'>var {0}selected = false; var {0}fromx = 0; var {0}fromy = 0; var {0}tox = 0; var {0}toy = 0; var {0}points = ''; var {0}graphicpath= '{1}';var {0}gid='{2}';</SCRIPT>",this.UniqueID,this.Page.Server.UrlEncode(this.GraphicsPath),GUID));
             _imgarea.ImageUrl = this.ImageUrl;
 
             //only once 
@@ -281,9 +279,7 @@ namespace EvnoLix.ImageEditor
                 
             }
 
-            string script = string.Format("\r\n\t\t\t\t<script language=\"javascript\">\t\r\n\t\t\t\t\tinitializeEditor('{0}','{1}');\r\n\t\t\t\t</script>\r\n\t\t\t\t", ID, inputImageName);
-
-            return script;
+            return string.Format("\r\n\t\t\t\t<script language=\"javascript\">\t\r\n\t\t\t\t\tinitializeEditor('{0}','{1}');\r\n\t\t\t\t</script>\r\n\t\t\t\t", ID, inputImageName);
         }
 
 
@@ -349,11 +345,11 @@ namespace EvnoLix.ImageEditor
             try
             {
                 DirectoryInfo di = new DirectoryInfo(this.Context.Server.MapPath(path));
-                FileInfo[] fwa = di.GetFiles();
+                FileInfo[] files = di.GetFiles();
 
                 TableRow tr = null;
                 TableCell tc = null;
-                foreach (FileInfo fi in fwa)
+                foreach (FileInfo fi in files)
                 {
                     if (fi.Extension.ToLower() == ".jpg" ||
                         fi.Extension.ToLower() == ".gif" ||
@@ -504,13 +500,13 @@ namespace EvnoLix.ImageEditor
         {
             string selectdiv = string.Format("<div id ='{0}selectedarea' style = 'z-index:10;width:1px;height:1px;border:1px dotted  #000000;display:none;position:absolute;background-color:transparent;top:1;left:1;overflow:hidden;' ></div>", _wps.ID);
             
-            string s64imageurl = "";
+            string encodedImageUrl = "";
             if (_imageurl != "")
             {
-                s64imageurl = this.Page.Server.UrlEncode(_imageurl);
+                encodedImageUrl = this.Page.Server.UrlEncode(_imageurl);
             }
 
-            string drawurl = string.Format("ImageEditor_ShowImage.aspx?drawid={0}&filepath={1}&action=&GID={2}",_wps.ID, s64imageurl,_wps.GUID);
+            string drawurl = string.Format("ImageEditor_ShowImage.aspx?drawid={0}&filepath={1}&action=&GID={2}",_wps.ID, encodedImageUrl,_wps.GUID);
             _image.ImageUrl = drawurl;
 
             _image.Attributes["onclick"] = "return false;";

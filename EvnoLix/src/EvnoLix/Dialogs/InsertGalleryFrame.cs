@@ -20,7 +20,7 @@ namespace EvnoLix.Dialogs
         protected System.Web.UI.WebControls.DropDownList cbSorts;
 
         protected string Str_imageTitle;
-        protected string Sr_Cancel;
+        protected string Str_Cancel;
         protected string Str_Size;
         protected string Str_Columns;
         protected string Str_Rows;
@@ -34,7 +34,7 @@ namespace EvnoLix.Dialogs
         protected System.Web.UI.WebControls.Label FolderDescription;
         protected System.Web.UI.HtmlControls.HtmlInputHidden hiddenAlert;
         string DirPath = string.Empty;
-        string vRoot = string.Empty;
+        string theme = string.Empty;
         string queryStr = string.Empty;
         string PageToLink = string.Empty;
         protected virtual void InitOfType()
@@ -100,8 +100,8 @@ namespace EvnoLix.Dialogs
             Str_PopupColor = "";
             DirPath = fs.VirtualRoot;
             queryStr = Request.QueryString["C_GP"];
-            vRoot = Request.QueryString["theme"];
-            if (vRoot == null) vRoot = "";
+            theme = Request.QueryString["theme"];
+            if (theme == null) theme = "";
             if (queryStr == null || queryStr == "")
             {
                 queryStr = "";
@@ -181,16 +181,16 @@ namespace EvnoLix.Dialogs
                     {
                         continue;
                     }
-                    bool f = false;
+                    bool listed = false;
                     foreach (ListItem li in cbTypes.Items)
                     {
                         if (string.Compare("*" + type, li.Value, true) == 0)
                         {
-                            f = true;
+                            listed = true;
                             break;
                         }
                     }
-                    if (!f)
+                    if (!listed)
                     {
                         cbTypes.Items.Add(new ListItem("*" + type));
                     }
@@ -226,7 +226,7 @@ namespace EvnoLix.Dialogs
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            FormToDirectoires();
+            FillFolders();
         }
         protected bool AllowFileName(string filename)
         {
@@ -410,7 +410,7 @@ namespace EvnoLix.Dialogs
         {
             if (reload == true)
             {
-                Response.Redirect(PageToLink + "&C_GP=" + queryStr + "&theme=" + vRoot);
+                Response.Redirect(PageToLink + "&C_GP=" + queryStr + "&theme=" + theme);
             }
             base.OnPreRender(e);
         }
@@ -441,8 +441,8 @@ namespace EvnoLix.Dialogs
             }
             return list;
         }
-        ArrayList deList;
-        ArrayList dfList;
+        ArrayList hideDirs;
+        ArrayList hideFiles;
 
         protected virtual bool TestItem(ArrayList list, string itempath)
         {
@@ -480,29 +480,29 @@ namespace EvnoLix.Dialogs
         }
         protected virtual bool HideDirectoryItem(EvnoLix.Impl.DirectoryItem item)
         {
-            if (deList == null)
+            if (hideDirs == null)
             {
                 if (secset == null || secset.HideDirectoryList == null || secset.HideDirectoryList.Length == 0)
                 {
                     return false;
                 }
-                deList = this.getItemList(secset.HideDirectoryList);
+                hideDirs = this.getItemList(secset.HideDirectoryList);
             }
-            return this.TestItem(deList, item.Path);
+            return this.TestItem(hideDirs, item.Path);
         }
         protected virtual bool HideFileItem(EvnoLix.Impl.FileItem item)
         {
-            if (dfList == null)
+            if (hideFiles == null)
             {
                 if (secset == null || secset.HideFileList == null || secset.HideFileList.Length == 0)
                 {
                     return false;
                 }
-                dfList = this.getItemList(secset.HideFileList);
+                hideFiles = this.getItemList(secset.HideFileList);
             }
-            return this.TestItem(dfList, item.Path);
+            return this.TestItem(hideFiles, item.Path);
         }
-        private void FormToDirectoires()
+        private void FillFolders()
         {
             TableRow row = new TableRow();
             TableCell rightCell = new TableCell();
@@ -514,7 +514,7 @@ namespace EvnoLix.Dialogs
             cell1.Width=460;
             rootHL = new HyperLink();
 
-            rootHL.NavigateUrl = PageToLink + "&C_GP=" + fs.GetParentDirectory(queryStr) + "&theme=" + vRoot;
+            rootHL.NavigateUrl = PageToLink + "&C_GP=" + fs.GetParentDirectory(queryStr) + "&theme=" + theme;
             rootHL.Text = " ... ";
             mygraph = new HyperLink();
             mygraph.Text = "<img src='Load.ashx?type=image&file=ParentFolder.gif' alt='Go up one level' valign=middle border=0>";
@@ -546,7 +546,7 @@ namespace EvnoLix.Dialogs
                 mygraph = new HyperLink();
                 rightCell.Width = 20;
                 cell1.Width =460;
-                rootHL.NavigateUrl = PageToLink + "&C_GP=" + de.Path + "&theme=" + vRoot;
+                rootHL.NavigateUrl = PageToLink + "&C_GP=" + de.Path + "&theme=" + theme;
                 rootHL.Text = de.Name;
                 cell1.Controls.Add(rootHL);
                 mygraph.Text = "<img src='Load.ashx?type=image&file=closedfolder.gif' alt='Open this folder' valign=middle border=0>";
