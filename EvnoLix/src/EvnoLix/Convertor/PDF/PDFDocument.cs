@@ -11,7 +11,7 @@ namespace EvnoLix.Convertor.PDF
 	public class PDFDocument
 	{
 		public const string Creator="EvnoLixV6.0";
-		PdfHeaer _header;
+		PDFHeader _header;
 		PDFObject _catalog;
 		PDFForm _form;
 		PDFPagesObject pages;
@@ -36,7 +36,7 @@ namespace EvnoLix.Convertor.PDF
 			pdfObjects=new ArrayList();
 			fontNames=new ArrayList();
 			fonts=new System.Collections.ArrayList();
-			_header=new PdfHeaer();
+			_header=new PDFHeader();
 			urls=new ArrayList();
 			images=new ArrayList();
 			fontFileObjects=new ArrayList();
@@ -568,7 +568,7 @@ namespace EvnoLix.Convertor.PDF
 		}
 
 		public ArrayList PDFObjectList{get{return pdfObjects;}}
-		public PdfHeaer Header{get{return _header;}}
+		public PDFHeader Header{get{return _header;}}
 		public PDFPagesObject Pages{get{return pages;}}
 		public ArrayList Fonts{get{return this.fonts;}}
 		public ArrayList Images {get{return this.images;}}		

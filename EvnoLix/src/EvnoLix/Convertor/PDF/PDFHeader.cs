@@ -6,14 +6,14 @@ namespace EvnoLix.Convertor.PDF
     /// Summary description for PDFHeader.
     /// </summary>
 
-    public class PdfHeaer {
+    public class PDFHeader {
         private PDFVersion _version = PDFVersion.V13;
 
-        public PdfHeaer(PDFVersion version) {
+        public PDFHeader(PDFVersion version) {
             _version = version;
         }
 
-        public PdfHeaer() : this(PDFVersion.V14) {
+        public PDFHeader() : this(PDFVersion.V14) {
 		
         }
 
