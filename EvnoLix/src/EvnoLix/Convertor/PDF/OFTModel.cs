@@ -404,7 +404,7 @@ namespace EvnoLix.Convertor.PDF
 						// the items before this one.
 						sb.Append(string.Format("q {0} 0 0 {1} {2} {3} cm {4} Q\n", text.Width, m_Height, startx + X, m_LastY - m_Height - LineMargin, (string)text.Content));
 
-						doc.CurrenPage.AddImage((PDFImageObject)text.ImageObject);
+						doc.CurrentPage.AddImage((PDFImageObject)text.ImageObject);
 
 						break;
 
@@ -444,9 +444,9 @@ namespace EvnoLix.Convertor.PDF
 
 						((PDFField)text.Content).Rect = new Rectangle(startx + X, m_LastY - LineHeight - (LineMargin * 2), text.Width, LineHeight);
 
-						((PDFField)text.Content).Parent = doc.CurrenPage;
+						((PDFField)text.Content).Parent = doc.CurrentPage;
 
-						doc.CurrenPage.AddAnonts((PDFField)text.Content);
+						doc.CurrentPage.AddAnonts((PDFField)text.Content);
 
 						break;
 
@@ -536,7 +536,7 @@ namespace EvnoLix.Convertor.PDF
 
 							// An anchor's GoTo action is filled in only when its target is drawn,
 							// using the current page object and the position of the text.
-							obj.AnchorObj.AddAttribute("A", string.Format("<< /Type /Action /S /GoTo /D [{0} 0 R /XYZ {1} {2} null] >>", doc.CurrenPage.ObjectIndex, startx + X, m_LastY));
+							obj.AnchorObj.AddAttribute("A", string.Format("<< /Type /Action /S /GoTo /D [{0} 0 R /XYZ {1} {2} null] >>", doc.CurrentPage.ObjectIndex, startx + X, m_LastY));
 
 						}
 
@@ -550,7 +550,7 @@ namespace EvnoLix.Convertor.PDF
 
 						((PDFObject)text.LinkObject).AddAttribute("Rect", rect);
 
-						doc.CurrenPage.AddAnonts((PDFObject)text.LinkObject);
+						doc.CurrentPage.AddAnonts((PDFObject)text.LinkObject);
 
 					}
 
@@ -562,7 +562,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			doc.CurrenPage.AddContent(sb.ToString());
+			doc.CurrentPage.AddContent(sb.ToString());
 
 		}
 
@@ -1125,7 +1125,7 @@ namespace EvnoLix.Convertor.PDF
 
 		{
 
-			m_Doc.CurrenPage.AddBorder(string.Format("q {0} {1} {2} rg {3} {4} {5} {6} re\rf\n Q \n", line.LineColor.red, line.LineColor.green, line.LineColor.blue, line.Left, line.Top - line.Height, line.Width, line.Height));
+			m_Doc.CurrentPage.AddBorder(string.Format("q {0} {1} {2} rg {3} {4} {5} {6} re\rf\n Q \n", line.LineColor.red, line.LineColor.green, line.LineColor.blue, line.Left, line.Top - line.Height, line.Width, line.Height));
 
 		}
 
@@ -1248,7 +1248,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			PDFPageObject page = m_Doc.Pages.CurrenPage;
+			PDFPageObject page = m_Doc.Pages.CurrentPage;
 
 
 
@@ -1286,9 +1286,9 @@ namespace EvnoLix.Convertor.PDF
 
 			{
 
-				// A nested rect rendered by the previous line can change CurrenPage, so the page
+				// A nested rect rendered by the previous line can change CurrentPage, so the page
 				// this rect is on is restored before each line.
-				m_Doc.CurrenPage = page;
+				m_Doc.CurrentPage = page;
 
 
 
@@ -1303,7 +1303,7 @@ namespace EvnoLix.Convertor.PDF
 
 					m_Doc.NextPage();
 
-					page = m_Doc.CurrenPage;
+					page = m_Doc.CurrentPage;
 
 					offtop = 0;
 

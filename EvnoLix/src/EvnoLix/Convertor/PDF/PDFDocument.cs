@@ -555,9 +555,9 @@ namespace EvnoLix.Convertor.PDF
 		{
 			// Pages that already exist after the current one are reused before a new page is made.
 			if(this.pages.HasNextPage)
-				this.CurrenPage=this.pages.NextPage();
+				this.CurrentPage=this.pages.NextPage();
 			else
-				this.CurrenPage=this.pages.NewPage();		
+				this.CurrentPage=this.pages.NewPage();		
 		}
 		public int AddImage(PDFImageObject image)
 		{
@@ -572,10 +572,10 @@ namespace EvnoLix.Convertor.PDF
 		public PDFPagesObject Pages{get{return pages;}}
 		public ArrayList Fonts{get{return this.fonts;}}
 		public ArrayList Images {get{return this.images;}}		
-		public PDFPageObject CurrenPage
+		public PDFPageObject CurrentPage
 		{
-			get{return this.pages.CurrenPage;}
-			set{this.pages.CurrenPage=value;}
+			get{return this.pages.CurrentPage;}
+			set{this.pages.CurrentPage=value;}
 		}
 		public int PageWidth{get{return _pw;}set{this._pw=value;}}
 		public int PageHeight{get{return _ph;}set{this._ph=value;}}
