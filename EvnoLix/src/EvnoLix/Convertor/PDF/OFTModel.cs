@@ -1770,7 +1770,7 @@ namespace EvnoLix.Convertor.PDF
 
 				pdffield.DefaultValue = field.Value;
 
-				m_Doc.ArcoForm.AddField(pdffield);
+				m_Doc.AcroForm.AddField(pdffield);
 
 				m_Doc.PDFObjectList.Add(pdffield);
 

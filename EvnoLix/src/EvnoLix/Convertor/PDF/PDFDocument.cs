@@ -621,7 +621,7 @@ namespace EvnoLix.Convertor.PDF
 		/// Reading this property also turns on linearization. The form is created, numbered and
 		/// attached to the catalog on the first read only.
 		/// </summary>
-		public PDFForm ArcoForm
+		public PDFForm AcroForm
 		{
 			get
 			{
