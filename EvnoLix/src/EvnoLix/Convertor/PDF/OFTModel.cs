@@ -446,7 +446,7 @@ namespace EvnoLix.Convertor.PDF
 
 						((PDFField)text.Content).Parent = doc.CurrentPage;
 
-						doc.CurrentPage.AddAnonts((PDFField)text.Content);
+						doc.CurrentPage.AddAnnots((PDFField)text.Content);
 
 						break;
 
@@ -550,7 +550,7 @@ namespace EvnoLix.Convertor.PDF
 
 						((PDFObject)text.LinkObject).AddAttribute("Rect", rect);
 
-						doc.CurrentPage.AddAnonts((PDFObject)text.LinkObject);
+						doc.CurrentPage.AddAnnots((PDFObject)text.LinkObject);
 
 					}
 
