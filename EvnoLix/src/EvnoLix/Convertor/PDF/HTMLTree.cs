@@ -527,7 +527,7 @@ namespace EvnoLix.Convertor.PDF
 			if (v != null && !v.EndsWith("%") && v != "auto")
 			{
 				style.Width = FontSizeFromHTML(v);
-				style.OrginWidth = style.Width;
+				style.OriginWidth = style.Width;
 			}
 			v = StyleValue(node, "height", "height");
 			if (v != null && !v.EndsWith("%") && v != "auto")

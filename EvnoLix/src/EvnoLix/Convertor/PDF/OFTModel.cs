@@ -2289,9 +2289,9 @@ namespace EvnoLix.Convertor.PDF
 
 			int tablewidth = Width - Rect.LeftBorder.Margin - Rect.RightBorder.Margin;
 
-			if (Rect.OrginWidth != -1)
+			if (Rect.OriginWidth != -1)
 
-				tablewidth = Rect.OrginWidth;
+				tablewidth = Rect.OriginWidth;
 
 
 
@@ -2323,11 +2323,11 @@ namespace EvnoLix.Convertor.PDF
 
 						// A cell with an explicit width fixes the column at that width. The column
 						// is then excluded from the auto-fit and surplus passes (cols2 false).
-						if (this[j].SubRect(subindex).Rect.OrginWidth != -1)
+						if (this[j].SubRect(subindex).Rect.OriginWidth != -1)
 
 						{
 
-							cols[i] = this[j].SubRect(subindex).Rect.OrginWidth;
+							cols[i] = this[j].SubRect(subindex).Rect.OriginWidth;
 
 							cols2[i] = false;
 

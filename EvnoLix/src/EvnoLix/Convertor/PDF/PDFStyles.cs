@@ -183,7 +183,7 @@ namespace EvnoLix.Convertor.PDF
 	{
 		private int _width = -1;
 		private int _height = -1;
-		private int _orginWidth = -1;
+		private int _originWidth = -1;
 		private Alignment _align = Alignment.Default;
 		private RectBorder _left = new RectBorder();
 		private RectBorder _right = new RectBorder();
@@ -204,10 +204,10 @@ namespace EvnoLix.Convertor.PDF
 		}
 
 		// The width the HTML asked for, -1 when it asked for none.
-		public int OrginWidth
+		public int OriginWidth
 		{
-			get { return _orginWidth; }
-			set { _orginWidth = value; }
+			get { return _originWidth; }
+			set { _originWidth = value; }
 		}
 
 		public Alignment Align
@@ -251,7 +251,7 @@ namespace EvnoLix.Convertor.PDF
 		{
 			target._width = _width;
 			target._height = _height;
-			target._orginWidth = _orginWidth;
+			target._originWidth = _originWidth;
 			target._align = _align;
 			target._bgColor = _bgColor;
 			_left.AssignTo(target._left);

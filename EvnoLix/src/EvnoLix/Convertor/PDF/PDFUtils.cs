@@ -146,7 +146,7 @@ namespace EvnoLix.Convertor.PDF
 				// Cells take the table's border, the cell's own style comes on top.
 				cols.TableRect.AssignTo(tc.Rect);
 				tc.Rect.Width = -1;
-				tc.Rect.OrginWidth = -1;
+				tc.Rect.OriginWidth = -1;
 				tc.Rect.Height = -1;
 				tc.Rect.Align = Alignment.Default;
 				if (rowBg != null)
@@ -170,8 +170,8 @@ namespace EvnoLix.Convertor.PDF
 				HTMLTree.ParseRectStyleFromHTML(cell, tc.Rect);
 				Param wp = cell.Param.ByName("width");
 				if (wp != null && wp.Value.Trim().EndsWith("%"))
-					tc.Rect.OrginWidth = tableWidth * HTMLTree.FontSizeFromHTML(wp.Value.Trim().TrimEnd('%')) / 100;
-				tc.Rect.Width = tc.Rect.OrginWidth;
+					tc.Rect.OriginWidth = tableWidth * HTMLTree.FontSizeFromHTML(wp.Value.Trim().TrimEnd('%')) / 100;
+				tc.Rect.Width = tc.Rect.OriginWidth;
 				tc.ColSpan = colspan;
 				tc.RowSpan = rowspan > 1 ? rowspan + 1 : 1;
 				tc.IsUsed = false;
