@@ -213,7 +213,7 @@ namespace EvnoLix.Convertor.PDF
 					pdfFont.AddAttribute("ETenms-B5-H");
 					// The descendant CID font is created and numbered before this Type0 font is
 					// added, so its number is already known when the reference is written.
-					pdfFont.AddAttribute("DescendantFonts",string.Format("[{0} 0 R]",AddTTF_CJK_V(otm,baseFont).ObjectIndex));
+					pdfFont.AddAttribute("DescendantFonts",string.Format("[{0} 0 R]",AddTTF_CJK_BIG5(otm,baseFont).ObjectIndex));
 					break;
 				}
 				case GDI32API.GB2312_CHARSET:
@@ -258,7 +258,7 @@ namespace EvnoLix.Convertor.PDF
 		/// This builds the descendant CIDFontType2 for the Big5 charset (136). The default width is
 		/// 1000, and CIDs 1 to 95 get a width of 500.
 		/// </summary>
-		PDFObject AddTTF_CJK_V(OUTLINETEXTMETRIC otm,string baseFont)
+		PDFObject AddTTF_CJK_BIG5(OUTLINETEXTMETRIC otm,string baseFont)
 		{
 			PDFObject pdfObject=new PDFObject();
 			pdfObject.AddAttribute("Type");
