@@ -109,7 +109,7 @@ namespace EvnoLix.Convertor.PDF
 			PDFFont pdfFont=null;			
 			byte b=otm.otmTextMetrics.tmFirstChar;
 			byte e=otm.otmTextMetrics.tmLastChar;
-			if(otm.otmTextMetrics.tmCharSet!=136 && otm.otmTextMetrics.tmCharSet!=134
+			if(otm.otmTextMetrics.tmCharSet!=GDI32API.CHINESEBIG5_CHARSET && otm.otmTextMetrics.tmCharSet!=GDI32API.GB2312_CHARSET
 				&& otm.otmTextMetrics.tmCharSet!=GDI32API.SHIFTJIS_CHARSET
 				&& otm.otmTextMetrics.tmCharSet!=GDI32API.HANGEUL_CHARSET)
 			{
@@ -240,7 +240,7 @@ namespace EvnoLix.Convertor.PDF
 			}
 			// The four Type0 charsets are left out here, because their descriptors belong to the
 			// descendant CID fonts.
-			if(otm.otmTextMetrics.tmCharSet!=136 && otm.otmTextMetrics.tmCharSet!=134
+			if(otm.otmTextMetrics.tmCharSet!=GDI32API.CHINESEBIG5_CHARSET && otm.otmTextMetrics.tmCharSet!=GDI32API.GB2312_CHARSET
 				&& otm.otmTextMetrics.tmCharSet!=GDI32API.SHIFTJIS_CHARSET
 				&& otm.otmTextMetrics.tmCharSet!=GDI32API.HANGEUL_CHARSET)
 			{
