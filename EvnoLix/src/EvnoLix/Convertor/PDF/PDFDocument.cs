@@ -25,8 +25,8 @@ namespace EvnoLix.Convertor.PDF
 		PDFObject linkCtxObj;
 		PDFAnchors anchors;
 		PDFObject linearized;
-		int _pw=596;
-		int _ph=842;
+		int _pageWidth=596;
+		int _pageHeight=842;
 		System.Drawing.Color _bgcolor=Color.Empty;
 		public PDFDocument(string title)
 		{
@@ -546,8 +546,8 @@ namespace EvnoLix.Convertor.PDF
 		{
 			for(int i=0;i<this.pages.PageCount;i++)
 			{
-				this.pages[i].Height=_ph;
-				this.pages[i].Width=_pw;
+				this.pages[i].Height=_pageHeight;
+				this.pages[i].Width=_pageWidth;
 				this.pages[i].FinishPage();
 			}
 		}
@@ -577,13 +577,13 @@ namespace EvnoLix.Convertor.PDF
 			get{return this.pages.CurrentPage;}
 			set{this.pages.CurrentPage=value;}
 		}
-		public int PageWidth{get{return _pw;}set{this._pw=value;}}
-		public int PageHeight{get{return _ph;}set{this._ph=value;}}
+		public int PageWidth{get{return _pageWidth;}set{this._pageWidth=value;}}
+		public int PageHeight{get{return _pageHeight;}set{this._pageHeight=value;}}
 		public int ContentHeight
 		{
 			// 35 points are reserved at the top and bottom. For example, the default height of 842
 			// gives 807.
-			get{return (int)(this._ph-15-20);}
+			get{return (int)(this._pageHeight-15-20);}
 		}
 		public PDFAnchors Anchors
 		{
