@@ -583,7 +583,7 @@ namespace EvnoLix.Convertor.PDF
 		{
 			// 35 points are reserved at the top and bottom. For example, the default height of 842
 			// gives 807.
-			get{return (int)(this._pageHeight-15-20);}
+			get{return this._pageHeight-15-20;}
 		}
 		public PDFAnchors Anchors
 		{
