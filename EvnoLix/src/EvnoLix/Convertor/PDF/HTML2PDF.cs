@@ -165,7 +165,7 @@ namespace EvnoLix.Convertor.PDF
         // Do all the render steps
         public void Render()
         {
-            registAnchors(_tree.RootNode);
+            registerAnchors(_tree.RootNode);
 
 
             HTMLNode bodyNode = _tree.BodyNode;
@@ -742,7 +742,7 @@ namespace EvnoLix.Convertor.PDF
         }
 
         // Get All Anchors in the doccument
-        private void registAnchors(HTMLNode root) {
+        private void registerAnchors(HTMLNode root) {
             string idStr = root.ID;
             if(idStr != string.Empty && _doc.Anchors.IndexOf(idStr) < 0) {
                 PDFAnchor pa = new PDFAnchor();
@@ -751,7 +751,7 @@ namespace EvnoLix.Convertor.PDF
                 _doc.Anchors.Add(pa);
             }
             for(int i=0;i<root.Nodes.Count;i++)
-                registAnchors(root.Nodes[i]);
+                registerAnchors(root.Nodes[i]);
         }
     }
 
