@@ -169,7 +169,7 @@ namespace EvnoLix.Convertor.PDF
 
 
             HTMLNode bodyNode = _tree.BodyNode;
-            int contentWidth = GetImageWidth(bodyNode);
+            int contentWidth = GetContentWidth(bodyNode);
             // Widens the page so the body width plus 55 points of side margins (20 left, 35 right)
             // fits; for example, a 700-wide body gives a 755-point page.
             if(_pageWidth < contentWidth+55) {
@@ -735,7 +735,7 @@ namespace EvnoLix.Convertor.PDF
         /// <summary>
         /// Returns -1 when there is no body, which leaves the default page width unchanged.
         /// </summary>
-        private int GetImageWidth(HTMLNode root) {
+        private int GetContentWidth(HTMLNode root) {
             if(root == null)
                 return -1;
             return root.Width;
