@@ -685,7 +685,7 @@ namespace EvnoLix.Convertor.PDF
                 if(tablecols.CurreCol.Rect.Height > _currRect.Height) {
                     _currRect.Height = tablecols.CurreCol.Rect.Height;
                 }
-                int heigh = _currRect.Height;
+                int height = _currRect.Height;
                 int showRow = _currRect.ShowRow;
                 if(_currRects.Count > 0) {
                     _currRect = (PDFRect)_currRects[_currRects.Count-1];
@@ -694,8 +694,8 @@ namespace EvnoLix.Convertor.PDF
                 }
                 _currRects.RemoveAt(_currRects.Count-1);
                 // Cells spanning several rows do not set the height of the first row.
-                if(_currRect.CurrLine.LineHeight < heigh && showRow == 1) {
-                    _currRect.CurrLine.LineHeight = heigh;
+                if(_currRect.CurrLine.LineHeight < height && showRow == 1) {
+                    _currRect.CurrLine.LineHeight = height;
                 }
                 tablecols.Next();
             }
