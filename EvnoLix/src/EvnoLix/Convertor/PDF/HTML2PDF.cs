@@ -590,7 +590,7 @@ namespace EvnoLix.Convertor.PDF
                             value = value.Substring(0,value.Length-1);
                             // A percentage is taken of the current rect's width; for example, 50%
                             // of 500 gives 250.
-                            lineWidth *= ((float)float.Parse(value)) / 100;
+                            lineWidth *= float.Parse(value) / 100;
                         }
                         else {
                             lineWidth = float.Parse(value);

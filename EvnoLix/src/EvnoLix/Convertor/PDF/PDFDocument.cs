@@ -379,7 +379,7 @@ namespace EvnoLix.Convertor.PDF
 			pdfObject.AddAttribute("ItalicAngle",otm.otmItalicAngle.ToString());
 			// The weight is divided as an integer before the root is taken. For example, weight
 			// 700 gives 10, whose root 3.16 rounds to 3, so StemV is 53. Weight 400 gives 52.
-			int stemv=50+(int)Math.Round(Math.Sqrt((int)(otm.otmTextMetrics.tmWeight/65)));
+			int stemv=50+(int)Math.Round(Math.Sqrt(otm.otmTextMetrics.tmWeight/65));
 			pdfObject.AddAttribute("StemV",stemv.ToString());		
 			pdfObject.AddAttribute("FontBBox",string.Format("[{0} {1} {2} {3}]",otm.otmrcFontBox.Left,otm.otmrcFontBox.Bottom,otm.otmrcFontBox.Right,otm.otmrcFontBox.Top));
 			if(flags==32)
