@@ -57,7 +57,7 @@ namespace EvnoLix.Convertor.PDF
                     }
                     else 
                     {
-                        encodeData = encodeData + comConvert(buff,4);
+                        encodeData = encodeData + encodeGroup(buff,4);
                     } // if
                     buff = 0;
                 } // if
@@ -65,7 +65,7 @@ namespace EvnoLix.Convertor.PDF
             if(bytes.Length%4 != 0)
             {
                 // A partial final group of n bytes writes n+1 characters, even when its bytes are zero.
-                encodeData = encodeData + comConvert(buff,(int)(bytes.Length%4));
+                encodeData = encodeData + encodeGroup(buff,bytes.Length%4);
             }
             encodeData = encodeData + "~>";
             return Encoding.Default.GetBytes(encodeData);
@@ -97,7 +97,7 @@ namespace EvnoLix.Convertor.PDF
                     buff += (long)((encodeData[i]-33) * Math.Pow(85,(4-count)));
                     if(count == 4)
                     {
-                        charConvert(buff,5,arrValue);
+                        decodeGroup(buff,5,arrValue);
                         buff = 0;
                         count = 0;
                     }
@@ -115,7 +115,7 @@ namespace EvnoLix.Convertor.PDF
                 {
                     buff += (long)(84 * Math.Pow(85,(4-k)));
                 }
-                charConvert(buff,count,arrValue);
+                decodeGroup(buff,count,arrValue);
             }
             // Bytes
             byte[] outBytes = new byte[arrValue.Count];
@@ -126,7 +126,7 @@ namespace EvnoLix.Convertor.PDF
             return outBytes;
         }
 
-        private string charConvert(long entered, int index, ArrayList arr)
+        private string decodeGroup(long entered, int index, ArrayList arr)
         {
             long entering = entered;
             byte[] mung = new byte[4];
@@ -150,7 +150,7 @@ namespace EvnoLix.Convertor.PDF
             }
             return outStr;
         }
-        private string comConvert(long entering, int index)
+        private string encodeGroup(long entering, int index)
         {
             long entered = entering;
             char[] mung = new char[5];
