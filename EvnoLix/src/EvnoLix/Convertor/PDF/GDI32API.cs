@@ -12,7 +12,7 @@ namespace EvnoLix.Convertor.PDF
 		 /// Bound to the ANSI entry point, so the structure must match the ANSI text metric layout.
 		 /// </summary>
 		 [System.Runtime.InteropServices.DllImport("gdi32.dll", EntryPoint = "GetTextMetricsA", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
-		 static extern bool _GetTextMetrics(IntPtr hdc, ref LPTEXTMETRIC lptm);
+		 static extern bool _GetTextMetrics(IntPtr hdc, ref TEXTMETRIC lptm);
     
 		#region # DllImport
 		[System.Runtime.InteropServices.DllImport("gdi32.dll")]
@@ -128,7 +128,7 @@ namespace EvnoLix.Convertor.PDF
 		/// <summary>
 		/// フォント情報を取得
 		/// </summary>
-		public bool GetTextMetrics(ref LPTEXTMETRIC lptm)
+		public bool GetTextMetrics(ref TEXTMETRIC lptm)
 		{
 			return _GetTextMetrics (dc,ref lptm);
 		}

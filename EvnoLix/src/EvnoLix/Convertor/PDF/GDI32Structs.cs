@@ -7,7 +7,7 @@ namespace EvnoLix.Convertor.PDF
 	/// Win32 TEXTMETRICA (the ANSI layout GetTextMetricsA fills).
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential)]
-	public struct LPTEXTMETRIC
+	public struct TEXTMETRIC
 	{
 		public int tmHeight;
 		public int tmAscent;
@@ -78,7 +78,7 @@ namespace EvnoLix.Convertor.PDF
 	public struct OUTLINETEXTMETRIC
 	{
 		public uint otmSize;
-		public LPTEXTMETRIC otmTextMetrics;
+		public TEXTMETRIC otmTextMetrics;
 		public byte otmFiller;
 		public PANOSE otmPanoseNumber;
 		public uint otmfsSelection;
