@@ -43,7 +43,7 @@ namespace EvnoLix.Convertor.PDF
 		public static extern uint GetOutlineTextMetrics(
 			IntPtr hdc,						// デバイスコンテキストのハンドル
 			uint cbData,					// 調べるデータのサイズ
-			IntPtr ptrZero				// データ格納アドレス
+			IntPtr lpoltm				// データ格納アドレス
 			);
 		[System.Runtime.InteropServices.DllImport("Kernel32.dll", EntryPoint = "GetLastError", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 		public static extern long GetLastError();
