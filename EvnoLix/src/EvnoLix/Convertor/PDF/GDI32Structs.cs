@@ -124,10 +124,6 @@ namespace EvnoLix.Convertor.PDF
 }
 
 // Namespaces the PDF files import; their types live in EvnoLix.Convertor.PDF.
-namespace EvnoLix.PDF
-{
-}
-
 namespace EvnoLix.Convertor.XTF
 {
 }

@@ -1,5 +1,4 @@
 using System;
-using EvnoLix.PDF;
 using System.Collections;
 using System.Drawing;
 using System.Drawing.Text;
