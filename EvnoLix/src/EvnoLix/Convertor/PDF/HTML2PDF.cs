@@ -18,7 +18,7 @@ namespace EvnoLix.Convertor.PDF
         private HTMLTree _tree;
         private PDFWriter _writer;
         private PDFDocument _doc;
-        private bool _rendered;
+        private bool _newLine;
         private ArrayList _forms;
         private ArrayList _tableGrid;
         private bool _singlePageContent;
@@ -460,13 +460,13 @@ namespace EvnoLix.Convertor.PDF
             switch(root.TagName) {
                 case "div": case "p": case "hr": case "ul": case "ol": case "li": case "h1": case "h2": case "h3": case "h4": case "h5": case "h6": case "table": case "br":
                     _currRect.NewLine();
-                    _rendered = true;
+                    _newLine = true;
                     break;
                 default:
                     if(align == Alignment.Center || align == Alignment.Right)
-                        _rendered = true;
+                        _newLine = true;
                     else
-                        _rendered = false;
+                        _newLine = false;
                     break;
             }
 #endregion
@@ -576,7 +576,7 @@ namespace EvnoLix.Convertor.PDF
                 // Whitespace-only text inside cells is skipped so it does not create an empty
                 // line.
                 if(!root.TagName.Equals("td") || !root.Text.Trim().Equals(string.Empty)) {
-                    _currRect.AddText(root.Text,currFs,_rendered,currA);
+                    _currRect.AddText(root.Text,currFs,_newLine,currA);
                 }
             } else {
                 if(root.TagName.Equals("hr")) {
@@ -635,7 +635,7 @@ namespace EvnoLix.Convertor.PDF
             }
 
             // Do for each child node
-            _rendered = false; // for all children nodes
+            _newLine = false; // for all children nodes
             for(int i = 0; i < root.Nodes.Count; i++)
                 renderAux(root.Nodes[i], currFs, ref currListOrder);
 
