@@ -7,7 +7,7 @@ namespace EvnoLix.Convertor.PDF
 	/// Win32 TEXTMETRICA (the ANSI layout GetTextMetricsA fills).
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential)]
-	public struct LPTEXTMETRIC
+	public struct TEXTMETRIC
 	{
 		public int tmHeight;
 		public int tmAscent;
@@ -78,7 +78,7 @@ namespace EvnoLix.Convertor.PDF
 	public struct OUTLINETEXTMETRIC
 	{
 		public uint otmSize;
-		public LPTEXTMETRIC otmTextMetrics;
+		public TEXTMETRIC otmTextMetrics;
 		public byte otmFiller;
 		public PANOSE otmPanoseNumber;
 		public uint otmfsSelection;
@@ -121,9 +121,4 @@ namespace EvnoLix.Convertor.PDF
 		public uint abcB;
 		public int abcC;
 	}
-}
-
-// Namespaces the PDF files import; their types live in EvnoLix.Convertor.PDF.
-namespace EvnoLix.PDF
-{
 }

@@ -18,7 +18,7 @@ namespace EvnoLix.Convertor.PDF
         private HTMLTree _tree;
         private PDFWriter _writer;
         private PDFDocument _doc;
-        private bool _rendered;
+        private bool _newLine;
         private ArrayList _forms;
         private ArrayList _tableGrid;
         private bool _singlePageContent;
@@ -165,11 +165,11 @@ namespace EvnoLix.Convertor.PDF
         // Do all the render steps
         public void Render()
         {
-            registAnchors(_tree.RootNode);
+            registerAnchors(_tree.RootNode);
 
 
             HTMLNode bodyNode = _tree.BodyNode;
-            int contentWidth = GetImageWidth(bodyNode);
+            int contentWidth = GetContentWidth(bodyNode);
             // Widens the page so the body width plus 55 points of side margins (20 left, 35 right)
             // fits; for example, a 700-wide body gives a 755-point page.
             if(_pageWidth < contentWidth+55) {
@@ -460,13 +460,13 @@ namespace EvnoLix.Convertor.PDF
             switch(root.TagName) {
                 case "div": case "p": case "hr": case "ul": case "ol": case "li": case "h1": case "h2": case "h3": case "h4": case "h5": case "h6": case "table": case "br":
                     _currRect.NewLine();
-                    _rendered = true;
+                    _newLine = true;
                     break;
                 default:
                     if(align == Alignment.Center || align == Alignment.Right)
-                        _rendered = true;
+                        _newLine = true;
                     else
-                        _rendered = false;
+                        _newLine = false;
                     break;
             }
 #endregion
@@ -576,7 +576,7 @@ namespace EvnoLix.Convertor.PDF
                 // Whitespace-only text inside cells is skipped so it does not create an empty
                 // line.
                 if(!root.TagName.Equals("td") || !root.Text.Trim().Equals(string.Empty)) {
-                    _currRect.AddText(root.Text,currFs,_rendered,currA);
+                    _currRect.AddText(root.Text,currFs,_newLine,currA);
                 }
             } else {
                 if(root.TagName.Equals("hr")) {
@@ -590,7 +590,7 @@ namespace EvnoLix.Convertor.PDF
                             value = value.Substring(0,value.Length-1);
                             // A percentage is taken of the current rect's width; for example, 50%
                             // of 500 gives 250.
-                            lineWidth *= ((float)float.Parse(value)) / 100;
+                            lineWidth *= float.Parse(value) / 100;
                         }
                         else {
                             lineWidth = float.Parse(value);
@@ -635,7 +635,7 @@ namespace EvnoLix.Convertor.PDF
             }
 
             // Do for each child node
-            _rendered = false; // for all children nodes
+            _newLine = false; // for all children nodes
             for(int i = 0; i < root.Nodes.Count; i++)
                 renderAux(root.Nodes[i], currFs, ref currListOrder);
 
@@ -685,7 +685,7 @@ namespace EvnoLix.Convertor.PDF
                 if(tablecols.CurrCol.Rect.Height > _currRect.Height) {
                     _currRect.Height = tablecols.CurrCol.Rect.Height;
                 }
-                int heigh = _currRect.Height;
+                int height = _currRect.Height;
                 int showRow = _currRect.RowSpan;
                 if(_currRects.Count > 0) {
                     _currRect = (PDFRect)_currRects[_currRects.Count-1];
@@ -694,8 +694,8 @@ namespace EvnoLix.Convertor.PDF
                 }
                 _currRects.RemoveAt(_currRects.Count-1);
                 // Cells spanning several rows do not set the height of the first row.
-                if(_currRect.CurrLine.LineHeight < heigh && showRow == 1) {
-                    _currRect.CurrLine.LineHeight = heigh;
+                if(_currRect.CurrLine.LineHeight < height && showRow == 1) {
+                    _currRect.CurrLine.LineHeight = height;
                 }
                 tablecols.Next();
             }
@@ -735,14 +735,14 @@ namespace EvnoLix.Convertor.PDF
         /// <summary>
         /// Returns -1 when there is no body, which leaves the default page width unchanged.
         /// </summary>
-        private int GetImageWidth(HTMLNode root) {
+        private int GetContentWidth(HTMLNode root) {
             if(root == null)
                 return -1;
             return root.Width;
         }
 
         // Get All Anchors in the doccument
-        private void registAnchors(HTMLNode root) {
+        private void registerAnchors(HTMLNode root) {
             string idStr = root.ID;
             if(idStr != string.Empty && _doc.Anchors.IndexOf(idStr) < 0) {
                 PDFAnchor pa = new PDFAnchor();
@@ -751,7 +751,7 @@ namespace EvnoLix.Convertor.PDF
                 _doc.Anchors.Add(pa);
             }
             for(int i=0;i<root.Nodes.Count;i++)
-                registAnchors(root.Nodes[i]);
+                registerAnchors(root.Nodes[i]);
         }
     }
 

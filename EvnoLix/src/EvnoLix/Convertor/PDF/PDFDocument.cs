@@ -1,5 +1,4 @@
 using System;
-using EvnoLix.PDF;
 using System.Collections;
 using System.Drawing;
 using System.Drawing.Text;
@@ -11,7 +10,7 @@ namespace EvnoLix.Convertor.PDF
 	public class PDFDocument
 	{
 		public const string Creator="EvnoLixV6.0";
-		PdfHeaer _header;
+		PDFHeader _header;
 		PDFObject _catalog;
 		PDFForm _form;
 		PDFPagesObject pages;
@@ -25,8 +24,8 @@ namespace EvnoLix.Convertor.PDF
 		PDFObject linkCtxObj;
 		PDFAnchors anchors;
 		PDFObject linearized;
-		int _pw=596;
-		int _ph=842;
+		int _pageWidth=596;
+		int _pageHeight=842;
 		System.Drawing.Color _bgcolor=Color.Empty;
 		public PDFDocument(string title)
 		{
@@ -36,7 +35,7 @@ namespace EvnoLix.Convertor.PDF
 			pdfObjects=new ArrayList();
 			fontNames=new ArrayList();
 			fonts=new System.Collections.ArrayList();
-			_header=new PdfHeaer();
+			_header=new PDFHeader();
 			urls=new ArrayList();
 			images=new ArrayList();
 			fontFileObjects=new ArrayList();
@@ -109,7 +108,7 @@ namespace EvnoLix.Convertor.PDF
 			PDFFont pdfFont=null;			
 			byte b=otm.otmTextMetrics.tmFirstChar;
 			byte e=otm.otmTextMetrics.tmLastChar;
-			if(otm.otmTextMetrics.tmCharSet!=136 && otm.otmTextMetrics.tmCharSet!=134
+			if(otm.otmTextMetrics.tmCharSet!=GDI32API.CHINESEBIG5_CHARSET && otm.otmTextMetrics.tmCharSet!=GDI32API.GB2312_CHARSET
 				&& otm.otmTextMetrics.tmCharSet!=GDI32API.SHIFTJIS_CHARSET
 				&& otm.otmTextMetrics.tmCharSet!=GDI32API.HANGEUL_CHARSET)
 			{
@@ -213,7 +212,7 @@ namespace EvnoLix.Convertor.PDF
 					pdfFont.AddAttribute("ETenms-B5-H");
 					// The descendant CID font is created and numbered before this Type0 font is
 					// added, so its number is already known when the reference is written.
-					pdfFont.AddAttribute("DescendantFonts",string.Format("[{0} 0 R]",AddTTF_CJK_V(otm,baseFont).ObjectIndex));
+					pdfFont.AddAttribute("DescendantFonts",string.Format("[{0} 0 R]",AddTTF_CJK_BIG5(otm,baseFont).ObjectIndex));
 					break;
 				}
 				case GDI32API.GB2312_CHARSET:
@@ -240,7 +239,7 @@ namespace EvnoLix.Convertor.PDF
 			}
 			// The four Type0 charsets are left out here, because their descriptors belong to the
 			// descendant CID fonts.
-			if(otm.otmTextMetrics.tmCharSet!=136 && otm.otmTextMetrics.tmCharSet!=134
+			if(otm.otmTextMetrics.tmCharSet!=GDI32API.CHINESEBIG5_CHARSET && otm.otmTextMetrics.tmCharSet!=GDI32API.GB2312_CHARSET
 				&& otm.otmTextMetrics.tmCharSet!=GDI32API.SHIFTJIS_CHARSET
 				&& otm.otmTextMetrics.tmCharSet!=GDI32API.HANGEUL_CHARSET)
 			{
@@ -258,7 +257,7 @@ namespace EvnoLix.Convertor.PDF
 		/// This builds the descendant CIDFontType2 for the Big5 charset (136). The default width is
 		/// 1000, and CIDs 1 to 95 get a width of 500.
 		/// </summary>
-		PDFObject AddTTF_CJK_V(OUTLINETEXTMETRIC otm,string baseFont)
+		PDFObject AddTTF_CJK_BIG5(OUTLINETEXTMETRIC otm,string baseFont)
 		{
 			PDFObject pdfObject=new PDFObject();
 			pdfObject.AddAttribute("Type");
@@ -379,7 +378,7 @@ namespace EvnoLix.Convertor.PDF
 			pdfObject.AddAttribute("ItalicAngle",otm.otmItalicAngle.ToString());
 			// The weight is divided as an integer before the root is taken. For example, weight
 			// 700 gives 10, whose root 3.16 rounds to 3, so StemV is 53. Weight 400 gives 52.
-			int stemv=50+(int)Math.Round(Math.Sqrt((int)(otm.otmTextMetrics.tmWeight/65)));
+			int stemv=50+(int)Math.Round(Math.Sqrt(otm.otmTextMetrics.tmWeight/65));
 			pdfObject.AddAttribute("StemV",stemv.ToString());		
 			pdfObject.AddAttribute("FontBBox",string.Format("[{0} {1} {2} {3}]",otm.otmrcFontBox.Left,otm.otmrcFontBox.Bottom,otm.otmrcFontBox.Right,otm.otmrcFontBox.Top));
 			if(flags==32)
@@ -546,8 +545,8 @@ namespace EvnoLix.Convertor.PDF
 		{
 			for(int i=0;i<this.pages.PageCount;i++)
 			{
-				this.pages[i].Height=_ph;
-				this.pages[i].Width=_pw;
+				this.pages[i].Height=_pageHeight;
+				this.pages[i].Width=_pageWidth;
 				this.pages[i].FinishPage();
 			}
 		}
@@ -555,9 +554,9 @@ namespace EvnoLix.Convertor.PDF
 		{
 			// Pages that already exist after the current one are reused before a new page is made.
 			if(this.pages.HasNextPage)
-				this.CurrenPage=this.pages.NextPage();
+				this.CurrentPage=this.pages.NextPage();
 			else
-				this.CurrenPage=this.pages.NewPage();		
+				this.CurrentPage=this.pages.NewPage();		
 		}
 		public int AddImage(PDFImageObject image)
 		{
@@ -568,22 +567,22 @@ namespace EvnoLix.Convertor.PDF
 		}
 
 		public ArrayList PDFObjectList{get{return pdfObjects;}}
-		public PdfHeaer Header{get{return _header;}}
+		public PDFHeader Header{get{return _header;}}
 		public PDFPagesObject Pages{get{return pages;}}
 		public ArrayList Fonts{get{return this.fonts;}}
 		public ArrayList Images {get{return this.images;}}		
-		public PDFPageObject CurrenPage
+		public PDFPageObject CurrentPage
 		{
-			get{return this.pages.CurrenPage;}
-			set{this.pages.CurrenPage=value;}
+			get{return this.pages.CurrentPage;}
+			set{this.pages.CurrentPage=value;}
 		}
-		public int PageWidth{get{return _pw;}set{this._pw=value;}}
-		public int PageHeight{get{return _ph;}set{this._ph=value;}}
+		public int PageWidth{get{return _pageWidth;}set{this._pageWidth=value;}}
+		public int PageHeight{get{return _pageHeight;}set{this._pageHeight=value;}}
 		public int ContentHeight
 		{
 			// 35 points are reserved at the top and bottom. For example, the default height of 842
 			// gives 807.
-			get{return (int)(this._ph-15-20);}
+			get{return this._pageHeight-15-20;}
 		}
 		public PDFAnchors Anchors
 		{
@@ -621,7 +620,7 @@ namespace EvnoLix.Convertor.PDF
 		/// Reading this property also turns on linearization. The form is created, numbered and
 		/// attached to the catalog on the first read only.
 		/// </summary>
-		public PDFForm ArcoForm
+		public PDFForm AcroForm
 		{
 			get
 			{

@@ -400,7 +400,7 @@ namespace EvnoLix.Convertor.PDF
 						// the items before this one.
 						sb.Append(string.Format("q {0} 0 0 {1} {2} {3} cm {4} Q\n", text.Width, m_Height, startx + X, m_LastY - m_Height - LineMargin, text.Content));
 
-						doc.CurrenPage.AddImage((PDFImageObject)text.ImageObject);
+						doc.CurrentPage.AddImage((PDFImageObject)text.ImageObject);
 
 						break;
 
@@ -440,9 +440,9 @@ namespace EvnoLix.Convertor.PDF
 
 						((PDFField)text.Content).Rect = new Rectangle(startx + X, m_LastY - LineHeight - (LineMargin * 2), text.Width, LineHeight);
 
-						((PDFField)text.Content).Parent = doc.CurrenPage;
+						((PDFField)text.Content).Parent = doc.CurrentPage;
 
-						doc.CurrenPage.AddAnonts((PDFField)text.Content);
+						doc.CurrentPage.AddAnnots((PDFField)text.Content);
 
 						break;
 
@@ -532,7 +532,7 @@ namespace EvnoLix.Convertor.PDF
 
 							// An anchor's GoTo action is filled in only when its target is drawn,
 							// using the current page object and the position of the text.
-							obj.AnchorObj.AddAttribute("A", string.Format("<< /Type /Action /S /GoTo /D [{0} 0 R /XYZ {1} {2} null] >>", doc.CurrenPage.ObjectIndex, startx + X, m_LastY));
+							obj.AnchorObj.AddAttribute("A", string.Format("<< /Type /Action /S /GoTo /D [{0} 0 R /XYZ {1} {2} null] >>", doc.CurrentPage.ObjectIndex, startx + X, m_LastY));
 
 						}
 
@@ -546,7 +546,7 @@ namespace EvnoLix.Convertor.PDF
 
 						((PDFObject)text.LinkObject).AddAttribute("Rect", rect);
 
-						doc.CurrenPage.AddAnonts((PDFObject)text.LinkObject);
+						doc.CurrentPage.AddAnnots((PDFObject)text.LinkObject);
 
 					}
 
@@ -558,7 +558,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			doc.CurrenPage.AddContent(sb.ToString());
+			doc.CurrentPage.AddContent(sb.ToString());
 
 		}
 
@@ -1117,7 +1117,7 @@ namespace EvnoLix.Convertor.PDF
 
 		{
 
-			m_Doc.CurrenPage.AddBorder(string.Format("q {0} {1} {2} rg {3} {4} {5} {6} re\rf\n Q \n", line.LineColor.red, line.LineColor.green, line.LineColor.blue, line.Left, line.Top - line.Height, line.Width, line.Height));
+			m_Doc.CurrentPage.AddBorder(string.Format("q {0} {1} {2} rg {3} {4} {5} {6} re\rf\n Q \n", line.LineColor.red, line.LineColor.green, line.LineColor.blue, line.Left, line.Top - line.Height, line.Width, line.Height));
 
 		}
 
@@ -1240,7 +1240,7 @@ namespace EvnoLix.Convertor.PDF
 
 
 
-			PDFPageObject page = m_Doc.Pages.CurrenPage;
+			PDFPageObject page = m_Doc.Pages.CurrentPage;
 
 
 
@@ -1278,9 +1278,9 @@ namespace EvnoLix.Convertor.PDF
 
 			{
 
-				// A nested rect rendered by the previous line can change CurrenPage, so the page
+				// A nested rect rendered by the previous line can change CurrentPage, so the page
 				// this rect is on is restored before each line.
-				m_Doc.CurrenPage = page;
+				m_Doc.CurrentPage = page;
 
 
 
@@ -1295,7 +1295,7 @@ namespace EvnoLix.Convertor.PDF
 
 					m_Doc.NextPage();
 
-					page = m_Doc.CurrenPage;
+					page = m_Doc.CurrentPage;
 
 					offtop = 0;
 
@@ -1762,7 +1762,7 @@ namespace EvnoLix.Convertor.PDF
 
 				pdffield.DefaultValue = field.Value;
 
-				m_Doc.ArcoForm.AddField(pdffield);
+				m_Doc.AcroForm.AddField(pdffield);
 
 				m_Doc.PDFObjectList.Add(pdffield);
 
@@ -2281,9 +2281,9 @@ namespace EvnoLix.Convertor.PDF
 
 			int tablewidth = Width - Rect.LeftBorder.Margin - Rect.RightBorder.Margin;
 
-			if (Rect.OrginWidth != -1)
+			if (Rect.OriginWidth != -1)
 
-				tablewidth = Rect.OrginWidth;
+				tablewidth = Rect.OriginWidth;
 
 
 
@@ -2315,11 +2315,11 @@ namespace EvnoLix.Convertor.PDF
 
 						// A cell with an explicit width fixes the column at that width. The column
 						// is then excluded from the auto-fit and surplus passes (autoCols false).
-						if (this[j].SubRect(subindex).Rect.OrginWidth != -1)
+						if (this[j].SubRect(subindex).Rect.OriginWidth != -1)
 
 						{
 
-							cols[i] = this[j].SubRect(subindex).Rect.OrginWidth;
+							cols[i] = this[j].SubRect(subindex).Rect.OriginWidth;
 
 							autoCols[i] = false;
 
