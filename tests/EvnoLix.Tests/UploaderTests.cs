@@ -29,9 +29,10 @@ namespace EvnoLix.Tests
             readonly string path;
             public string Html;
 
-            public PageSession(string path)
+            public PageSession(string path, int timeoutSeconds = 180)
             {
                 this.path = path;
+                client.Timeout = TimeSpan.FromSeconds(timeoutSeconds);
                 client.DefaultRequestHeaders.UserAgent.ParseAdd(Agent);
                 Html = Read(client.GetAsync(path).Result);
             }
@@ -216,8 +217,10 @@ namespace EvnoLix.Tests
             string key = page.Attr("ContextValue");
             File.SetLastWriteTime(Path.Combine(Site.Dir(), "web.config"), DateTime.Now);
             string restarted = key;
+            // The host drops a request that comes while the old application unloads: ask again.
             for (int i = 0; i < 100 && restarted == key; i++, Thread.Sleep(300))
-                restarted = new PageSession("tests/uploader/persisted.aspx").Attr("ContextValue");
+                try { restarted = new PageSession("tests/uploader/persisted.aspx", 30).Attr("ContextValue"); }
+                catch (AggregateException) { }
             Assert.NotEqual(key, restarted);
             Assert.True(File.Exists(file));
         }
