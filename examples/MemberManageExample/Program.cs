@@ -18,7 +18,7 @@ namespace MemberManageExample
             string run = DateTime.Now.ToString("HHmmss");
             string msg;
 
-            Console.WriteLine("M1 add members");
+            Console.WriteLine("add members");
             foreach (string name in new[] { "carol", "alice", "bob", "dave" })
             {
                 bool added = members.AddMember(NewMember(name + run), out msg);
@@ -27,13 +27,13 @@ namespace MemberManageExample
             bool again = members.AddMember(NewMember("alice" + run), out msg);
             Console.WriteLine("  AddMember(alice{0}) again: {1} {2}", run, again, msg);
 
-            Console.WriteLine("M4 list and count");
+            Console.WriteLine("list and count");
             Console.WriteLine("  dataCount: {0}", members.dataCount);
             Print("SelectByPage(0, 3, \"UserName\")", members.SelectByPage(0, 3, "UserName"));
             List<MemberInfo> all = members.SelectByPage(0, members.dataCount, "");
             Print("SelectByPage(0, dataCount, \"\")", all);
 
-            Console.WriteLine("M2 update one and a batch");
+            Console.WriteLine("update one and a batch");
             MemberInfo first = all[all.Count - 4], second = all[all.Count - 3], third = all[all.Count - 2];
             first.Email = "new-" + first.Email;
             first.StateId = 2;
@@ -52,13 +52,13 @@ namespace MemberManageExample
             }
             Print("after the updates", members.SelectByPage(members.dataCount - 4, 4, "Id"));
 
-            Console.WriteLine("M3 delete one and several");
+            Console.WriteLine("delete one and several");
             Console.WriteLine("  DelMember({0}): {1}", first.Id, members.DelMember(first.Id));
             Console.WriteLine("  DelMember({0}) again: {1}", first.Id, members.DelMember(first.Id));
             Console.WriteLine("  DelMembers({0}, {1}): {2}", second.Id, third.Id, members.DelMembers(new[] { second.Id, third.Id }));
             Console.WriteLine("  dataCount: {0}", members.dataCount);
 
-            Console.WriteLine("M5 member states");
+            Console.WriteLine("member states");
             foreach (MemberState state in states.SelectAll())
                 Console.WriteLine("  {0} {1}", state.Id, state.StateName);
         }

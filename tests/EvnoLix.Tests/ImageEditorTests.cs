@@ -9,7 +9,7 @@ using Xunit;
 
 namespace EvnoLix.Tests
 {
-    /// <summary>The image editor (job E6): its page, ImageEditor_ShowImage.aspx and ListFiles, over HTTP.</summary>
+    /// <summary>The image editor: its page, ImageEditor_ShowImage.aspx and ListFiles, over HTTP.</summary>
     public class ImageEditorTests
     {
         const string Page = "EvnoLixClient/ImageEditor/";

@@ -11,7 +11,7 @@ using Xunit;
 namespace EvnoLix.Tests
 {
     /// <summary>
-    /// Member management (jobs M1-M5) through the business layer, AbstractFactory and SQLserverDAL against
+    /// Member management through the business layer, AbstractFactory and SQLserverDAL against
     /// the SQL Server stand-in that scripts/test.sh starts (App.config: ProgramValue and connection string).
     /// </summary>
     public class MemberManageTests

@@ -11,7 +11,7 @@ using Xunit;
 namespace EvnoLix.Tests
 {
     /// <summary>
-    /// HTML to PDF (jobs P1, P2). The PDFs are read back with poppler's tools, which must take
+    /// HTML to PDF. The PDFs are read back with poppler's tools, which must take
     /// them without a complaint.
     /// </summary>
     public class PdfTests
